@@ -1,0 +1,12 @@
+/*
+ * Contract for one Export call that turns an ICS export request into its result.
+ */
+using WesternAstroPro.Core.Readings;
+using WesternAstroPro.Application.Operations;
+
+namespace WesternAstroPro.Application.Operations;
+
+public interface IIcsExporter
+{
+    IcsExportResult Export(IcsExportRequest request);
+}

@@ -1,0 +1,13 @@
+/*
+ * Contract for reading and writing the report layout settings as one whole object.
+ */
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace WesternAstroPro.Application.Operations;
+
+public interface IReportLayoutStore
+{
+    ReportLayoutSettings Load();
+    void Save(ReportLayoutSettings settings);
+}

@@ -1,0 +1,17 @@
+/*
+ * Gives two lecturer-kit levels and one Export call that turns a kit request into a PDF result.
+ */
+using FortuneKit.Application.Operations;
+
+namespace WesternAstroPro.Application.Operations;
+
+public enum LecturerKitLevel
+{
+    Beginner,
+    Intermediate,
+}
+
+public interface ILecturerKitPdfExporter
+{
+    LecturerKitPdfResult Export(LecturerKitPdfRequest request);
+}
