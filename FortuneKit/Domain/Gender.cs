@@ -1,0 +1,13 @@
+/*
+ * The gender a customer or reading subject gives. Unknown is the default and stands for "not
+ * given"; the callers that once said NotSet or Unspecified mean the same value.
+ */
+namespace FortuneKit.Domain;
+
+/// <summary>性別（未指定は Unknown）。</summary>
+public enum Gender
+{
+    Unknown = 0,
+    Male = 1,
+    Female = 2,
+}
