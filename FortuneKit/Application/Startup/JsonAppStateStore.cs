@@ -1,0 +1,58 @@
+/*
+ * Keeps the app state in one JSON file (app-state.json in the app's data folder). A missing,
+ * unreadable or corrupt file reads as the defaults: no last PDF folder, no asking each time and
+ * the first run not yet completed. Each change rewrites the whole file, creating its folder.
+ */
+using System.Text.Json;
+
+namespace FortuneKit.Application.Startup;
+
+/// <summary>アプリ状態を JSON ファイルに保存する。</summary>
+public sealed class JsonAppStateStore(string path) : IAppStateStore
+{
+    private sealed record AppState(string? LastPdfFolder = null, bool AskPdfLocationEachTime = false, bool FirstRunCompleted = false);
+
+    private readonly Lock _gate = new();
+
+    public string? GetLastPdfFolder() => Load().LastPdfFolder;
+
+    public void SetLastPdfFolder(string folder) => Update(s => s with { LastPdfFolder = folder });
+
+    public bool GetAskPdfLocationEachTime() => Load().AskPdfLocationEachTime;
+
+    public void SetAskPdfLocationEachTime(bool askEachTime) => Update(s => s with { AskPdfLocationEachTime = askEachTime });
+
+    public bool GetFirstRunCompleted() => Load().FirstRunCompleted;
+
+    public void SetFirstRunCompleted(bool completed) => Update(s => s with { FirstRunCompleted = completed });
+
+    private AppState Load()
+    {
+        lock (_gate)
+        {
+            try
+            {
+                return File.Exists(path) ? JsonSerializer.Deserialize<AppState>(File.ReadAllText(path)) ?? new AppState() : new AppState();
+            }
+            catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+            {
+                return new AppState();
+            }
+        }
+    }
+
+    private void Update(Func<AppState, AppState> change)
+    {
+        lock (_gate)
+        {
+            var state = change(Load());
+            var folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            if (!string.IsNullOrEmpty(folder))
+            {
+                Directory.CreateDirectory(folder);
+            }
+
+            File.WriteAllText(path, JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }));
+        }
+    }
+}
