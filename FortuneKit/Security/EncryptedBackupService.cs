@@ -28,7 +28,7 @@ public sealed class EncryptedBackupService(string databasePath, BackupFormatOpti
             return new BackupResult(false, "", $"バックアップするデータベースがありません: {databasePath}");
         }
 
-        // Closing pooled connections lets SQLite write any journal back into the database file.
+        // Closing the pooled connections lets SQLite finish its journal in the database file.
         SqliteConnection.ClearAllPools();
         byte[] data;
         using (var stream = new FileStream(databasePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -92,8 +92,11 @@ public sealed class EncryptedBackupService(string databasePath, BackupFormatOpti
         var temp = databasePath + ".restoring";
         File.WriteAllBytes(temp, data);
         // A journal left from the old database would be replayed into the restored one.
-        File.Delete(databasePath + "-wal");
-        File.Delete(databasePath + "-shm");
+        foreach (var suffix in new[] { "-journal", "-wal", "-shm" })
+        {
+            File.Delete(databasePath + suffix);
+        }
+
         File.Move(temp, databasePath, overwrite: true);
         return new BackupResult(true, backupFilePath, $"バックアップから復元しました: {backupFilePath}");
     }
