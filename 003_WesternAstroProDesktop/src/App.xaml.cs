@@ -1059,8 +1059,8 @@ public partial class App : System.Windows.Application
     private static string AspectProfileLabel(WesternCalculationProfile p) => p.AspectProfile switch
     {
         AspectProfile.ModernStandard => p.IncludeMinorAspects ? "モダン標準＋マイナー" : "モダン標準",
-        AspectProfile.ClassicalWide => "古典（広め）",
-        AspectProfile.ModernStrict => "厳格（狭め）",
+        AspectProfile.Classical => "古典（広め）",
+        AspectProfile.Strict => "厳格（狭め）",
         AspectProfile.Wide => "広め",
         _ => "カスタム"
     };
@@ -1076,7 +1076,7 @@ public partial class App : System.Windows.Application
         {
             reasons.Add(WesternAstroGlossary.HouseSystemJa(p.HouseSystem) + "ハウス");
         }
-        if (p.AspectProfile == AspectProfile.ClassicalWide)
+        if (p.AspectProfile == AspectProfile.Classical)
         {
             reasons.Add("古典オーブ");
         }

@@ -38,10 +38,10 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new WesternCalculationProfile(
                     RuleSetId: "WESTERN_STANDARD",
                     DisplayName: "標準（トロピカル・プラシダス）",
-                    ZodiacType: ZodiacType.Tropical,
+                    Zodiac: ZodiacType.Tropical,
                     AyanamsaRuleSetId: null,
                     HouseSystem: HouseSystem.Placidus,
-                    AspectProfile: AspectProfile.Modern,
+                    AspectProfile: AspectProfile.ModernStandard,
                     IncludeMinorAspects: false)),
             new RuleSetDescriptor(
                 RuleSetId: "WESTERN_WHOLE_SIGN",
@@ -52,10 +52,10 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new WesternCalculationProfile(
                     RuleSetId: "WESTERN_WHOLE_SIGN",
                     DisplayName: "ホールサイン（古典配置）",
-                    ZodiacType: ZodiacType.Tropical,
+                    Zodiac: ZodiacType.Tropical,
                     AyanamsaRuleSetId: null,
                     HouseSystem: HouseSystem.WholeSign,
-                    AspectProfile: AspectProfile.Modern,
+                    AspectProfile: AspectProfile.ModernStandard,
                     IncludeMinorAspects: false)),
             new RuleSetDescriptor(
                 RuleSetId: "WESTERN_EQUAL",
@@ -66,10 +66,10 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new WesternCalculationProfile(
                     RuleSetId: "WESTERN_EQUAL",
                     DisplayName: "イコールハウス",
-                    ZodiacType: ZodiacType.Tropical,
+                    Zodiac: ZodiacType.Tropical,
                     AyanamsaRuleSetId: null,
                     HouseSystem: HouseSystem.Equal,
-                    AspectProfile: AspectProfile.Modern,
+                    AspectProfile: AspectProfile.ModernStandard,
                     IncludeMinorAspects: false)),
             new RuleSetDescriptor(
                 RuleSetId: "WESTERN_KOCH",
@@ -80,10 +80,10 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new WesternCalculationProfile(
                     RuleSetId: "WESTERN_KOCH",
                     DisplayName: "コッホ（出生地ハウス）",
-                    ZodiacType: ZodiacType.Tropical,
+                    Zodiac: ZodiacType.Tropical,
                     AyanamsaRuleSetId: null,
                     HouseSystem: HouseSystem.Koch,
-                    AspectProfile: AspectProfile.Modern,
+                    AspectProfile: AspectProfile.ModernStandard,
                     IncludeMinorAspects: false)),
             new RuleSetDescriptor(
                 RuleSetId: "WESTERN_TRADITIONAL",
@@ -94,10 +94,10 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new WesternCalculationProfile(
                     RuleSetId: "WESTERN_TRADITIONAL",
                     DisplayName: "古典派（ホールサイン・広オーブ）",
-                    ZodiacType: ZodiacType.Tropical,
+                    Zodiac: ZodiacType.Tropical,
                     AyanamsaRuleSetId: null,
                     HouseSystem: HouseSystem.WholeSign,
-                    AspectProfile: AspectProfile.Traditional,
+                    AspectProfile: AspectProfile.Classical,
                     IncludeMinorAspects: false)),
             new RuleSetDescriptor(
                 RuleSetId: "WESTERN_MINOR",
@@ -108,10 +108,10 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new WesternCalculationProfile(
                     RuleSetId: "WESTERN_MINOR",
                     DisplayName: "深掘り（マイナーアスペクト併用）",
-                    ZodiacType: ZodiacType.Tropical,
+                    Zodiac: ZodiacType.Tropical,
                     AyanamsaRuleSetId: null,
                     HouseSystem: HouseSystem.Placidus,
-                    AspectProfile: AspectProfile.Modern,
+                    AspectProfile: AspectProfile.ModernStandard,
                     IncludeMinorAspects: true)),
             new RuleSetDescriptor(
                 RuleSetId: "WESTERN_SIDEREAL",
@@ -122,10 +122,10 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new WesternCalculationProfile(
                     RuleSetId: "WESTERN_SIDEREAL",
                     DisplayName: "サイデリアル（恒星黄道）",
-                    ZodiacType: ZodiacType.Sidereal,
+                    Zodiac: ZodiacType.Sidereal,
                     AyanamsaRuleSetId: "lahiri",
                     HouseSystem: HouseSystem.WholeSign,
-                    AspectProfile: AspectProfile.Modern,
+                    AspectProfile: AspectProfile.ModernStandard,
                     IncludeMinorAspects: false)),
             new RuleSetDescriptor(
                 RuleSetId: "WESTERN_ASTRO_USER_DEFINED",
@@ -136,10 +136,10 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
                 Profile: new WesternCalculationProfile(
                     RuleSetId: "WESTERN_ASTRO_USER_DEFINED",
                     DisplayName: "ユーザー定義",
-                    ZodiacType: ZodiacType.Tropical,
+                    Zodiac: ZodiacType.Tropical,
                     AyanamsaRuleSetId: null,
                     HouseSystem: HouseSystem.Placidus,
-                    AspectProfile: AspectProfile.Modern,
+                    AspectProfile: AspectProfile.ModernStandard,
                     IncludeMinorAspects: false)),
         ];
 

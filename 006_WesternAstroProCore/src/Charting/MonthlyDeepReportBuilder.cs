@@ -26,7 +26,7 @@ public static class MonthlyDeepReportBuilder
             rangeStart,
             rangeEnd,
             chart.Settings,
-            orbScale: 1.0);
+            maxOrb: 1.0);
 
         var birthDate = new DateOnly(chart.Input.Year, chart.Input.Month, chart.Input.Day);
         var list = new List<MonthlyDeepReportMonthRow>(12);

@@ -70,24 +70,24 @@ public static class WesternAstroFollowUpDetector
         try
         {
             // Seconds are always 0 and the calendar is always Gregorian. Without a birth time,
-            // hour and minute are null and HasTime is false.
+            // hour and minute are null and TimeKnown is false.
             var birthData = new BirthData(
                 Name: customerName,
-                BirthYear: birthDate.Year,
-                BirthMonth: birthDate.Month,
-                BirthDay: birthDate.Day,
-                BirthHour: birthTime?.Hour,
-                BirthMinute: birthTime?.Minute,
-                BirthSecond: 0,
-                HasTime: birthTime.HasValue,
-                CalendarType: "gregorian",
-                BirthPlaceName: locationName,
+                Year: birthDate.Year,
+                Month: birthDate.Month,
+                Day: birthDate.Day,
+                Hour: birthTime?.Hour,
+                Minute: birthTime?.Minute,
+                Second: 0,
+                TimeKnown: birthTime.HasValue,
+                Calendar: "gregorian",
+                LocationName: locationName,
                 Latitude: latitude,
                 Longitude: longitude,
                 TimeZoneId: timeZoneId);
 
             chart = engine.Calculate(new ChartCalculationRequest(
-                Profile: birthData,
+                Birth: birthData,
                 Settings: settings,
                 RulesetId: rulesetId,
                 RulesetName: rulesetName));

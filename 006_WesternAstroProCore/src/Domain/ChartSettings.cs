@@ -14,7 +14,7 @@ public sealed record ChartSettings(
     ZodiacType Zodiac = ZodiacType.Tropical,
     string? Ayanamsa = null,
     HouseSystem HouseSystem = HouseSystem.Placidus,
-    AspectProfile AspectProfile = AspectProfile.ModernDefault,
+    AspectProfile AspectProfile = AspectProfile.ModernStandard,
     IReadOnlyDictionary<AspectType, double>? OrbOverrides = null,
     bool IncludeMinorAspects = false,
     ReportDepth ReportDepth = ReportDepth.Professional)

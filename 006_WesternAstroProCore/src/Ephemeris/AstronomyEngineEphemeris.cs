@@ -49,8 +49,8 @@ public sealed class AstronomyEngineEphemeris
         var speed = SignedDelta(next.Longitude, current.Longitude);
 
         return new AstroPoint(
-            Body: planet.ToString(),
-            AbsoluteLongitude: current.Longitude,
+            Key: planet.ToString(),
+            Longitude: current.Longitude,
             Sign: AngleMath.SignOf(current.Longitude),
             DegreeInSign: AngleMath.DegreeInSign(current.Longitude),
             Latitude: current.Latitude,

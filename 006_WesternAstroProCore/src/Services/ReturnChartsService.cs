@@ -2,10 +2,6 @@
  * Declares two immutable request records for return charts. Each location field defaults to null,
  * so a caller can give only the year, or the year and month.
  */
-using Astronomy;
-using WesternAstroPro.Core.Models;
-using WesternAstroPro.Core.Utils;
-
 namespace WesternAstroPro.Core.Services
 {
     /// <summary>

@@ -146,7 +146,7 @@ public sealed class WesternAstroCalculationEngine : IWesternAstroCalculationEngi
         // A new GUID is made on every call, so two calculations of the same input never share an
         // Id.
         return new NatalChart(
-            Id: Guid.NewGuid().ToString(),
+            ChartId: Guid.NewGuid().ToString(),
             RulesetId: request.RulesetId,
             RulesetName: request.RulesetName,
             Input: birth,
@@ -165,7 +165,7 @@ public sealed class WesternAstroCalculationEngine : IWesternAstroCalculationEngi
             Synastry: synastry,
             Progression: progression,
             Composite: composite,
-            SensitivePoints: sensitive,
+            Sensitive: sensitive,
             SolarReturn: solarReturn,
             AdditionalPoints: additionalPoints,
             MoonPhase: moonPhase,

@@ -359,9 +359,9 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private static string AspectProfileJa(AspectProfile profile, bool includeMinor) => profile switch
     {
         AspectProfile.ModernStandard => includeMinor ? "モダン標準＋マイナー" : "モダン標準",
-        AspectProfile.ClassicalBroad => "古典（広め）",
-        AspectProfile.StrictNarrow => "厳格（狭め）",
-        AspectProfile.Broad => "広め",
+        AspectProfile.Classical => "古典（広め）",
+        AspectProfile.Strict => "厳格（狭め）",
+        AspectProfile.Wide => "広め",
         _ => "カスタム"
     };
 
@@ -375,7 +375,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var parts = new List<string>();
         if (p.Zodiac == ZodiacType.Sidereal) parts.Add("サイデリアル黄道");
         if (p.HouseSystem != HouseSystem.Placidus) parts.Add($"{WesternAstroGlossary.HouseSystemJa(p.HouseSystem)}ハウス");
-        if (p.AspectProfile == AspectProfile.ClassicalBroad) parts.Add("古典オーブ");
+        if (p.AspectProfile == AspectProfile.Classical) parts.Add("古典オーブ");
         if (p.IncludeMinorAspects) parts.Add("マイナー併用");
         return parts.Count == 0 ? "標準条件（トロピカル・プラシダス）" : string.Join("・", parts);
     }
