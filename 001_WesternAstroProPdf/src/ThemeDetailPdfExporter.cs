@@ -275,7 +275,7 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
     {
         ThemeKind.Health => "体調を整えたい年・生活で気をつけたい傾向の目安です。病名・体の部位・発症時期を示すものではありません。",
         ThemeKind.Relationship => "関係が動きやすい年の目安です。婚期・出産の時期を断定するものではありません。",
-        ThemeKind.MoveChange => "住まい・移動の動きが出やすい時期の目安です。西洋占星術では方位までは判定しません（方位が出せるのは九星気学です）。",
+        ThemeKind.Moving => "住まい・移動の動きが出やすい時期の目安です。西洋占星術では方位までは判定しません（方位が出せるのは九星気学です）。",
         _ => ""
     };
 

@@ -85,7 +85,7 @@ public sealed class WesternAstroPdfReportExporter : IReadingReportExporter, IRea
         // BuildDocument, so the file label and the content stay in step.
         var suggested = kind switch
         {
-            ReportExportKind.Summary => "要約版鑑定書",
+            ReportExportKind.SummaryOnly => "要約版鑑定書",
             ReportExportKind.AnnualFortune => "年運レポート",
             ReportExportKind.Compatibility => "相性鑑定書",
             ReportExportKind.Lifetime => "一生鑑定書",
@@ -127,7 +127,7 @@ public sealed class WesternAstroPdfReportExporter : IReadingReportExporter, IRea
     {
         return request.Kind switch
         {
-            ReportExportKind.Summary => BuildSummary(request, ctx),
+            ReportExportKind.SummaryOnly => BuildSummary(request, ctx),
             ReportExportKind.AnnualFortune => BuildAnnualFortune(request, ctx),
             ReportExportKind.Compatibility => BuildCompatibility(request, ctx),
             ReportExportKind.Lifetime => BuildLifetime(request, ctx, layoutSettings),

@@ -3,7 +3,6 @@
  * maximum.
  */
 using WesternAstroPro.Core.Domain;
-using WesternAstroPro.Core.Interpretation;
 using WesternAstroPro.Rulesets;
 
 namespace WesternAstroPro.Application.Operations;

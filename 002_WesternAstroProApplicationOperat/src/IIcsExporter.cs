@@ -1,7 +1,6 @@
 /*
  * Contract for one Export call that turns an ICS export request into its result.
  */
-using WesternAstroPro.Core.Readings;
 using WesternAstroPro.Application.Operations;
 
 namespace WesternAstroPro.Application.Operations;

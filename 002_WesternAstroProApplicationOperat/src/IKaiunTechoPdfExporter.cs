@@ -1,11 +1,9 @@
 /*
- * Contract for one Export call that turns a KaiunTecho request into a PDF result, with domain,
- * interpretation, readings and rule-set types in scope.
+ * Contract for one Export call that turns a KaiunTecho request into a PDF result, with domain and
+ * rule-set types in scope.
  */
 using FortuneKit.Application.Operations;
 using WesternAstroPro.Core.Domain;
-using WesternAstroPro.Core.Interpretation;
-using WesternAstroPro.Core.Readings;
 using WesternAstroPro.Rulesets;
 
 namespace WesternAstroPro.Application.Operations;

@@ -1,10 +1,9 @@
 /*
  * Contract for one Export call that turns a rule-set comparison request into a PDF result, with
- * domain, interpretation and rule-set types in scope.
+ * domain and rule-set types in scope.
  */
 using FortuneKit.Application.Operations;
 using WesternAstroPro.Core.Domain;
-using WesternAstroPro.Core.Interpretation;
 using WesternAstroPro.Rulesets;
 
 namespace WesternAstroPro.Application.Operations;

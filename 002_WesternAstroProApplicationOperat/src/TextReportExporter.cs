@@ -5,7 +5,7 @@ namespace WesternAstroPro.Application.Operations;
 
 public enum TextReportFormat
 {
-    Txt,
+    PlainText,
     Rtf,
 }
 

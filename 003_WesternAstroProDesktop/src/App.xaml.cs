@@ -613,8 +613,8 @@ public partial class App : System.Windows.Application
 
         var kind = (kindText ?? "").Trim().ToLowerInvariant() switch
         {
-            "summary" or "digest" or "要約" or "要約版" => ReportExportKind.Summary,
-            "annual" or "年運" => ReportExportKind.AnnualReport,
+            "summary" or "digest" or "要約" or "要約版" => ReportExportKind.SummaryOnly,
+            "annual" or "年運" => ReportExportKind.AnnualFortune,
             "compatibility" or "相性" => ReportExportKind.Compatibility,
             "lifetime" or "lifelong" or "一生" or "一生鑑定書" => ReportExportKind.Lifetime,
             _ => ReportExportKind.Standard
@@ -649,8 +649,8 @@ public partial class App : System.Windows.Application
 
         var resultFile = kind switch
         {
-            ReportExportKind.Summary => "sample-summary-pdf-result.json",
-            ReportExportKind.AnnualReport => "sample-annual-pdf-result.json",
+            ReportExportKind.SummaryOnly => "sample-summary-pdf-result.json",
+            ReportExportKind.AnnualFortune => "sample-annual-pdf-result.json",
             ReportExportKind.Compatibility => "sample-compatibility-pdf-result.json",
             ReportExportKind.Lifetime => "sample-lifetime-pdf-result.json",
             _ => "sample-standard-pdf-result.json"
@@ -1121,7 +1121,7 @@ public partial class App : System.Windows.Application
             useCase.ComputeChart(shell.BuildReadingRequestForCustomer(c.BirthDate, c.BirthTime, c.Gender)),
             shell.GetRankingForCli(c.CustomerId),
             false,
-            wisdomNumber: shell.GetWisdomNumberForCli(c.CustomerId))).ToList();
+            WisdomNumber: shell.GetWisdomNumberForCli(c.CustomerId))).ToList();
 
         var exporter = provider.GetRequiredService<IFamilyMatrixPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
@@ -1214,7 +1214,7 @@ public partial class App : System.Windows.Application
         var levelKey = (levelText ?? "").Trim().ToLowerInvariant();
         var level = levelKey is "intermediate" or "中級"
             ? LecturerKitLevel.Intermediate
-            : LecturerKitLevel.Basic;
+            : LecturerKitLevel.Beginner;
 
         var fullDir = Path.GetFullPath(outputDirectory);
         if (!GuardPremiumCli(fullDir, "lecturer-kit-pdf-result.json", "講師キットPDF"))
@@ -1389,9 +1389,9 @@ public partial class App : System.Windows.Application
 
         var template = (templateText ?? "1").Trim() switch
         {
-            "2" => Application.Operations.SnsCardTemplateKind.GuidedTransit,
-            "3" => Application.Operations.SnsCardTemplateKind.CustomerImpression,
-            _ => Application.Operations.SnsCardTemplateKind.PersonalReport
+            "2" => Application.Operations.SnsCardTemplateKind.MonthlyTransits,
+            "3" => Application.Operations.SnsCardTemplateKind.ZodiacIntro,
+            _ => Application.Operations.SnsCardTemplateKind.MoonToday
         };
         var size = (sizeText ?? "square").Trim().ToLowerInvariant() switch
         {

@@ -1,9 +1,9 @@
 /*
  * Builds a fixed list of eight rule-set descriptors, each pairing display text with a calculation
  * profile, and only the user-defined entry is marked editable. If a store is passed and returns a
- * saved profile, the constructor swaps it into the user-defined entry. That happens only at
- * construction, so a profile saved later shows up only in a newly built catalog. GetAll hands out
- * the list, and GetRequired finds one entry by exact identifier.
+ * saved profile, the constructor swaps it into the user-defined entry, and GetAll reads the store
+ * again on each call, so a profile saved later takes effect at once. GetAll hands out the list,
+ * and GetRequired finds one entry by exact identifier.
  */
 using WesternAstroPro.Core.Domain;
 
@@ -18,12 +18,15 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
     /// </summary>
     private readonly List<RuleSetDescriptor> _ruleSets;
 
+    private readonly IUserRuleSetStore? _userStore;
+
     /// <summary>
     /// With a null store nothing is loaded. The user-defined entry then keeps its defaults, which
     /// match WESTERN_STANDARD in every axis.
     /// </summary>
     public DefaultRuleSetCatalog(IUserRuleSetStore? userStore = null)
     {
+        _userStore = userStore;
         // Each descriptor repeats its RuleSetId and DisplayName inside its Profile, and the two
         // copies must stay equal. WESTERN_SIDEREAL is the only entry with a Sidereal zodiac, and
         // it is the only one with a non-null ayanamsa id ("lahiri").
@@ -161,15 +164,18 @@ public sealed class DefaultRuleSetCatalog : IRuleSetCatalog
     }
 
     /// <summary>
-    /// Returns the backing list typed as read-only, not a copy.
+    /// Returns the backing list typed as read-only, or a copy carrying the profile the store holds
+    /// now in the user-defined entry.
     /// </summary>
-    public IReadOnlyList<RuleSetDescriptor> GetAll() => _ruleSets;
+    public IReadOnlyList<RuleSetDescriptor> GetAll() => _userStore?.Load() is { } saved
+        ? _ruleSets.Select(r => r.RuleSetId == JsonUserRuleSetStore.RuleSetId ? r with { Profile = saved } : r).ToList()
+        : _ruleSets;
 
     public RuleSetDescriptor GetRequired(string ruleSetId)
     {
         // Uses string ==, which is ordinal and case-sensitive, so "western_koch" does not match
         // "WESTERN_KOCH". The ids are unique, so the first match is the only match.
-        var found = _ruleSets.FirstOrDefault(x => x.RuleSetId == ruleSetId);
+        var found = GetAll().FirstOrDefault(x => x.RuleSetId == ruleSetId);
         if (found is null)
         {
             // The message lists every valid id in list order, so the caller can see the accepted

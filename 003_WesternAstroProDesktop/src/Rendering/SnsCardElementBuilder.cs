@@ -97,17 +97,17 @@ public static class SnsCardElementBuilder
 
     /// <summary>
     /// Returns the background, main text and secondary text brushes. Any theme other than
-    /// BrandAccent and Pastel, including unknown values, gets the white-background set, and the
-    /// BrandAccent background comes from the branding profile's hex string.
+    /// Navy and Kinari, including unknown values, gets the white-background set, and the
+    /// Navy background comes from the branding profile's hex string.
     /// </summary>
     private static (Brush background, Brush foreground, Brush muted) ThemeColors(SnsCardColorThemeKind theme) =>
         theme switch
         {
-            SnsCardColorThemeKind.BrandAccent => (
+            SnsCardColorThemeKind.Navy => (
                 Brush(WesternAstroBranding.DefaultProfile.AccentColorHex),
                 Brushes.White,
                 Brush(185, 194, 208)),
-            SnsCardColorThemeKind.Pastel => (
+            SnsCardColorThemeKind.Kinari => (
                 Brush(243, 235, 221),
                 Brush(31, 36, 48),
                 Brush(124, 115, 99)),

@@ -54,12 +54,12 @@ public sealed class SnsCardImageExporter : ISnsCardImageExporter
     public IReadOnlyList<SnsCardExportResult> ExportWeek(SnsCardExportRequest request) => new[] { Export(request) };
 
     /// <summary>
-    /// Story maps to 1080×1920; every other size value, including unknown ones, maps to a square
+    /// Portrait maps to 1080×1920; every other size value, including unknown ones, maps to a square
     /// 1080×1080.
     /// </summary>
     private static (int Width, int Height) SizeOf(SnsCardSizeKind size) => size switch
     {
-        SnsCardSizeKind.Story => (1080, 1920),
+        SnsCardSizeKind.Portrait => (1080, 1920),
         _ => (1080, 1080)
     };
 

@@ -105,8 +105,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // progression and solar arc target the current anniversary.
             var exec = executeReading.ComputeFullChart(
                 request,
-                Progression: new ProgressionRequest(ageDate),
-                SolarArc: new SolarArcRequest(ageDate));
+                progression: new ProgressionRequest(ageDate),
+                solarArc: new SolarArcRequest(ageDate));
 
             // The dash stays when there is no progression, or when the Moon or Sun is missing from
             // the progressed points.

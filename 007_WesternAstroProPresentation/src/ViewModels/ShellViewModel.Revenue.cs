@@ -268,16 +268,16 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     /// <summary>
     /// Preview kinds map differently from export kinds. Annual, naming and detail all use the
-    /// detailed layout, company and business use the lifetime layout, and anything else, including
-    /// null, gives text.
+    /// annual layout, company and business use the lifetime layout, and anything else, including
+    /// null, gives the standard layout.
     /// </summary>
     private static ReportExportKind MapPreviewKind(string? kind) => (kind ?? "").ToLowerInvariant() switch
     {
         "summary" => ReportExportKind.SummaryOnly,
-        "annual" or "naming" or "detail" => ReportExportKind.DetailedReading,
+        "annual" or "naming" or "detail" => ReportExportKind.AnnualFortune,
         "compatibility" => ReportExportKind.Compatibility,
         "company" or "business" => ReportExportKind.Lifetime,
-        _ => ReportExportKind.Text,
+        _ => ReportExportKind.Standard,
     };
 
     /// <summary>
@@ -299,7 +299,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 compat.Value.CustomerName, "相性鑑定", SelectedRuleSetName,
                 compat.Value.Body, compat.Value.Lines,
                 Path.GetTempPath(), ReportExportKind.Compatibility, CurrentProfile(),
-                null, IsTrial, designThemeId: SelectedDesignThemeId);
+                null, IsTrial, DesignThemeId: SelectedDesignThemeId);
         }
 
         // Every other kind needs a computed chart and non-blank preview text.
@@ -324,23 +324,23 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             CurrentProfile(),
             Presenter is null ? null : ChartSvgBuilder.Build(Presenter),
             IsTrial,
-            designThemeId: SelectedDesignThemeId);
+            DesignThemeId: SelectedDesignThemeId);
     }
 
     /// <summary>deliverable に応じて1つの鑑定PDFを作る。</summary>
     [RelayCommand]
     private async Task ExportPdfReportAsync(string? kind = null)
     {
-        // Only "annual" exports the detailed reading, and the lifetime report is picked by
+        // Only "annual" exports the annual report, and the lifetime report is picked by
         // "lifetime", "lifelong" or the two Japanese names. So "detail", which previews as
-        // detailed, exports as text.
+        // annual, exports as standard.
         var deliverable = (kind ?? "").ToLowerInvariant() switch
         {
             "summary" => ReportExportKind.SummaryOnly,
-            "annual" => ReportExportKind.DetailedReading,
+            "annual" => ReportExportKind.AnnualFortune,
             "compatibility" => ReportExportKind.Compatibility,
             "lifetime" or "lifelong" or "一生" or "一生鑑定書" => ReportExportKind.Lifetime,
-            _ => ReportExportKind.Text,
+            _ => ReportExportKind.Standard,
         };
 
         (string Name, string Body, IReadOnlyList<ReadingLineDto> Lines)? compat = null;
@@ -404,7 +404,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     c.Name, "相性鑑定",
                     SelectedRuleSetName, c.Body, c.Lines,
                     folder, ReportExportKind.Compatibility, CurrentProfile(),
-                    null, IsTrial, designThemeId: SelectedDesignThemeId)
+                    null, IsTrial, DesignThemeId: SelectedDesignThemeId)
                 : new ReportExportRequest(
                     LastChart!.Input.Name,
                     IntakeThemeText,
@@ -420,7 +420,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                     CurrentProfile(),
                     Presenter is null ? null : ChartSvgBuilder.Build(Presenter),
                     IsTrial,
-                    designThemeId: SelectedDesignThemeId);
+                    DesignThemeId: SelectedDesignThemeId);
             // The message and the output path are shown on two lines.
             var result = await _exportPdf.ExecuteAsync(request);
             PdfStatusMessage = $"{result.Message}\n{result.OutputPath}";

@@ -237,16 +237,15 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
             // 上部「相性（パートナー様）」行は、chartA／chartB／名前の三つが揃ったときだけ渡す（VM状態より）。
             var includeCompatibility = HasCompatibilityRow && _compatibilityChartA is not null && _compatibilityChartB is not null;
             // The year list is rebuilt with the same chart and mode as the grid, so the PDF
-            // columns match the visible columns. AskSaveLocation is false because any folder
-            // choice has already been made above.
+            // columns match the visible columns.
             var request = new LifeMapPdfRequest(
                 CustomerName,
                 _chart,
                 BuildYearList(_chart, SelectedRangeOption.Mode),
                 folder,
-                Practitioner: null,
-                AskSaveLocation: false,
-                ProgramVersion: null,
+                Profile: null,
+                IsTrial: false,
+                DesignThemeId: null,
                 CompatibilityChartA: includeCompatibility ? _compatibilityChartA : null,
                 CompatibilityChartB: includeCompatibility ? _compatibilityChartB : null,
                 CompatibilityNameA: includeCompatibility ? _compatibilityNameA : null,
