@@ -22,6 +22,6 @@ internal static class Charts
         return Engine.Calculate(with is null ? request : with(request));
     }
 
-    /// <summary>Shortest signed distance b - a in degrees, in (-180, 180].</summary>
+    /// <summary>Shortest signed distance b - a in degrees, in [-180, 180).</summary>
     public static double Delta(double a, double b) => ((b - a) % 360 + 540) % 360 - 180;
 }
