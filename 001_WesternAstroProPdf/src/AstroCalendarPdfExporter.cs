@@ -68,8 +68,8 @@ public sealed class AstroCalendarPdfExporter : IAstroCalendarPdfExporter
             request.IsTrial,
             FontName,
             WesternAstroProPremiumDesignThemes.Resolve(request.DesignThemeId),
-            trialBannerLabel: "体験版　SAMPLE",
-            trialReportNameSuffix: "【体験版・SAMPLE】 ");
+            trialWatermark: "体験版　SAMPLE",
+            trialFooter: "【体験版・SAMPLE】 ");
 
         // Page order follows the order of the rows BuildYear returns.
         var months = AstroCalendarBuilder.BuildYear(new AstronomyEngineEphemeris(), request.Year);

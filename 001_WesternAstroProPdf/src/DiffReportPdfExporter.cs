@@ -74,8 +74,8 @@ public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
             request.IsTrial,
             FontName,
             WesternAstroProPremiumDesignThemes.Resolve(request.DesignThemeId),
-            TrialFooterNotice: "体験版　SAMPLE",
-            TrialTitleMarker: "【体験版・SAMPLE】 ");
+            trialWatermark: "体験版　SAMPLE",
+            trialFooter: "【体験版・SAMPLE】 ");
 
         // The order of the calls below sets the page order: cover, since-last timeline, upcoming
         // timeline, closing. The empty-list message for the first timeline depends on

@@ -58,8 +58,8 @@ public sealed class TakujitsuReportPdfExporter : ITakujitsuReportPdfExporter
             request.IsTrial,
             FontName,
             WesternAstroProPremiumDesignThemes.Resolve(request.DesignThemeId),
-            trialBadgeText: "体験版　SAMPLE",
-            trialTitlePrefix: "【体験版・SAMPLE】 ");
+            trialWatermark: "体験版　SAMPLE",
+            trialFooter: "【体験版・SAMPLE】 ");
 
         // Out-of-range requests are pulled into 7–180, so a request for 3 days covers 7 and one
         // for 400 covers 180.

@@ -101,7 +101,7 @@ public sealed class WesternAstroPdfReportExporter : IReadingReportExporter, IRea
         // A null profile falls back to the default branding profile; the trial mark and footer
         // prefix texts are applied by the shared components when IsTrial is set.
         var ctx = new PdfReportContext(request.Profile ?? WesternAstroBranding.DefaultProfile, request.IsTrial, FontName,
-            WesternAstroProPremiumDesignThemes.Resolve(request.DesignThemeId), TrialMarkText: "体験版　SAMPLE", FooterTrialPrefix: "【体験版・SAMPLE】 ");
+            WesternAstroProPremiumDesignThemes.Resolve(request.DesignThemeId), trialWatermark: "体験版　SAMPLE", trialFooter: "【体験版・SAMPLE】 ");
 
         var layoutSettings = LoadLayoutSettings();
         var document = BuildDocument(request, ctx, layoutSettings);
@@ -144,7 +144,7 @@ public sealed class WesternAstroPdfReportExporter : IReadingReportExporter, IRea
 
         PdfFonts.EnsureRegistered(FontName, Path.Combine(AppContext.BaseDirectory, "resources", "fonts"), BundledFontFiles);
         var ctx = new PdfReportContext(request.Profile ?? WesternAstroBranding.DefaultProfile, request.IsTrial, FontName,
-            WesternAstroProPremiumDesignThemes.Resolve(request.DesignThemeId), TrialMarkText: "体験版　SAMPLE", FooterTrialPrefix: "【体験版・SAMPLE】 ");
+            WesternAstroProPremiumDesignThemes.Resolve(request.DesignThemeId), trialWatermark: "体験版　SAMPLE", trialFooter: "【体験版・SAMPLE】 ");
 
         // Uses the same builders as the PDF export, so the preview pages match the exported file
         // page for page.
