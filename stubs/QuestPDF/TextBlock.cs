@@ -29,7 +29,7 @@ internal sealed class TextBlock(string text, TextStyle style) : Element
     public override Slice? Layout(float w, float h)
     {
         var all = lines is { } cached && cached.Width == w ? cached : lines = Build(w);
-        var fit = Math.Min(all.Items.Count - from, (int)((h + 0.01f) / all.LineHeight));
+        var fit = (int)Math.Min(all.Items.Count - from, Math.Floor((h + 0.01f) / all.LineHeight));
         if (fit <= 0) return null;
         var first = from;
         TextBlock? rest = null;
