@@ -1543,20 +1543,20 @@ public partial class App : System.Windows.Application
 
         shell.SelectedScreen = key switch
         {
-            "diagnostics" or "first-run" => Presentation.Navigation.AppScreen.FirstRun,
+            "diagnostics" or "first-run" => Presentation.Navigation.AppScreen.FirstRunDiagnostics,
             "activation" or "manual-activation" => Presentation.Navigation.AppScreen.ManualActivation,
             "dashboard" => Presentation.Navigation.AppScreen.Dashboard,
-            "customers" or "customer" => Presentation.Navigation.AppScreen.Customers,
-            "intake" => Presentation.Navigation.AppScreen.Intake,
-            "workbench" or "meiban" or "chart" => Presentation.Navigation.AppScreen.Workbench,
-            "details" or "palaces" => Presentation.Navigation.AppScreen.Details,
-            "cycles" or "fortune" => Presentation.Navigation.AppScreen.Cycles,
-            "comparison" or "ruleset" => Presentation.Navigation.AppScreen.Comparison,
+            "customers" or "customer" => Presentation.Navigation.AppScreen.CustomerManagement,
+            "intake" => Presentation.Navigation.AppScreen.IntakeExecution,
+            "workbench" or "meiban" or "chart" => Presentation.Navigation.AppScreen.ChartWorkbench,
+            "details" or "palaces" => Presentation.Navigation.AppScreen.ChartDetails,
+            "cycles" or "fortune" => Presentation.Navigation.AppScreen.FortuneCycles,
+            "comparison" or "ruleset" => Presentation.Navigation.AppScreen.RuleSetComparison,
             "compatibility" => Presentation.Navigation.AppScreen.Compatibility,
-            "editor" or "reading-editor" => Presentation.Navigation.AppScreen.Editor,
-            "pdf" => Presentation.Navigation.AppScreen.Pdf,
+            "editor" or "reading-editor" => Presentation.Navigation.AppScreen.ReadingTextEditor,
+            "pdf" => Presentation.Navigation.AppScreen.PdfReport,
             "studio" or "report-studio" => Presentation.Navigation.AppScreen.ReportStudio,
-            "bunko" or "library" or "library-viewer" => Presentation.Navigation.AppScreen.ReadingLibrary,
+            "bunko" or "library" or "library-viewer" => Presentation.Navigation.AppScreen.LibraryViewer,
             "cockpit" or "live" or "live-cockpit" => Presentation.Navigation.AppScreen.LiveCockpit,
             "mail-reading-pack" or "mailpack" or "mail" or "mail-reading" => Presentation.Navigation.AppScreen.MailReadingPack,
             "presentation-mode" or "present" or "presentation" => Presentation.Navigation.AppScreen.PresentationMode,
@@ -1567,12 +1567,12 @@ public partial class App : System.Windows.Application
             "career" or "theme-career" => Presentation.Navigation.AppScreen.ThemeCareer,
             "moving" or "theme-moving" => Presentation.Navigation.AppScreen.ThemeMoving,
             "ruleset-settings" => Presentation.Navigation.AppScreen.RuleSetSettings,
-            "master-data" or "master" => Presentation.Navigation.AppScreen.MasterData,
+            "master-data" or "master" => Presentation.Navigation.AppScreen.MasterDataManagement,
             "practice" or "appointments" => Presentation.Navigation.AppScreen.Practice,
-            "assistant" or "chat" or "ai-assistant" or "ai" => Presentation.Navigation.AppScreen.Assistant,
+            "assistant" or "chat" or "ai-assistant" or "ai" => Presentation.Navigation.AppScreen.AiAssistant,
             "social-post" or "socialpost" or "social" or "sns" => Presentation.Navigation.AppScreen.SocialPost,
             "settings" => Presentation.Navigation.AppScreen.Settings,
-            _ => Presentation.Navigation.AppScreen.Workbench
+            _ => Presentation.Navigation.AppScreen.ChartWorkbench
         };
     }
 

@@ -95,11 +95,11 @@ public partial class MainWindow : FluentWindow
 
     private FrameworkElement ResolveView(AppScreen screen)
     {
-        // タブとして統合された画面は統合先のビューへ写像する（命式PDF→命式ワークベンチ、マスタ→ルール設定）。
+        // タブとして統合された画面は統合先のビューへ写像する（天体詳細→ホロスコープ、マスタ→ルール設定）。
         var navigationScreen = screen switch
         {
-            AppScreen.ChartPdf => AppScreen.ChartWorkbench,
-            AppScreen.MasterData => AppScreen.RuleSetSettings,
+            AppScreen.ChartDetails => AppScreen.ChartWorkbench,
+            AppScreen.MasterDataManagement => AppScreen.RuleSetSettings,
             _ => screen
         };
         // Cached views are returned as is, so each view's constructor and XAML loading run only
@@ -110,11 +110,11 @@ public partial class MainWindow : FluentWindow
         // Dashboard entry.
         view = navigationScreen switch
         {
-            AppScreen.FirstRun => new FirstRunView(),
-            AppScreen.Activation => new FortuneKit.Wpf.Views.ActivationView(),
+            AppScreen.FirstRunDiagnostics => new FirstRunView(),
+            AppScreen.ManualActivation => new FortuneKit.Wpf.Views.ActivationView(),
             AppScreen.Dashboard => new DashboardView(),
-            AppScreen.Customers => new CustomersView(),
-            AppScreen.Intake => new IntakeView(),
+            AppScreen.CustomerManagement => new CustomersView(),
+            AppScreen.IntakeExecution => new IntakeView(),
             AppScreen.ChartWorkbench => new ChartWorkbenchView(),
             AppScreen.FortuneCycles => new FortuneCyclesView(),
             AppScreen.RuleSetComparison => new RuleSetComparisonView(),

@@ -177,7 +177,7 @@ public sealed class TransitStrengthGraphView : Control
         phase switch
         {
             TransitStrengthPhase.Exact => ExactBrush,
-            TransitStrengthPhase.Applying => ApproachingBrush,
+            TransitStrengthPhase.Approaching => ApproachingBrush,
             TransitStrengthPhase.Separating => SeparatingBrush,
             _ => NoneBrush
         };

@@ -1,6 +1,6 @@
 /*
  * Code-behind for the chart workbench tabs. MainWindow calls these methods to pick a tab, and the
- * chart PDF screen always lands on tab 1.
+ * chart details screen always lands on tab 1.
  */
 using System.Windows.Controls;
 using WesternAstroPro.Presentation.Navigation;
@@ -20,7 +20,7 @@ public partial class ChartWorkbenchView : UserControl
         // Math.Clamp throws because the maximum falls below zero.
         ChartTabs.SelectedIndex = screen switch
         {
-            AppScreen.ChartPdf => 1,
+            AppScreen.ChartDetails => 1,
             _ => Math.Clamp(requestedIndex, 0, ChartTabs.Items.Count - 1)
         };
     }

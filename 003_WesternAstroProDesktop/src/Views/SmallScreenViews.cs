@@ -49,9 +49,9 @@ public partial class RuleSetSettingsView : UserControl
 {
     public RuleSetSettingsView() => InitializeComponent();
     /// <summary>
-    /// MahadashaSpan opens the second tab; every other screen opens the first.
+    /// MasterDataManagement opens the second tab; every other screen opens the first.
     /// </summary>
-    public void SelectTabFor(AppScreen screen) => RuleSetTabs.SelectedIndex = screen == AppScreen.MahadashaSpan ? 1 : 0;
+    public void SelectTabFor(AppScreen screen) => RuleSetTabs.SelectedIndex = screen == AppScreen.MasterDataManagement ? 1 : 0;
 }
 public partial class SettingsView : UserControl { public SettingsView() => InitializeComponent(); }
 public partial class ThemeCareerView : UserControl { public ThemeCareerView() => InitializeComponent(); }

@@ -1,4 +1,3 @@
-using WesternAstroPro.Rulesets.Models;
 
 namespace WesternAstroPro.Presentation.Models;
 

@@ -283,7 +283,7 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
         // to the first filter's keywords.
         var keywords = ThemeFilters.FirstOrDefault(t => t.Label == SelectedTheme).Keywords
             ?? ThemeFilters[0].Keywords;
-        foreach (var (heading, body) in ReadingTextSections.Split(_readingText))
+        foreach (var (heading, body) in FortuneKit.Pdf.PdfReportComponents.SplitReadingTextOrdered(_readingText))
         {
             // Sections with blank bodies are dropped even when their heading matches.
             if (string.IsNullOrWhiteSpace(body))

@@ -13,11 +13,9 @@ using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Customers;
 using FortuneKit.Licensing;
 using FortuneKit.Application.Operations;
-using FortuneKit.Application.Profiles;
 using FortuneKit.Domain;
 using FortuneKit.Diagnostics;
 using FortuneKit.Presentation.ViewModels;
-using WesternAstroPro.Application.Export;
 using WesternAstroPro.Application.Operations;
 using WesternAstroPro.Application.Readings;
 using WesternAstroPro.Core.Domain;
@@ -107,13 +105,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     /// <summary>
     /// Matching is exact after trimming, so any other spelling, including an empty string, yields
-    /// NotSet.
+    /// Unknown.
     /// </summary>
     private Gender ResolveGender() => IntakeGenderText.Trim() switch
     {
         "男" or "男性" => Gender.Male,
         "女" or "女性" => Gender.Female,
-        _ => Gender.NotSet
+        _ => Gender.Unknown
     };
 
     [RelayCommand]

@@ -15,7 +15,6 @@ using WesternAstroPro.Presentation.Models;
 using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Operations;
 using FortuneKit.Domain;
-using FortuneKit.Presentation.Models;
 using FortuneKit.Presentation.ViewModels;
 using WesternAstroPro.Text.Library;
 

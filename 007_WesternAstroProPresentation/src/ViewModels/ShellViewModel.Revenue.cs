@@ -13,14 +13,11 @@ using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Operations;
-using FortuneKit.Application.Readings;
 using FortuneKit.Application.Practice;
 using FortuneKit.Domain;
 using FortuneKit.Licensing;
-using FortuneKit.Presentation.Svg;
 using FortuneKit.Presentation.ViewModels;
 using WesternAstroPro.Presentation.Models;
-using WesternAstroPro.Presentation.Renderers;
 using WesternAstroPro.Rulesets;
 using WesternAstroPro.Core.Domain;
 using WesternAstroPro.Core.Services;
@@ -267,16 +264,16 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     }
 
     /// <summary>
-    /// Preview kinds map differently from export kinds. Annual, naming and detail all use the
-    /// annual layout, company and business use the lifetime layout, and anything else, including
-    /// null, gives the standard layout.
+    /// Preview and export share this map. Annual, naming and detail all use the annual layout;
+    /// company, business, lifetime, lifelong and the two Japanese names use the lifetime layout; and
+    /// anything else, including null, gives the standard layout.
     /// </summary>
     private static ReportExportKind MapPreviewKind(string? kind) => (kind ?? "").ToLowerInvariant() switch
     {
         "summary" => ReportExportKind.SummaryOnly,
         "annual" or "naming" or "detail" => ReportExportKind.AnnualFortune,
         "compatibility" => ReportExportKind.Compatibility,
-        "company" or "business" => ReportExportKind.Lifetime,
+        "company" or "business" or "lifetime" or "lifelong" or "一生" or "一生鑑定書" => ReportExportKind.Lifetime,
         _ => ReportExportKind.Standard,
     };
 
@@ -296,8 +293,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             if (compat is null)
                 return null;
             return new ReportExportRequest(
-                compat.Value.CustomerName, "相性鑑定", SelectedRuleSetName,
-                compat.Value.Body, compat.Value.Lines,
+                compat.Value.CustomerLabel, "相性鑑定", SelectedRuleSetName,
+                compat.Value.ReadingText, compat.Value.Lines,
                 Path.GetTempPath(), ReportExportKind.Compatibility, CurrentProfile(),
                 null, IsTrial, DesignThemeId: SelectedDesignThemeId);
         }
@@ -306,7 +303,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         if (LastChart is null || string.IsNullOrWhiteSpace(PreviewText))
             return null;
 
-        var lines = BuildReportLines(LastChart);
+        // A lifetime preview carries the lifetime lines too, as its export does.
+        var lines = mapped == ReportExportKind.Lifetime && BuildReadingRequestFromIntake(out _) is { } lifetimeRequest
+            ? BuildReportLines(LastChart).Concat(BuildLifetimeReportLines(LastChart, lifetimeRequest, _executeReading)).ToList()
+            : BuildReportLines(LastChart);
         string body;
         var effective = mapped;
         // 鑑定実行後は編集済みの手元メモ（ReadingEditorText）をプレビューの本文に使う（ロスレス）。
@@ -331,17 +331,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [RelayCommand]
     private async Task ExportPdfReportAsync(string? kind = null)
     {
-        // Only "annual" exports the annual report, and the lifetime report is picked by
-        // "lifetime", "lifelong" or the two Japanese names. So "detail", which previews as
-        // annual, exports as standard.
-        var deliverable = (kind ?? "").ToLowerInvariant() switch
-        {
-            "summary" => ReportExportKind.SummaryOnly,
-            "annual" => ReportExportKind.AnnualFortune,
-            "compatibility" => ReportExportKind.Compatibility,
-            "lifetime" or "lifelong" or "一生" or "一生鑑定書" => ReportExportKind.Lifetime,
-            _ => ReportExportKind.Standard,
-        };
+        // The same kind names as the preview give the same report.
+        var deliverable = MapPreviewKind(kind);
 
         (string Name, string Body, IReadOnlyList<ReadingLineDto> Lines)? compat = null;
         // Compatibility needs stored compatibility content, and every other kind needs LastChart

@@ -13,6 +13,10 @@ using CommunityToolkit.Mvvm.Input;
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Operations;
 using FortuneKit.Application.Practice;
+using FortuneKit.Application.Startup;
+using FortuneKit.Diagnostics;
+using FortuneKit.Licensing;
+using FortuneKit.Presentation.Services;
 using FortuneKit.Presentation.ViewModels;
 using WesternAstroPro.Application.Operations;
 using WesternAstroPro.Application.Readings;
@@ -78,6 +82,110 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
     private bool _isSyncingNav;
 
+    /// <summary>
+    /// Takes the services App.ConfigureServices registers, fills the lists, builds the child view
+    /// models, loads the user rule set, customers and appointments, and finally lets the base read
+    /// the licence and open the first screen.
+    /// </summary>
+    public ShellViewModel(
+        ExecuteReadingUseCase executeReading,
+        GetRuleSetsUseCase getRuleSets,
+        IWesternAstroCalculationEngine engine,
+        IRuleSetCatalog ruleSetCatalog,
+        IUserRuleSetStore userRuleSetStore,
+        ExportPdfReportUseCase exportPdf,
+        IReadingReportPreviewer previewer,
+        PolishReadingTextUseCase polishText,
+        InitializeCustomerStoreUseCase initializeCustomerStore,
+        SearchCustomersUseCase searchCustomers,
+        CreateCustomerUseCase createCustomer,
+        DeleteCustomerUseCase deleteCustomer,
+        IConfirmationDialog confirmationDialog,
+        CreateReadingSessionUseCase createReadingSession,
+        ListReadingSessionsUseCase listReadingSessions,
+        InitializePracticeStoreUseCase initializePractice,
+        CreateAppointmentUseCase createAppointment,
+        ListAppointmentsUseCase listAppointments,
+        GetRevenueSummaryUseCase getRevenue,
+        GetMonthlyRevenueUseCase getMonthlyRevenue,
+        ICockpitNoteStore cockpitNoteStore,
+        ILifeMapPdfExporter lifeMapPdfExporter,
+        IThemeDetailPdfExporter themeDetailPdfExporter,
+        ISaveLocationPicker saveLocationPicker,
+        IAppStateStore appState,
+        IPractitionerProfileStore profileStore,
+        GetLicenseStatusUseCase licenseStatus,
+        ActivateLicenseUseCase activateLicense,
+        CreateManualActivationRequestUseCase createActivationRequest,
+        RunFirstDiagnosticsUseCase runDiagnostics,
+        GetStartupRouteUseCase startupRoute,
+        AskAiAssistantUseCase askAssistant,
+        GenerateSocialPostUseCase generateSocialPost)
+        : base(licenseStatus, activateLicense, createActivationRequest, runDiagnostics, startupRoute,
+            askAssistant, generateSocialPost, profileStore, appState, saveLocationPicker)
+    {
+        _executeReading = executeReading;
+        _getRuleSets = getRuleSets;
+        _engine = engine;
+        _ruleSetCatalog = ruleSetCatalog;
+        _userRuleSetStore = userRuleSetStore;
+        _exportPdf = exportPdf;
+        _previewer = previewer;
+        _polishText = polishText;
+        _initializeCustomerStore = initializeCustomerStore;
+        _searchCustomers = searchCustomers;
+        _createCustomer = createCustomer;
+        _deleteCustomer = deleteCustomer;
+        _confirmationDialog = confirmationDialog;
+        _createReadingSession = createReadingSession;
+        _listReadingSessions = listReadingSessions;
+        _initializePractice = initializePractice;
+        _createAppointment = createAppointment;
+        _listAppointments = listAppointments;
+        _getRevenue = getRevenue;
+        _getMonthlyRevenue = getMonthlyRevenue;
+        _readingSubjectKey = "";
+
+        NavItems = [];
+        Customers = [];
+        RuleSets = [];
+        RuleSetComparisonRows = [];
+        Appointments = [];
+        GroupMembers = [];
+        GroupPairs = [];
+        MonthlyRevenue = [];
+        BirthdayAlerts = [];
+        ReadingHistory = [];
+        BatchResults = [];
+        BirthPlaceOptions = BirthPlaceGazetteer.Names;
+        Prefectures = BirthPlaceGazetteer.Prefectures;
+        // The labels GenderLabel writes and ResolveGender reads.
+        GenderOptions = ["男", "女", "不明"];
+        MasterRows = MasterCatalog.BuildMasterRows();
+        GlossaryRows = MasterCatalog.Glossary;
+        UserZodiacOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.Zodiac);
+        UserHouseOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.House);
+        UserAspectOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.Aspect);
+        UserMinorAspectOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.MinorAspect);
+
+        ReportStudio = new ReportStudioViewModel();
+        Cockpit = new LiveCockpitViewModel(cockpitNoteStore, confirmationDialog);
+        // The themes offered at intake are the cockpit's theme filters.
+        ReadingThemeOptions = Cockpit.ThemeLabels;
+        ThemeLifeMap = new ThemeLifeMapViewModel(engine, lifeMapPdfExporter, saveLocationPicker, appState);
+        ThemeLifeMap.NavigateToThemeDetailRequested += ShowThemeDetailForYear;
+        ThemeWealth = new ThemeDetailViewModel(engine, ThemeKind.Wealth, themeDetailPdfExporter, saveLocationPicker, appState);
+        ThemeHealth = new ThemeDetailViewModel(engine, ThemeKind.Health, themeDetailPdfExporter, saveLocationPicker, appState);
+        ThemeRelationship = new ThemeDetailViewModel(engine, ThemeKind.Relationship, themeDetailPdfExporter, saveLocationPicker, appState);
+        ThemeCareer = new ThemeDetailViewModel(engine, ThemeKind.Career, themeDetailPdfExporter, saveLocationPicker, appState);
+        ThemeMoving = new ThemeDetailViewModel(engine, ThemeKind.Moving, themeDetailPdfExporter, saveLocationPicker, appState);
+
+        LoadUserRuleSet();
+        LoadCustomers();
+        LoadPractice();
+        InitializeShell();
+    }
+
     // ---------- Observable state ----------
 
     [ObservableProperty] public partial CustomerListItem? SelectedCustomer { get; set; }
@@ -87,60 +195,69 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// Intake values stay as raw text until parsed; ApplyTrialRestrictions, for example, reads the
     /// birth date through TryParseDate.
     /// </summary>
-    [ObservableProperty] public partial string IntakeDisplayName { get; set; }
-    [ObservableProperty] public partial string IntakeBirthTimeText { get; set; }
-    [ObservableProperty] public partial bool IntakeTimeKnown { get; set; }
-    [ObservableProperty] public partial string IntakeGenderText { get; set; }
-    [ObservableProperty] public partial string IntakeThemeText { get; set; }
-    [ObservableProperty] public partial string IntakeLocationName { get; set; }
-    [ObservableProperty] public partial string IntakeLatitudeText { get; set; }
-    [ObservableProperty] public partial string IntakeLongitudeText { get; set; }
-    [ObservableProperty] public partial string IntakeTimeZoneId { get; set; }
+    [ObservableProperty] public partial string IntakeDisplayName { get; set; } = "";
+    [ObservableProperty] public partial string IntakeBirthDateText { get; set; } = "";
+    [ObservableProperty] public partial string IntakeBirthTimeText { get; set; } = "";
+    [ObservableProperty] public partial bool IntakeTimeKnown { get; set; } = true;
+    [ObservableProperty] public partial string IntakeGenderText { get; set; } = "";
+    [ObservableProperty] public partial string IntakeThemeText { get; set; } = "";
+    [ObservableProperty] public partial string IntakeLocationName { get; set; } = "";
+    [ObservableProperty] public partial string IntakeLatitudeText { get; set; } = "";
+    [ObservableProperty] public partial string IntakeLongitudeText { get; set; } = "";
+    [ObservableProperty] public partial string IntakeTimeZoneId { get; set; } = "";
+
+    /// <summary>
+    /// The screen shown, checked against the lock and AppScreenPolicy when it changes; null
+    /// SelectedRuleSetId means the standard rule set.
+    /// </summary>
+    [ObservableProperty] public partial AppScreen SelectedScreen { get; set; }
+    [ObservableProperty] public partial string? SelectedRuleSetId { get; set; }
 
     [ObservableProperty] public partial string? SelectedBirthPlace { get; set; }
-    [ObservableProperty] public partial ObservableCollection<string> CityOptions { get; set; }
+    [ObservableProperty] public partial ObservableCollection<string> CityOptions { get; set; } = [];
     [ObservableProperty] public partial string? SelectedPrefecture { get; set; }
     [ObservableProperty] public partial string? SelectedCity { get; set; }
 
-    [ObservableProperty] public partial string PreviewText { get; set; }
+    [ObservableProperty] public partial string PreviewText { get; set; } = "鑑定を実行すると、ここに鑑定文が表示されます。";
 
     // Operator's editable reading body.
-    [ObservableProperty] public partial string ReadingEditorText { get; set; }
+    [ObservableProperty] public partial string ReadingEditorText { get; set; } = "";
 
     /// <summary>
     /// Rebuilt by RefreshPresenter each time LastChart actually changes.
     /// </summary>
-    [ObservableProperty] public partial WesternChartPresenter Presenter { get; set; }
-    [ObservableProperty] public partial NavItem SelectedNavItem { get; set; }
+    [ObservableProperty] public partial WesternChartPresenter? Presenter { get; set; }
+    [ObservableProperty] public partial WesternChartPresenter? CompatibilityPresenter { get; set; }
+    [ObservableProperty] public partial NavItem? SelectedNavItem { get; set; }
 
     // Appointment book inputs.
-    [ObservableProperty] public partial string NewAppointmentName { get; set; }
-    [ObservableProperty] public partial string NewAppointmentDate { get; set; }
-    [ObservableProperty] public partial string NewAppointmentFee { get; set; }
-    [ObservableProperty] public partial string NewAppointmentTheme { get; set; }
-    [ObservableProperty] public partial string RevenueSummaryText { get; set; }
+    [ObservableProperty] public partial string NewAppointmentName { get; set; } = "";
+    [ObservableProperty] public partial string NewAppointmentDate { get; set; } = "";
+    [ObservableProperty] public partial string NewAppointmentFee { get; set; } = "";
+    [ObservableProperty] public partial string NewAppointmentTheme { get; set; } = "";
+    [ObservableProperty] public partial string RevenueSummaryText { get; set; } = "売上集計はまだありません。";
 
     // Group compatibility results.
-    [ObservableProperty] public partial string GroupSummary { get; set; }
-    [ObservableProperty] public partial string ReadingHistoryStatus { get; set; }
-    [ObservableProperty] public partial string BatchCsvPath { get; set; }
-    [ObservableProperty] public partial string BatchStatus { get; set; }
+    [ObservableProperty] public partial string GroupSummary { get; set; } = "メンバーを2名以上選んで、グループ相性を計算してください。";
+    [ObservableProperty] public partial string ReadingHistoryStatus { get; set; } = "鑑定履歴はまだありません。鑑定を実行すると件数がここに表示されます。";
+    [ObservableProperty] public partial string BatchCsvPath { get; set; } = "";
+    [ObservableProperty] public partial string BatchStatus { get; set; } = "一括鑑定はまだ実行していません。";
 
     // MVP workflow extensions (birthday alerts, JSON round-trip, history,
     // batch, follow-up draft).
-    [ObservableProperty] public partial string AlertSummary { get; set; }
-    [ObservableProperty] public partial string MailDraftText { get; set; }
-    [ObservableProperty] public partial string JsonExportStatus { get; set; }
-    [ObservableProperty] public partial string CompatibilitySummary { get; set; }
+    [ObservableProperty] public partial string AlertSummary { get; set; } = "誕生日アラートはまだ作成していません。";
+    [ObservableProperty] public partial string MailDraftText { get; set; } = "";
+    [ObservableProperty] public partial string JsonExportStatus { get; set; } = "";
+    [ObservableProperty] public partial string CompatibilitySummary { get; set; } = "相性はまだ計算していません。";
     [ObservableProperty] public partial CompatibilityReport? LastCompatibility { get; set; }
 
     // Solar return
-    [ObservableProperty] public partial string SolarReturnYearText { get; set; }
+    [ObservableProperty] public partial string SolarReturnYearText { get; set; } = "2026";
     [ObservableProperty] public partial SolarReturnReport? LastSolarReturn { get; set; }
 
     // Lunar return
-    [ObservableProperty] public partial string LunarReturnYearText { get; set; }
-    [ObservableProperty] public partial string LunarReturnMonthText { get; set; }
+    [ObservableProperty] public partial string LunarReturnYearText { get; set; } = "2026";
+    [ObservableProperty] public partial string LunarReturnMonthText { get; set; } = "1";
     /// <summary>
     /// Lunar return, harmonic and relocation results all reuse the SolarReturnReport type. Their
     /// year, month and number inputs are held as text.
@@ -148,13 +265,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] public partial SolarReturnReport? LastLunarReturn { get; set; }
 
     // Harmonics
-    [ObservableProperty] public partial string HarmonicNumberText { get; set; }
+    [ObservableProperty] public partial string HarmonicNumberText { get; set; } = "5";
     [ObservableProperty] public partial SolarReturnReport? LastHarmonic { get; set; }
 
     // Relocation
-    [ObservableProperty] public partial string RelocationLatitudeText { get; set; }
-    [ObservableProperty] public partial string RelocationLongitudeText { get; set; }
-    [ObservableProperty] public partial string RelocationNameText { get; set; }
+    [ObservableProperty] public partial string RelocationLatitudeText { get; set; } = "";
+    [ObservableProperty] public partial string RelocationLongitudeText { get; set; } = "";
+    [ObservableProperty] public partial string RelocationNameText { get; set; } = "";
     [ObservableProperty] public partial SolarReturnReport? LastRelocation { get; set; }
 
     /// <summary>
@@ -184,16 +301,16 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             new NavItem(AppScreen.ThemeMoving, "テーマ：引越し", "引越しと環境変化の傾向"),
             new NavItem(AppScreen.ReadingTextEditor, "鑑定文生成", "テンプレート起点の編集"),
             new NavItem(AppScreen.Compatibility, "相性鑑定", ""),
-            new NavItem(AppScreen.GroupCompatibility, "グループ分析", ""),
-            new NavItem(AppScreen.SolarReturn, "年運盤", ""),
-            new NavItem(AppScreen.LunarReturn, "月運盤", ""),
-            new NavItem(AppScreen.Harmonic, "ハーモニック", ""),
-            new NavItem(AppScreen.Relocation, "導出チャート", ""),
+            new NavItem(AppScreen.Compatibility, "グループ分析", ""),
+            new NavItem(AppScreen.FortuneCycles, "年運盤", ""),
+            new NavItem(AppScreen.FortuneCycles, "月運盤", ""),
+            new NavItem(AppScreen.ChartWorkbench, "ハーモニック", ""),
+            new NavItem(AppScreen.ChartWorkbench, "導出チャート", ""),
             new NavItem(AppScreen.CustomerManagement, "顧客管理", "登録・検索・履歴・鑑定履歴"),
-            new NavItem(AppScreen.Appointments, "予約・収益", "日程・セッション・収益"),
-            new NavItem(AppScreen.BirthdayAlerts, "誕生日アラート", "管理顧客の誕生日"),
-            new NavItem(AppScreen.Hooks, "フック生成", "季節・星書き換え"),
-            new NavItem(AppScreen.ReadingHistoryView, "鑑定履歴ブラウザ", "一括鑑定・絞り込み")
+            new NavItem(AppScreen.Practice, "予約・収益", "日程・セッション・収益"),
+            new NavItem(AppScreen.CustomerManagement, "誕生日アラート", "管理顧客の誕生日"),
+            new NavItem(AppScreen.SocialPost, "フック生成", "季節・星書き換え"),
+            new NavItem(AppScreen.Practice, "鑑定履歴ブラウザ", "一括鑑定・絞り込み")
         };
 
     /// <summary>
@@ -233,11 +350,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// Current choices for a user-defined rule set, each drawn from the matching User...Options
     /// list above.
     /// </summary>
-    [ObservableProperty] public partial string UserZodiac { get; set; }
-    [ObservableProperty] public partial string UserHouse { get; set; }
-    [ObservableProperty] public partial string UserAspect { get; set; }
-    [ObservableProperty] public partial string UserMinorAspect { get; set; }
-    [ObservableProperty] public partial string UserRuleSetStatus { get; set; }
+    [ObservableProperty] public partial string UserZodiac { get; set; } = "";
+    [ObservableProperty] public partial string UserHouse { get; set; } = "";
+    [ObservableProperty] public partial string UserAspect { get; set; } = "";
+    [ObservableProperty] public partial string UserMinorAspect { get; set; } = "";
+    [ObservableProperty] public partial string UserRuleSetStatus { get; set; } = "";
 
     /// <summary>
     /// Setting this property is how a calculated chart reaches the rest of the shell.
@@ -345,7 +462,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public LiveCockpitViewModel Cockpit
     {
         get;
-    } = new LiveCockpitViewModel();
+    }
 
     public MailReadingPackViewModel MailReadingPack
     {
@@ -359,28 +476,28 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public ThemeLifeMapViewModel ThemeLifeMap
     {
         get;
-    } = new ThemeLifeMapViewModel();
+    }
     // テーマ別・詳細鑑定
     public ThemeDetailViewModel ThemeWealth
     {
         get;
-    } = new ThemeDetailViewModel(ThemeDetailKind.Wealth);
+    }
     public ThemeDetailViewModel ThemeHealth
     {
         get;
-    } = new ThemeDetailViewModel(ThemeDetailKind.Health);
+    }
     public ThemeDetailViewModel ThemeRelationship
     {
         get;
-    } = new ThemeDetailViewModel(ThemeDetailKind.Relationship);
+    }
     public ThemeDetailViewModel ThemeCareer
     {
         get;
-    } = new ThemeDetailViewModel(ThemeDetailKind.Career);
+    }
     public ThemeDetailViewModel ThemeMoving
     {
         get;
-    } = new ThemeDetailViewModel(ThemeDetailKind.Moving);
+    }
 
     // ---------- FortuneShellViewModelBase contract ----------
 
@@ -502,7 +619,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// them.
     /// </summary>
     [ObservableProperty] public partial bool IsPreviewBusy { get; set; }
-    [ObservableProperty] public partial string PreviewStatus { get; set; }
+    [ObservableProperty] public partial string PreviewStatus { get; set; } = "";
 
     /// <summary>
     /// Plain fields rather than observable properties, so changing them raises no PropertyChanged.

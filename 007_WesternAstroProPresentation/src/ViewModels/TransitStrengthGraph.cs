@@ -9,15 +9,6 @@ using WesternAstroPro.Core.Domain;
 
 namespace WesternAstroPro.Presentation.ViewModels;
 
-/// <summary>逆行帯の進行相。</summary>
-public enum TransitStrengthPhase
-{
-    None,    // 圏外（影響なし）
-    Approach, // 前半（逆行開始→折返し）
-    Peak,    // 折返し（最大影響）
-    Release  // 後半（折返し→逆行終了）
-}
-
 /// <summary>月×惑星のセル。</summary>
 public sealed record TransitStrengthCell(
     int MonthIndex,
@@ -110,10 +101,10 @@ public static class TransitStrengthGraphBuilder
                     .First();
 
                 // Among equally placed hits the smallest MinOrb wins; exact date before the month
-                // means Release, after means Approach, inside means Peak.
-                var phase = pick.ExactDate < monthStart ? TransitStrengthPhase.Release
-                          : pick.ExactDate > monthEnd   ? TransitStrengthPhase.Approach
-                          : TransitStrengthPhase.Peak;
+                // means Separating, after means Approaching, inside means Exact.
+                var phase = pick.ExactDate < monthStart ? TransitStrengthPhase.Separating
+                          : pick.ExactDate > monthEnd   ? TransitStrengthPhase.Approaching
+                          : TransitStrengthPhase.Exact;
 
                 cells.Add(new TransitStrengthCell(
                     m,

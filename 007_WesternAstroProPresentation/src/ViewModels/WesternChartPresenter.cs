@@ -22,7 +22,7 @@ public sealed class WesternChartPresenter
     /// Reads everything from the chart in one pass. Gender affects only the header label, and its
     /// default prints the not-specified text.
     /// </summary>
-    public WesternChartPresenter(NatalChart chart, FortuneKit.Domain.Gender gender = FortuneKit.Domain.Gender.Unspecified)
+    public WesternChartPresenter(NatalChart chart, FortuneKit.Domain.Gender gender = FortuneKit.Domain.Gender.Unknown)
     {
         Chart = chart;
         var input = chart.Input;
@@ -408,7 +408,7 @@ public sealed class WesternChartPresenter
         string.IsNullOrWhiteSpace(name) ? "ご相談者" : name;
 
     /// <summary>
-    /// Any value other than Male or Female, including Unspecified, prints the not-specified label.
+    /// Any value other than Male or Female, including Unknown, prints the not-specified label.
     /// </summary>
     private static string GenderLabel(FortuneKit.Domain.Gender g) => g switch
     {
