@@ -200,7 +200,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] public partial string IntakeBirthTimeText { get; set; } = "";
     [ObservableProperty] public partial bool IntakeTimeKnown { get; set; } = true;
     [ObservableProperty] public partial string IntakeGenderText { get; set; } = "";
-    [ObservableProperty] public partial string IntakeThemeText { get; set; } = "";
+    [ObservableProperty] public partial string IntakeThemeText { get; set; } = "総合鑑定";
     [ObservableProperty] public partial string IntakeLocationName { get; set; } = "";
     [ObservableProperty] public partial string IntakeLatitudeText { get; set; } = "";
     [ObservableProperty] public partial string IntakeLongitudeText { get; set; } = "";
