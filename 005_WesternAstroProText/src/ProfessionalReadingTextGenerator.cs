@@ -312,8 +312,8 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
     private static void AppendElementBalance(StringBuilder sb, NatalChart chart)
     {
         sb.AppendLine("【四元素と三モードのバランス】");
-        var elements = chart.ElementCounts;
-        var modalities = chart.ModalityCounts;
+        var elements = chart.Balance.Elements;
+        var modalities = chart.Balance.Modalities;
         // Elements and modalities are listed in a fixed order, and Count shows 0 for any key
         // absent from the dictionary.
         var elems = string.Join("　", new[] { Element.Fire, Element.Earth, Element.Air, Element.Water }.Select(e => $"{ElementJa(e)}{Count(elements, e)}"));
@@ -323,10 +323,10 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
         // stable, so ties go to whichever key the dictionary enumerates first.
         var topE = TopKey(elements);
         var lowE = LowKey(elements);
-        sb.AppendLine($"最も強いのは{ElementJa(topE)}で、{ReadingMaster.ElementTendency(topE)}。一方で{ElementJa(lowE)}は控えめで、{ReadingMaster.ElementWeak(lowE)}。");
+        sb.AppendLine($"最も強いのは{ElementJa(topE)}で、{ReadingMaster.ElementDominance(topE)}。一方で{ElementJa(lowE)}は控えめで、{ReadingMaster.ElementLack(lowE)}。");
         sb.AppendLine($"三モード（クロス／フィックス／ミュータブル）は、{mods}です。");
         var topM = TopKey(modalities);
-        sb.AppendLine($"強いモード（三性質）は{ModalityJa(topM)}で、{ReadingMaster.ModalityTendency(topM)}。差が小さく伸びているエレメント・モードは、意識して育てる力になります。");
+        sb.AppendLine($"強いモード（三性質）は{ModalityJa(topM)}で、{ReadingMaster.ModalityDominance(topM)}。差が小さく伸びているエレメント・モードは、意識して育てる力になります。");
         AppendBlank(sb);
     }
 
@@ -559,7 +559,7 @@ public sealed class ProfessionalReadingTextGenerator : IProfessionalReadingTextG
 
     private static int Count<TKey>(IReadOnlyDictionary<TKey, int> dict, TKey key) => dict.TryGetValue(key, out var v) ? v : 0;
     /// <summary>
-    /// First() throws if the dictionary is empty, so chart.ElementCounts and chart.ModalityCounts
+    /// First() throws if the dictionary is empty, so chart.Balance.Elements and chart.Balance.Modalities
     /// must hold at least one entry.
     /// </summary>
     private static TKey TopKey<TKey>(IReadOnlyDictionary<TKey, int> dict) => dict.OrderByDescending(kv => kv.Value).First().Key;

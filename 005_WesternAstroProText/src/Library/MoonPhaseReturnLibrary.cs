@@ -9,7 +9,6 @@
  */
 using System.Collections.Generic;
 using System.Linq;
-using WesternAstroPro.Application.Text;
 
 namespace WesternAstroPro.Text.Library;
 
