@@ -8,7 +8,7 @@
  * target length without passing 110%. A section that would pass the upper bound is cut after its
  * last whole sentence that fits. Characters are counted without line breaks.
  */
-using System.Text;
+using FortuneKit.Pdf;
 
 namespace WesternAstroPro.Application.Operations;
 
@@ -43,9 +43,9 @@ public static class MailDraftBuilder
         var lower = (int)Math.Round(targetChars * 0.9);
         var upper = (int)Math.Round(targetChars * 1.1);
         var focus = Categories.FirstOrDefault(c => c.Category.Id == categoryId).Focus ?? Categories[^1].Focus;
-        var sections = Split(reading)
-            .Where(s => !s.Heading.Contains(ClosingHeading, StringComparison.Ordinal))
-            .Select((s, index) => (s.Heading, s.Body, Rank: Array.FindIndex(focus, f => s.Heading.Contains(f, StringComparison.Ordinal)) is var r and >= 0 ? r : focus.Length + index))
+        var sections = PdfReportComponents.SplitReadingTextOrdered(reading)
+            .Where(s => s.Title.Length > 0 && !s.Title.Contains(ClosingHeading, StringComparison.Ordinal))
+            .Select((s, index) => (Heading: s.Title, s.Body, Rank: Array.FindIndex(focus, f => s.Title.Contains(f, StringComparison.Ordinal)) is var r and >= 0 ? r : focus.Length + index))
             .OrderBy(s => s.Rank);
 
         var blocks = new List<string>();
@@ -94,34 +94,5 @@ public static class MailDraftBuilder
         }
 
         return block[..end].TrimEnd();
-    }
-
-    private static IEnumerable<(string Heading, string Body)> Split(string reading)
-    {
-        string? heading = null;
-        var body = new StringBuilder();
-        foreach (var line in reading.ReplaceLineEndings("\n").Split('\n'))
-        {
-            var trimmed = line.Trim();
-            if (trimmed.StartsWith('【') && trimmed.EndsWith('】'))
-            {
-                if (heading is not null)
-                {
-                    yield return (heading, body.ToString().Trim());
-                }
-
-                heading = trimmed[1..^1];
-                body.Clear();
-            }
-            else if (heading is not null)
-            {
-                body.Append(line).Append('\n');
-            }
-        }
-
-        if (heading is not null)
-        {
-            yield return (heading, body.ToString().Trim());
-        }
     }
 }

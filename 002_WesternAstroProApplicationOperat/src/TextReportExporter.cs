@@ -6,6 +6,7 @@
  */
 using System.Text;
 using FortuneKit.Application.Operations;
+using FortuneKit.Pdf;
 
 namespace WesternAstroPro.Application.Operations;
 
@@ -46,8 +47,8 @@ public sealed class TextReportExporter : ITextReportExporter
         lines.AddRange(profile.Disclaimer.ReplaceLineEndings("\n").Split('\n').Select(t => (t, false)));
 
         var rtf = request.Format == TextReportFormat.Rtf;
-        var name = string.Join("_", $"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_鑑定書".Split(Path.GetInvalidFileNameChars()));
-        var path = Path.Combine(request.OutputDirectory, name + (rtf ? ".rtf" : ".txt"));
+        var path = Path.Combine(request.OutputDirectory,
+            PdfReportComponents.MakeSafeFileName($"{request.CustomerName}_{DateTime.Now:yyyyMMdd_HHmmss}_鑑定書{(rtf ? ".rtf" : ".txt")}"));
         try
         {
             Directory.CreateDirectory(request.OutputDirectory);
