@@ -24,4 +24,16 @@ internal static class PdfText
         // pdftotext ends every page with a form feed.
         return text.Split('\f')[..^1];
     }
+
+    /// <summary>
+    /// 書き出された PDF の全文。The file must sit in the folder asked for and have the page count
+    /// the exporter reported; pages are joined with form feeds.
+    /// </summary>
+    public static string Read(string folder, string path, int reportedPages)
+    {
+        Assert.Equal(folder, Path.GetDirectoryName(path));
+        var pages = Pages(path);
+        Assert.Equal(reportedPages, pages.Length);
+        return string.Join("\f", pages);
+    }
 }
