@@ -120,7 +120,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         RunFirstDiagnosticsUseCase runDiagnostics,
         GetStartupRouteUseCase startupRoute,
         AskAiAssistantUseCase askAssistant,
-        GenerateSocialPostUseCase generateSocialPost)
+        GenerateSocialPostUseCase generateSocialPost,
+        IReportLayoutStore reportLayoutStore,
+        IMailTemplateStore mailTemplateStore,
+        IMailReadingPdfExporter mailReadingPdfExporter)
         : base(licenseStatus, activateLicense, createActivationRequest, runDiagnostics, startupRoute,
             askAssistant, generateSocialPost, profileStore, appState, saveLocationPicker)
     {
@@ -168,7 +171,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         UserAspectOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.Aspect);
         UserMinorAspectOptions = RuleSetAxisLabels.Labels(RuleSetAxisLabels.MinorAspect);
 
-        ReportStudio = new ReportStudioViewModel();
+        ReportStudio = new ReportStudioViewModel(reportLayoutStore);
+        MailReadingPack = new MailReadingPackViewModel(executeReading, mailTemplateStore, mailReadingPdfExporter, profileStore, saveLocationPicker, appState);
         Cockpit = new LiveCockpitViewModel(cockpitNoteStore, confirmationDialog);
         // The themes offered at intake are the cockpit's theme filters.
         ReadingThemeOptions = Cockpit.ThemeLabels;
@@ -467,7 +471,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public MailReadingPackViewModel MailReadingPack
     {
         get;
-    } = new MailReadingPackViewModel();
+    }
 
     public PresentationModeViewModel Presentation
     {
