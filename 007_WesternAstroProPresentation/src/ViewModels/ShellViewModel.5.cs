@@ -278,6 +278,22 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     public string ResolveTimeZoneIdForCli() => ResolveTimeZoneId();
 
     /// <summary>
+    /// CLI 向け：保存済み顧客の出生データで鑑定依頼を作る。Like a compatibility partner, the customer
+    /// is charted at the intake place and time zone under the selected rule set; the name is the
+    /// intake's blank default, which callers replace. No birth time makes the request time-unknown.
+    /// </summary>
+    public ReadingRequest BuildReadingRequestForCustomer(DateOnly birthDate, TimeOnly? birthTime, Gender gender) =>
+        new("ご相談者", birthDate.Year, birthDate.Month, birthDate.Day, birthTime?.Hour, birthTime?.Minute, birthTime is not null,
+            gender, ParseLatitude(), ParseLongitude(), ResolveTimeZoneId(), SelectedRuleSetId, "総合鑑定",
+            string.IsNullOrWhiteSpace(IntakeLocationName) ? null : IntakeLocationName.Trim());
+
+    /// <summary>CLI 向け：家族相性マトリクスの順位。No ranking is kept for a customer, so none is given.</summary>
+    public int? GetRankingForCli(string customerId) => null;
+
+    /// <summary>CLI 向け：家族相性マトリクスの数。No such number is kept for a customer, so none is given.</summary>
+    public int? GetWisdomNumberForCli(string customerId) => null;
+
+    /// <summary>
     /// Async calls are blocked on here. The list is cleared first, so any exception, which the
     /// catch swallows, leaves it empty or filled only up to the failing point.
     /// </summary>
