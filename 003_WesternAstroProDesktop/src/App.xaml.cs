@@ -357,7 +357,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<ILicenseService, LicenseService>();
         services.AddSingleton<ILicenseManager>(sp => new LicenseManager(
             sp.GetRequiredService<ILicenseService>(),
-            "-----BEGIN PUBLIC KEY-----\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEPJYqiMwt7fVVeUiJ66YZyYZIwOZr\nZabTGQHIPUK5rNH81CjyhmYLtFZWrcUm7MuhxjQ0VUdO5kDeA75XkTfBRg==\n-----END PUBLIC KEY-----",
+            Application.Licensing.WesternAstroLicensing.PublicKeyPem,
             WesternAstroAppPlatform.LicenseTokenPath,
             null));
         services.AddSingleton<IUserRuleSetStore>(_ => new JsonUserRuleSetStore(null));
@@ -1533,6 +1533,123 @@ public partial class App : System.Windows.Application
 
         return true;
     }
+
+    // フォローセンターPDFをCLIで出力する。保存済み顧客の今後1〜3か月（既定3か月）の転機をお便りにまとめる。
+    private static bool ExportFollowUpPdf(IServiceProvider provider, string outputDirectory, string? monthsText)
+    {
+        var fullDir = Path.GetFullPath(outputDirectory);
+        if (!GuardPremiumCli(fullDir, "followup-result.json", "フォローセンターPDF"))
+        {
+            return false;
+        }
+
+        Directory.CreateDirectory(fullDir);
+
+        var shell = provider.GetRequiredService<ShellViewModel>();
+        var request = FollowUpCenterPlanner.BuildRequest(
+            provider.GetRequiredService<ExecuteReadingUseCase>(),
+            provider.GetRequiredService<IWesternAstroCalculationEngine>(),
+            LoadStoredCustomers(provider),
+            target => CustomerRequest(shell, target),
+            DateOnly.FromDateTime(DateTime.Now),
+            int.TryParse(monthsText, out var months) ? months : 3,
+            fullDir,
+            provider.GetRequiredService<IPractitionerProfileStore>().Load());
+        var result = provider.GetRequiredService<IFollowUpCenterPdfExporter>().Export(request);
+
+        File.WriteAllText(
+            Path.Combine(fullDir, "followup-result.json"),
+            JsonSerializer.Serialize(new
+            {
+                FromDate = request.Today.ToString("yyyy-MM-dd"),
+                ToDate = request.ToDate.ToString("yyyy-MM-dd"),
+                request.Months,
+                request.TotalCustomerCount,
+                request.SkippedCustomerNames,
+                result.OutputPath,
+                result.PageCount,
+                result.LetterCount,
+                result.EventCount,
+                result.Message
+            }, new JsonSerializerOptions { WriteIndented = true }),
+            Encoding.UTF8);
+        if (string.IsNullOrEmpty(result.OutputPath))
+        {
+            Console.Error.WriteLine(result.Message);
+            return false;
+        }
+
+        return true;
+    }
+
+    // 保存済み顧客（--ids で絞り込み）ごとに、選んだ帳票（--kinds techo,diff,monthly）を顧客別のサブフォルダへ出力する。
+    private static bool ExportPremiumBatch(IServiceProvider provider, string outputDirectory, string? kindsText, string? yearText, string? idsText)
+    {
+        var fullDir = Path.GetFullPath(outputDirectory);
+        if (!GuardPremiumCli(fullDir, "premium-batch-result.json", "プレミアム帳票の一括出力"))
+        {
+            return false;
+        }
+
+        Directory.CreateDirectory(fullDir);
+
+        var kinds = PremiumBatchKinds.Parse(kindsText ?? "");
+        var year = int.TryParse(yearText, out var parsed) ? parsed : DateTime.Now.Year;
+        var ids = (idsText ?? "").Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var selection = PremiumBatchPlanner.SelectTargets(
+            LoadStoredCustomers(provider).Select(c => (c.CustomerId, c.DisplayName, c.BirthDate, c.BirthTime, c.Gender)), ids);
+
+        var shell = provider.GetRequiredService<ShellViewModel>();
+        var sessions = provider.GetRequiredService<FortuneKit.Application.Customers.ListReadingSessionsUseCase>();
+        var runner = new PremiumBatchRunner(
+            provider.GetRequiredService<ExecuteReadingUseCase>(),
+            provider.GetRequiredService<IKaiunTechoPdfExporter>(),
+            provider.GetRequiredService<IDiffReportPdfExporter>(),
+            provider.GetRequiredService<IMonthlyDeepReportPdfExporter>());
+        var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
+        var today = DateOnly.FromDateTime(DateTime.Now);
+        // 前回の鑑定日があれば差分レポートはその日からの変化も載せる。同名の顧客が混ざらないようフォルダ名に顧客IDを添える。
+        var targets = selection.Targets.Select(t =>
+        {
+            var last = sessions.ExecuteAsync(t.CustomerId, 1).GetAwaiter().GetResult().FirstOrDefault();
+            var folder = Path.Combine(fullDir, SanitizeFileNameSegment(t.DisplayName + "_" + t.CustomerId));
+            var files = runner.Export(CustomerRequest(shell, t), kinds, year, today,
+                last is null ? null : DateOnly.FromDateTime(last.CreatedAt.LocalDateTime), folder, profile);
+            return new { t.CustomerId, t.DisplayName, Folder = folder, Files = files };
+        }).ToList();
+
+        var ok = targets.Count > 0 && targets.All(t => t.Files.All(f => !string.IsNullOrEmpty(f.OutputPath)));
+        File.WriteAllText(
+            Path.Combine(fullDir, "premium-batch-result.json"),
+            JsonSerializer.Serialize(new
+            {
+                Year = year,
+                Kinds = kinds.Select(k => k.ToString()),
+                TargetCount = targets.Count,
+                selection.SkippedNames,
+                Targets = targets
+            }, new JsonSerializerOptions { WriteIndented = true }),
+            Encoding.UTF8);
+        if (!ok)
+        {
+            Console.Error.WriteLine(targets.Count == 0
+                ? "一括出力の対象になる顧客（生年月日の登録がある顧客）がいません。"
+                : "一部の帳票を作成できませんでした（premium-batch-result.json を参照）。");
+        }
+
+        return ok;
+    }
+
+    private static IReadOnlyList<FortuneKit.Application.Customers.CustomerDto> LoadStoredCustomers(IServiceProvider provider)
+    {
+        provider.GetRequiredService<FortuneKit.Application.Customers.InitializeCustomerStoreUseCase>().ExecuteAsync().GetAwaiter().GetResult();
+        return provider.GetRequiredService<FortuneKit.Application.Customers.SearchCustomersUseCase>().ExecuteAsync(
+            new FortuneKit.Application.Customers.CustomerSearchQuery(string.Empty, 500, 0)).GetAwaiter().GetResult();
+    }
+
+    // 保存済み顧客の鑑定依頼（出生地・流派は入力画面の値、氏名は顧客名）。
+    private static ReadingRequest CustomerRequest(ShellViewModel shell, PremiumBatchTarget target) =>
+        shell.BuildReadingRequestForCustomer(target.BirthDate, target.BirthTime, target.Gender) with { DisplayName = target.DisplayName };
 
     private static string SanitizeFileNameSegment(string name) =>
         string.Join("_", name.Split(Path.GetInvalidFileNameChars()));
