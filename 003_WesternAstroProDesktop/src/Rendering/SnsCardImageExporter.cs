@@ -51,7 +51,9 @@ public sealed class SnsCardImageExporter : ISnsCardImageExporter
         return new SnsCardExportResult(outputPath, width, height, info.Length, "SNS投稿素材を作成しました。");
     }
 
-    public IReadOnlyList<SnsCardExportResult> ExportWeek(SnsCardExportRequest request) => new[] { Export(request) };
+    /// <summary>One card for each of the seven days from the request's date.</summary>
+    public IReadOnlyList<SnsCardExportResult> ExportWeek(SnsCardExportRequest request) =>
+        Enumerable.Range(0, 7).Select(day => Export(request with { Date = request.Date.AddDays(day) })).ToList();
 
     /// <summary>
     /// Portrait maps to 1080×1920; every other size value, including unknown ones, maps to a square
