@@ -186,6 +186,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                         "",
                         ""));
                     UpdateLastReadingInList(SelectedCustomer.CustomerId, request.Theme);
+                    // An unchanged list entry selects nothing new, so the history is reloaded here.
+                    RefreshReadingHistory();
                 }
                 catch
                 {
