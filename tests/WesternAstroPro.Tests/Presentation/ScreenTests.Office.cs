@@ -5,7 +5,6 @@
 using System.Globalization;
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Startup;
-using FortuneKit.Licensing;
 using FortuneKit.Pdf;
 using Microsoft.Extensions.DependencyInjection;
 using WesternAstroPro.Presentation.Models;
@@ -27,8 +26,7 @@ public sealed partial class ScreenTests
         Assert.StartsWith($"体験版では顧客登録は{ShellViewModel.TrialCustomerLimit}件までです", shell.StatusMessage);
         Assert.Equal(8, shell.Customers.Count);
 
-        shell.ActivationTokenInput = new LicenseService().IssueToken("PRO-TEST", [], app.SellerKey, "purchase").Compact;
-        shell.ActivateCommand.Execute(null);
+        Activate(app, shell);
         shell.CreateCustomerCommand.Execute(null);
         var a = shell.SelectedCustomer!;
         await shell.ExecuteReadingCommand.ExecuteAsync(null);
@@ -111,6 +109,7 @@ public sealed partial class ScreenTests
         await shell.ExportPdfReportCommand.ExecuteAsync("summary");
         Assert.Equal(2, app.Picker.Titles.Count);
         Assert.Equal(folder, app.Provider.GetRequiredService<IAppStateStore>().GetLastPdfFolder());
+        Assert.Equal(folder, ActivatorUtilities.CreateInstance<ShellViewModel>(app.Provider).PdfSaveFolderDisplay);
         shell.AskPdfLocationEachTime = false;
         foreach (var kind in new[] { null, "annual", "compatibility", "lifetime" })
             await shell.ExportPdfReportCommand.ExecuteAsync(kind);

@@ -15,21 +15,23 @@ namespace WesternAstroPro.Tests.Presentation;
 [Collection("PremiumReadingLibrary")]
 public sealed partial class ScreenTests
 {
-    internal static ShellViewModel Intake(ShellComposition app, bool activate = true)
+    private static ShellViewModel Intake(ShellComposition app, bool activate = true)
     {
         var shell = app.Shell();
         shell.StartWorkCommand.Execute(null);
-        if (activate)
-        {
-            shell.ActivationTokenInput = new LicenseService().IssueToken("PRO-TEST", [], app.SellerKey, "purchase").Compact;
-            shell.ActivateCommand.Execute(null);
-            Assert.True(shell.IsActivated);
-        }
+        if (activate) Activate(app, shell);
         shell.IntakeDisplayName = "星野 花子";
         shell.IntakeBirthDateText = "1985/06/15";
         shell.IntakeBirthTimeText = "10:30";
         shell.IntakeGenderText = "女";
         return shell;
+    }
+
+    private static void Activate(ShellComposition app, ShellViewModel shell)
+    {
+        shell.ActivationTokenInput = new LicenseService().IssueToken("PRO-TEST", [], app.SellerKey, "purchase").Compact;
+        shell.ActivateCommand.Execute(null);
+        Assert.True(shell.IsActivated);
     }
 
     [Fact]
@@ -58,8 +60,7 @@ public sealed partial class ScreenTests
         Assert.Equal(TrialInputPolicy.OutOfRangeMessage, shell.StatusMessage);
         Assert.Same(trialChart, shell.LastChart);
 
-        shell.ActivationTokenInput = new LicenseService().IssueToken("PRO-TEST", [], app.SellerKey, "purchase").Compact;
-        shell.ActivateCommand.Execute(null);
+        Activate(app, shell);
         shell.IntakeBirthDateText = "1975/01/02";
         Assert.Equal(1975, shell.LastChart!.Input.Year);
         shell.CreateCustomerCommand.Execute(null);
