@@ -225,7 +225,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] public partial string PreviewText { get; set; } = "鑑定を実行すると、ここに鑑定文が表示されます。";
 
     // Operator's editable reading body.
-    [ObservableProperty] public partial string ReadingEditorText { get; set; } = "";
+    [ObservableProperty] public partial string? ReadingEditorText { get; set; }
 
     /// <summary>
     /// Rebuilt by RefreshPresenter each time LastChart actually changes.
