@@ -6,9 +6,9 @@
  * The library viewer lists the premium reading library by category and shows the entries of the
  * chosen one. The mail reading pack builds a draft of the target length from the reading for the
  * category its theme names and writes it with the mail templates as a PDF, as App's
- * --export-mail-draft does. The report studio turns the chapters of the standard and lifetime
- * reports on and off and saves them, with an optional closing message chapter, to the report
- * layout store that the PDF exporter reads at every export.
+ * --export-mail-draft does; choosing another customer clears the draft. The report studio turns
+ * the chapters of the standard and lifetime reports on and off and saves them, with an optional
+ * closing message chapter, to the report layout store that the PDF exporter reads at every export.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -65,6 +65,7 @@ public sealed partial class MailReadingPackViewModel(
 {
     private ReadingRequest? _request;
     private MailDraftBuilder.MailCategory? _category;
+    private string _customerId = "";
 
     [ObservableProperty] public partial bool HasChart { get; private set; }
     [ObservableProperty] public partial string CustomerName { get; private set; } = "";
@@ -79,6 +80,8 @@ public sealed partial class MailReadingPackViewModel(
 
     public void SetChart(NatalChart? chart, ReadingRequest? request, string customerId)
     {
+        // Another customer never gets the previous one's draft.
+        if (customerId != _customerId) (DraftText, DraftStatus, _customerId) = ("", "", customerId);
         HasChart = AppEdition.IsPremium && chart is not null && request is not null;
         CustomerName = HasChart ? request!.DisplayName : "";
         _request = HasChart ? request : null;

@@ -179,6 +179,8 @@ public sealed class PremiumScreenTests : IDisposable
         Assert.Contains($"{name} 様", text);
         Assert.Contains("「恋愛・結婚」のメール鑑定", text);
         Assert.Equal(Out, Path.GetDirectoryName(path));
+        _shell.SelectedCustomer = _shell.Customers[1];
+        Assert.Equal(("", _shell.Customers[1].DisplayName), (pack.DraftText, pack.CustomerName));
     }
 
     [Fact]
