@@ -67,8 +67,8 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
         // The range is inclusive. Three members give 3 pairs and six give 15; any other count
         // throws.
         int memberCount = request.Members.Count;
-        if (memberCount < 3 || memberCount > 6)
-            throw new ArgumentOutOfRangeException(nameof(request), $"家族相性マトリクスは{3}〜{6}名に対応しています（{request.Members.Count}名が指定されました）。");
+        if (memberCount < FamilyMatrixLimits.MinMembers || memberCount > FamilyMatrixLimits.MaxMembers)
+            throw new ArgumentOutOfRangeException(nameof(request), $"家族相性マトリクスは{FamilyMatrixLimits.MinMembers}〜{FamilyMatrixLimits.MaxMembers}名に対応しています（{request.Members.Count}名が指定されました）。");
 
         // Does nothing if the directory already exists, so repeated exports into one folder are
         // fine.

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FortuneKit.Pdf;
+using WesternAstroPro.Application.Operations;
 
 namespace WesternAstroPro.Pdf;
 
@@ -34,8 +35,8 @@ public static class WesternAstroProPremiumDesignThemes
 
     /// <summary>【紺】星座紺（プレミアム・WesternAstroPro 専用）。濃紺をベースに金色の飾り線。</summary>
     public static ReportDesignTheme SeizaKon { get; } = new(
-        "seiza-kon",
-        "星座紺（濃紺・プレミアム限定）",
+        WesternAstroProPremiumDesignThemeCatalog.SeizaKonId,
+        WesternAstroProPremiumDesignThemeCatalog.SeizaKonDisplayName,
         new PdfPalette(
             Navy: "#1C2E52",       // メイン見出し（星座を思わせる深い群青）
             Enji: "#B08534",       // 三角帯・吉モチーフ・強調線（金色）
@@ -50,8 +51,8 @@ public static class WesternAstroProPremiumDesignThemes
 
     /// <summary>【きなり金】クリーム×金（プレミアム・WesternAstroPro 専用）。オフホワイトベースに金色の飾り線。</summary>
     public static ReportDesignTheme KinariKin { get; } = new(
-        "kinari-kin",
-        "生成り金（クリーム×金・プレミアム限定）",
+        WesternAstroProPremiumDesignThemeCatalog.KinariKinId,
+        WesternAstroProPremiumDesignThemeCatalog.KinariKinDisplayName,
         new PdfPalette(
             Navy: "#6B4E14",       // メイン見出し（深い金茶）
             Enji: "#B08534",       // 三角帯・吉モチーフ・強調線（金色）

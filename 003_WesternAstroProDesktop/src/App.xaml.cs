@@ -393,14 +393,11 @@ public partial class App : System.Windows.Application
         services.AddSingleton<LlamaServerHost>(_ => new LlamaServerHost(WesternAstroAppPlatform.LocalAi));
         services.AddSingleton<ILocalTextPolisher>(sp => new LlamaServerTextPolisher(
             sp.GetRequiredService<LlamaServerHost>(),
-            "あなたは西洋占星術の鑑定文を整える日本語の編集者です。渡された鑑定文を、意味・事実・占いの判断を一切変えずに、より自然で読みやすい敬体の日本語へ整えてください。" +
-            "太陽・月・水星・金星・火星・木星・土星・天王星・海王星・冥王星・ASC・MC・ハウス・牡羊座〜魚座・コンジャンクション・オポジション・トライン・スクエア・セクスタイル・トロピカル・プラシダス・トランジット・プログレッションなどの占い専門用語は意味を解釈し直さず、そのままの表記で残すこと。" +
-            "新しい主張・断定・運勢の予言・誇張は決して追加しないこと。同じ内容を繰り返さないこと。" +
-            "セクション見出し【...】と文章の構成はそのまま保つこと。出力は整えた鑑定文の本文のみとし、説明や前置き・箇条書き化は行わないこと。",
-            new OfflineTextPolisher("本鑑定は西洋占星術上の傾向整理としてお読みください。")));
+            WesternAstroAppPlatform.PolisherSystemPrompt,
+            new OfflineTextPolisher(WesternAstroAppPlatform.OfflinePolisherTrailer)));
         services.AddSingleton<ILocalAiChat>(sp => new LocalAiChatService(
             sp.GetRequiredService<LlamaServerHost>(),
-            "このPCでは軽量AIが利用できないため、AIによる回答はできません。操作方法は「お読みください」ガイド、占いの用語は「マスタ」→「用語辞典」をご覧ください。"));
+            WesternAstroAppPlatform.ChatUnavailableGuidance));
         services.AddTransient<AskAiAssistantUseCase>();
         services.AddSingleton<OfflineSocialPostComposer>();
         services.AddSingleton<ISocialPostGenerator>(sp => new LlamaServerSocialPostGenerator(
@@ -1099,16 +1096,16 @@ public partial class App : System.Windows.Application
 
         Directory.CreateDirectory(fullDir);
 
-        var count = int.TryParse(countText, out var parsed) ? Math.Clamp(parsed, 3, 6) : 6;
+        var count = int.TryParse(countText, out var parsed) ? Math.Clamp(parsed, FamilyMatrixLimits.MinMembers, FamilyMatrixLimits.MaxMembers) : FamilyMatrixLimits.MaxMembers;
 
         var customerListUseCase = provider.GetRequiredService<FortuneKit.Application.Customers.InitializeCustomerStoreUseCase>();
         customerListUseCase.ExecuteAsync().GetAwaiter().GetResult();
         var customers = provider.GetRequiredService<FortuneKit.Application.Customers.SearchCustomersUseCase>()
             .ExecuteAsync(new FortuneKit.Application.Customers.CustomerSearchQuery(string.Empty, 100, 0)).GetAwaiter().GetResult()
             .Where(c => c.BirthDate != default).Take(count).ToList();
-        if (customers.Count < 3)
+        if (customers.Count < FamilyMatrixLimits.MinMembers)
         {
-            Console.Error.WriteLine($"家族相性マトリクスPDFには顧客が最低{3}名必要です（有効な生年月日を持つ顧客は現在{customers.Count}名しか登録されていません）。");
+            Console.Error.WriteLine($"家族相性マトリクスPDFには顧客が最低{FamilyMatrixLimits.MinMembers}名必要です（有効な生年月日を持つ顧客は現在{customers.Count}名しか登録されていません）。");
             return false;
         }
 

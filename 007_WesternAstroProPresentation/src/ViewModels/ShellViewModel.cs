@@ -433,8 +433,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             return DesignThemeOptions
                 .Concat(new[]
                 {
-                    new FortuneKit.Application.Operations.ReportDesignThemeInfo("seiza-kon", "星座紺（濃紺・プレミアム限定）"),
-                    new FortuneKit.Application.Operations.ReportDesignThemeInfo("kinari-kin", "生成り金（クリーム×金・プレミアム限定）")
+                    new FortuneKit.Application.Operations.ReportDesignThemeInfo(WesternAstroProPremiumDesignThemeCatalog.SeizaKonId, WesternAstroProPremiumDesignThemeCatalog.SeizaKonDisplayName),
+                    new FortuneKit.Application.Operations.ReportDesignThemeInfo(WesternAstroProPremiumDesignThemeCatalog.KinariKinId, WesternAstroProPremiumDesignThemeCatalog.KinariKinDisplayName)
                 })
                 .ToArray();
         }
