@@ -18,6 +18,7 @@ using FortuneKit.Diagnostics;
 using FortuneKit.Licensing;
 using FortuneKit.Presentation.Services;
 using FortuneKit.Presentation.ViewModels;
+using FortuneKit.Security;
 using WesternAstroPro.Application.Operations;
 using WesternAstroPro.Application.Readings;
 using WesternAstroPro.Application.RuleSets;
@@ -123,9 +124,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         GenerateSocialPostUseCase generateSocialPost,
         IReportLayoutStore reportLayoutStore,
         IMailTemplateStore mailTemplateStore,
-        IMailReadingPdfExporter mailReadingPdfExporter)
+        IMailReadingPdfExporter mailReadingPdfExporter,
+        CreateBackupUseCase createBackup,
+        RestoreBackupUseCase restoreBackup)
         : base(licenseStatus, activateLicense, createActivationRequest, runDiagnostics, startupRoute,
-            askAssistant, generateSocialPost, profileStore, appState, saveLocationPicker)
+            askAssistant, generateSocialPost, profileStore, appState, saveLocationPicker, createBackup, restoreBackup)
     {
         _executeReading = executeReading;
         _getRuleSets = getRuleSets;
@@ -617,6 +620,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     /// move into or out of trial mode.
     /// </summary>
     protected override void OnActivationStateChanged() => ApplyTrialRestrictions();
+
+    // A restore replaces the database, so the customer and appointment lists are read again.
+    protected override void OnBackupRestored()
+    {
+        LoadCustomers();
+        LoadPractice();
+    }
 
     /// <summary>
     /// Preview flags are generated observable properties like the others, so the views can bind to

@@ -2,8 +2,9 @@
  * The shared main-window view model every FortuneKit product's shell derives from. It holds the
  * licence state (activated, trial, locked) read from the licence manager, manual activation (the
  * request code for this PC and activation with the seller's token), the status line, the first-run
- * diagnostics and the start-work step, the AI assistant chat and the social-post draft, and the PDF
- * save folder, design theme and practitioner profile. The product's shell supplies its names,
+ * diagnostics and the start-work step, the AI assistant chat and the social-post draft, the PDF
+ * save folder, design theme and practitioner profile, and the encrypted backup of the data with its
+ * restore (settings screen). The product's shell supplies its names,
  * prompts and navigation targets and reacts to activation changes; it calls InitializeShell at the
  * end of its constructor, once its own state exists. IsActivated can be switched off from outside,
  * but only a licence the manager confirms switches it on.
@@ -17,6 +18,7 @@ using FortuneKit.Diagnostics;
 using FortuneKit.Licensing;
 using FortuneKit.Pdf;
 using FortuneKit.Presentation.Services;
+using FortuneKit.Security;
 
 namespace FortuneKit.Presentation.ViewModels;
 
@@ -36,6 +38,8 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     private readonly AskAiAssistantUseCase _askAssistant;
     private readonly GenerateSocialPostUseCase _generateSocialPost;
     private readonly IPractitionerProfileStore _profileStore;
+    private readonly CreateBackupUseCase _createBackup;
+    private readonly RestoreBackupUseCase _restoreBackup;
     private bool _isActivated;
     private bool _workStarted;
 
@@ -49,7 +53,9 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
         GenerateSocialPostUseCase generateSocialPost,
         IPractitionerProfileStore profileStore,
         IAppStateStore appState,
-        ISaveLocationPicker saveLocationPicker)
+        ISaveLocationPicker saveLocationPicker,
+        CreateBackupUseCase createBackup,
+        RestoreBackupUseCase restoreBackup)
     {
         _licenseStatus = licenseStatus;
         _activateLicense = activateLicense;
@@ -59,6 +65,8 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
         _askAssistant = askAssistant;
         _generateSocialPost = generateSocialPost;
         _profileStore = profileStore;
+        _createBackup = createBackup;
+        _restoreBackup = restoreBackup;
         AppState = appState;
         SaveLocationPicker = saveLocationPicker;
         PdfSaveFolder = appState.GetLastPdfFolder() ?? "";
@@ -85,6 +93,8 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     protected abstract string? BuildSocialPostTopicSummary();
     protected virtual void OnActivationStateChanged() { }
     protected virtual void OnDesignThemeChanged() { }
+    /// <summary>復元でデータが入れ替わった後に、画面の一覧を読み直す。</summary>
+    protected virtual void OnBackupRestored() { }
 
     // ---------- Licence, trial and lock ----------
 
@@ -240,4 +250,24 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     public string PractitionerName => CurrentProfile().PractitionerName;
     /// <summary>メール下書きの署名に添える連絡先（設定画面で入力）。</summary>
     [ObservableProperty] public partial string? PractitionerContact { get; set; }
+
+    // ---------- Backup and restore ----------
+
+    /// <summary>バックアップの保存先（ドキュメント\製品フォルダー\Backups）。</summary>
+    public string BackupFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), DocumentsFolderName, "Backups");
+
+    [ObservableProperty] public partial string RestoreBackupPath { get; set; } = "";
+
+    /// <summary>設定 →「バックアップ作成」: 顧客データを暗号化して保存先へ書き出す。</summary>
+    [RelayCommand]
+    private void CreateBackup() => StatusMessage = _createBackup.Execute(BackupFolder).Message;
+
+    /// <summary>指定したバックアップからデータを復元する。この製品のバックアップでないファイルは断る。</summary>
+    [RelayCommand]
+    private void RestoreBackup()
+    {
+        var result = _restoreBackup.Execute(RestoreBackupPath.Trim());
+        StatusMessage = result.Message;
+        if (result.Succeeded) OnBackupRestored();
+    }
 }

@@ -1,12 +1,14 @@
 /*
  * The base shell's jobs as App starts it: the first-run diagnostics and the start-work step, the
  * trial and its navigation list, manual activation (request code, a token the test key pair issues
- * for it) read again at the next start, and the AI assistant and social post on the offline path,
- * locked until activation.
+ * for it) read again at the next start, the AI assistant and social post on the offline path,
+ * locked until activation, and the settings screen's backup and restore.
  */
 using System.Buffers.Text;
 using System.Text.Json;
+using FortuneKit.Application.Customers;
 using FortuneKit.Diagnostics;
+using FortuneKit.Domain;
 using FortuneKit.Licensing;
 using Microsoft.Extensions.DependencyInjection;
 using WesternAstroPro.Desktop;
@@ -116,5 +118,30 @@ public sealed class ShellLicenceTests : IDisposable
         Assert.Contains("太陽:", shell.SocialPostDraftText);
         Assert.EndsWith("#西洋占星術 #ホロスコープ #占い", shell.SocialPostDraftText);
         Assert.DoesNotContain(name.Split(' ', '\u3000')[0], shell.SocialPostDraftText);
+    }
+
+    [Fact]
+    public async Task BackupFromTheSettingsBringsTheCustomersBackOnRestore()
+    {
+        var shell = _app.Shell();
+        var create = _app.Provider.GetRequiredService<CreateCustomerUseCase>();
+        var kept = await create.ExecuteAsync(new CreateCustomerRequest("山田 一郎", "やまだ いちろう", new DateOnly(1980, 1, 2), null, Gender.Male, "", ""));
+        await create.ExecuteAsync(new CreateCustomerRequest("山田 花子", "やまだ はなこ", new DateOnly(1982, 3, 4), null, Gender.Female, "", ""));
+        var before = Directory.Exists(shell.BackupFolder) ? Directory.GetFiles(shell.BackupFolder) : [];
+        shell.CreateBackupCommand.Execute(null);
+        var backup = Assert.Single(Directory.GetFiles(shell.BackupFolder).Except(before));
+        try
+        {
+            await _app.Provider.GetRequiredService<DeleteCustomerUseCase>().ExecuteAsync(kept.CustomerId);
+            await create.ExecuteAsync(new CreateCustomerRequest("鈴木 次郎", "すずき じろう", new DateOnly(1990, 5, 6), null, Gender.Male, "", ""));
+
+            shell.RestoreBackupPath = backup;
+            shell.RestoreBackupCommand.Execute(null);
+            Assert.Equal(["山田 一郎", "山田 花子"], shell.Customers.Select(c => c.DisplayName).Order());
+        }
+        finally
+        {
+            File.Delete(backup);
+        }
     }
 }
