@@ -52,9 +52,6 @@ public sealed record NatalChart(
     /// </summary>
     public AstroPoint? Ascendant => Point("Asc");
     public AstroPoint? Midheaven => Point("MC");
-
-    public IReadOnlyDictionary<Element, int> ElementCounts => Balance.Elements;
-    public IReadOnlyDictionary<Modality, int> ModalityCounts => Balance.Modalities;
 }
 
 /// <summary>

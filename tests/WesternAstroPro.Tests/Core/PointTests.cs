@@ -67,7 +67,7 @@ public class PointTests
         Assert.Equal(10, chart.Shape!.AbovePlanets + chart.Shape.BelowPlanets);
         Assert.Equal(10, chart.Balance.Elements.Values.Sum());
         // Sun and Mercury in Capricorn, Saturn in Taurus.
-        Assert.Equal(3, chart.ElementCounts[Element.Earth]);
+        Assert.Equal(3, chart.Balance.Elements[Element.Earth]);
 
         // On the 15th of each month the Sun has just passed into the next sign: Capricorn in
         // January, Aquarius in February … Sagittarius in December.
