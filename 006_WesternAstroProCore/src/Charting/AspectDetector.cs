@@ -56,7 +56,7 @@ public static class AspectDetector
         (AspectType type, double exact, double maxOrb)? best = null;
         foreach (var type in candidates)
         {
-            if (!ExactAngles.TryGetValue(type, out var exact) || !orbs.TryGetValue(type, out var maxOrb)) continue;
+            var (exact, maxOrb) = (ExactAngles[type], orbs[type]);
             var orb = Math.Abs(separation - exact);
             if (orb <= maxOrb && (best is null || orb < Math.Abs(separation - best.Value.exact)))
                 best = (type, exact, maxOrb);

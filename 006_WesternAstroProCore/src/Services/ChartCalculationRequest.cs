@@ -31,4 +31,4 @@ public sealed record ProgressionRequest(DateOnly TargetDate);
 public sealed record SolarArcRequest(DateOnly TargetDate);
 
 /// <summary>移動先（リロケーション）の緯度・経度（東経が正）と地名。</summary>
-public sealed record RelocationRequest(double Latitude, double Longitude, string? LocationName = null);
+public sealed record RelocationRequest(double Latitude, double Longitude, string? LocationName);
