@@ -4,6 +4,7 @@
  * meaning) and the glossary's names. Keys are "first-second:aspect" in lower case, with the pair
  * in the order of Planets, so Find gives the same entry for either order of the two points.
  */
+using WesternAstroPro.Core.Charting;
 using WesternAstroPro.Core.Domain;
 
 namespace WesternAstroPro.Text.Library;
@@ -12,14 +13,12 @@ namespace WesternAstroPro.Text.Library;
 public static class AspectLibrary
 {
     /// <summary>The ten planets in pair order; the other planet libraries take their keys from here.</summary>
-    internal static readonly string[] Planets = { "Sun", "Moon", "Mercury", "Venus", "Mars", "Jupiter", "Saturn", "Uranus", "Neptune", "Pluto" };
-
-    private static readonly AspectType[] Majors = { AspectType.Conjunction, AspectType.Sextile, AspectType.Square, AspectType.Trine, AspectType.Opposition };
+    internal static readonly string[] Planets = Enum.GetNames<Planet>();
 
     private static readonly IReadOnlyList<PremiumReadingEntry> All =
         (from i in Enumerable.Range(0, Planets.Length)
          from j in Enumerable.Range(i + 1, Planets.Length - i - 1)
-         from type in Majors
+         from type in AspectDetector.MajorAspects
          select Entry(Planets[i], Planets[j], type)).ToList();
 
     public static IReadOnlyList<PremiumReadingEntry> Entries => All;
