@@ -125,7 +125,6 @@ public static class Astronomy
     /// </summary>
     public static AstroVector GeoVector(Body body, AstroTime time, Aberration aberration)
     {
-        if (body == Body.Moon) throw new ArgumentException("The Moon is given by EclipticGeoMoon.", nameof(body));
         double tau = 0, x = 0, y = 0, z = 0;
         for (int pass = 0; pass < 3; pass++)
         {

@@ -133,7 +133,7 @@ public sealed class TextSpanDescriptor
 
     public TextSpanDescriptor FontSize(float value) => Set(text.Style.FontSize(value));
     public TextSpanDescriptor FontColor(string color) => Set(text.Style.FontColor(color));
-    public TextSpanDescriptor LineHeight(float? factor) => Set(text.Style.LineHeight(factor));
+    public TextSpanDescriptor LineHeight(float factor) => Set(text.Style.LineHeight(factor));
     public TextSpanDescriptor SemiBold() => Set(text.Style with { Weight = 600 });
     public TextSpanDescriptor Bold() => Set(text.Style with { Weight = 700 });
     public TextSpanDescriptor Italic() => Set(text.Style with { Slanted = true });
@@ -164,7 +164,7 @@ public static class TextStyleExtensions
     public static TextStyle FontSize(this TextStyle style, float size) => style with { Size = size };
     public static TextStyle FontColor(this TextStyle style, string color) => style with { Color = color };
     /// <summary>Line height as a factor of the font size.</summary>
-    public static TextStyle LineHeight(this TextStyle style, float? factor) => style with { Height = factor };
+    public static TextStyle LineHeight(this TextStyle style, float factor) => style with { Height = factor };
 }
 
 public static class ContainerExtensions

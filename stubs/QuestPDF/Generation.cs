@@ -60,7 +60,7 @@ public static class GenerateExtensions
             var foreground = section.ForegroundSlot?.Layout(width, PageHeight - 2 * m) ?? Slice.Empty;
             var height = PageHeight - 2 * m - footer.H - (footer.H > 0 ? 8 : 0);
             var color = section.Color;
-            Element? content = section.ContentSlot ?? new Slot(section.Style);
+            Element? content = section.ContentSlot;
             var stalled = 0;
             while (content != null)
             {

@@ -21,7 +21,7 @@ public enum ImageCompressionQuality { High }
 
 public sealed class ImageGenerationSettings
 {
-    public int RasterDpi { get; set; } = 144;
+    public int RasterDpi { get; set; }
     public ImageFormat ImageFormat { get; set; }
     public ImageCompressionQuality ImageCompressionQuality { get; set; }
 }
