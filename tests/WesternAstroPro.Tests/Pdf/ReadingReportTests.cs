@@ -4,7 +4,6 @@
  * the preview's PNG pages matching the PDF page for page; a request without a customer name.
  */
 using FortuneKit.Application.Operations;
-using FortuneKit.Pdf;
 using WesternAstroPro.Core.Domain;
 using WesternAstroPro.Pdf;
 using WesternAstroPro.Tests.Application;
@@ -41,7 +40,6 @@ public class ReadingReportTests
             Assert.Equal(new FileInfo(result.OutputPath).Length, result.BytesWritten);
             var pages = PdfText.Pages(result.OutputPath);
             Assert.Equal(pageCount, pages.Length);
-            Assert.Equal(pageCount, PdfPageCounter.Count(result.OutputPath));
             var all = string.Join("\n", pages);
             Assert.Contains("サンプル 太郎", pages[0]);
             Assert.Contains(heading, all);

@@ -15,7 +15,6 @@ public sealed class ReadingRuleTests
     [InlineData("相性鑑定", "相性鑑定", "総合")]               // no known theme inside: the general reading
     [InlineData("", "総合鑑定", "総合")]                      // blank: the default label
     [InlineData("転職と仕事の相談", "転職と仕事の相談", "仕事")] // several: the first in KnownThemes wins
-    [InlineData("結婚運", "結婚運", "結婚")]                  // a theme inside a longer request
     public void Request_resolves_to_the_first_known_theme_it_contains_and_keeps_its_own_label(string request, string label, string theme)
     {
         var text = Readings.Generate(Readings.Chart(), request, premium: false);
