@@ -3,7 +3,7 @@
  * registered once per process, whichever thread asks first; files that do not exist are skipped,
  * and text in a family with no registered file is drawn with an installed Japanese font.
  */
-using QuestPDF.Drawing;
+using QuestPDF.Infrastructure;
 
 namespace FortuneKit.Pdf;
 
@@ -20,7 +20,7 @@ public static class PdfFonts
             {
                 var path = Path.GetFullPath(Path.Combine(directory, name));
                 if (Registered.Contains(familyName + "|" + path) || !File.Exists(path)) continue;
-                using (var stream = File.OpenRead(path)) FontManager.RegisterFontWithCustomName(familyName, stream);
+                using (var stream = File.OpenRead(path)) FontRegistry.Register(familyName, stream);
                 Registered.Add(familyName + "|" + path);
             }
         }

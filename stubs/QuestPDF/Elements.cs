@@ -10,7 +10,6 @@
  */
 using QuestPDF.Infrastructure;
 using SkiaSharp;
-using QuestPDF.Drawing;
 using Svg.Skia;
 using Svg.Skia.TypefaceProviders;
 
@@ -166,7 +165,7 @@ internal sealed class SvgImage(string markup, string? family) : Element, ITypefa
     private bool loaded;
 
     public SKTypeface FromFamilyName(string fontFamily, SKFontStyleWeight weight, SKFontStyleWidth width, SKFontStyleSlant slant)
-        => SKFontManager.Default.FontFamilies.Contains(fontFamily) ? null! : FontManager.Resolve(family, (int)weight, slant != SKFontStyleSlant.Upright);
+        => SKFontManager.Default.FontFamilies.Contains(fontFamily) ? null! : FontRegistry.Resolve(family, (int)weight, slant != SKFontStyleSlant.Upright);
 
     public override Slice? Layout(float w, float h)
     {

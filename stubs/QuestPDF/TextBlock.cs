@@ -7,7 +7,6 @@
  * lines across pages.
  */
 using System.Text;
-using QuestPDF.Drawing;
 using QuestPDF.Infrastructure;
 using SkiaSharp;
 
@@ -52,7 +51,7 @@ internal sealed class TextBlock(string text, TextStyle style) : Element
     private Lines Build(float w)
     {
         var fonts = new Dictionary<SKTypeface, SKFont>();
-        var primary = FontManager.Resolve(Style.Family, Style.Weight, Style.Slanted);
+        var primary = FontRegistry.Resolve(Style.Family, Style.Weight, Style.Slanted);
         SKFont FontFor(SKTypeface face)
         {
             if (!fonts.TryGetValue(face, out var font))
@@ -79,7 +78,7 @@ internal sealed class TextBlock(string text, TextStyle style) : Element
             var glyphs = paragraph.EnumerateRunes().Select(rune =>
             {
                 var s = rune.ToString();
-                var font = FontFor(FontManager.ForChar(main, rune.Value));
+                var font = FontFor(FontRegistry.ForChar(main, rune.Value));
                 return new Glyph(s, font, font.MeasureText(s), rune.Value == ' ', Rune.IsWhiteSpace(rune), rune.Value >= 0x2000);
             }).ToList();
 

@@ -1,6 +1,6 @@
 /*
  * Stand-in for QuestPDF (served, but not used here because of its licence): font registration and
- * look-up. RegisterFontWithCustomName files a font under a family name of the caller's choosing;
+ * look-up. Register files a font under a family name of the caller's choosing;
  * the weight comes from the font file. A family with no registered files falls back to an
  * installed font that has Japanese glyphs (a serif one first), and a character the chosen font
  * lacks is drawn with an installed font that has it. Bold and italic are synthesised when the
@@ -9,9 +9,9 @@
 using System.Collections.Concurrent;
 using SkiaSharp;
 
-namespace QuestPDF.Drawing;
+namespace QuestPDF.Infrastructure;
 
-public static class FontManager
+public static class FontRegistry
 {
     private static readonly string[] Japanese = ["ja-JP"];
     private static readonly ConcurrentDictionary<string, List<SKTypeface>> Families = new(StringComparer.OrdinalIgnoreCase);
@@ -22,7 +22,7 @@ public static class FontManager
     private static readonly Lazy<SKTypeface> Fallback = new(() => Match("serif", 'あ') ?? Match(null, 'あ') ?? SKTypeface.Default);
 
     /// <summary>Registers the font in the stream under the given family name.</summary>
-    public static void RegisterFontWithCustomName(string fontName, Stream stream)
+    public static void Register(string fontName, Stream stream)
     {
         var typeface = SKTypeface.FromStream(stream) ?? throw new ArgumentException("The stream holds no readable font.", nameof(stream));
         var faces = Families.GetOrAdd(fontName, _ => []);
