@@ -82,19 +82,19 @@ public abstract partial class FortuneShellViewModelBase : ObservableObject
     /// <summary>プロフィールが読めないときの鑑定者プロフィール。</summary>
     protected abstract PractitionerProfile DefaultProfile { get; }
     /// <summary>未認証のまま体験版として使えるか（false なら未認証はロック）。</summary>
-    protected virtual bool AllowTrialUsage => false;
-    protected virtual bool IsAiEnabledForUser => IsActivated;
+    protected abstract bool AllowTrialUsage { get; }
+    protected abstract bool IsAiEnabledForUser { get; }
     protected abstract IReadOnlyList<string> SocialPostHashtagSeeds { get; }
-    protected virtual IReadOnlyList<string>? SocialPostForbiddenTerms => null;
+    protected abstract IReadOnlyList<string>? SocialPostForbiddenTerms { get; }
     protected abstract void NavigateToActivation();
     protected abstract void NavigateToDashboard();
     protected abstract void NavigateToDiagnostics();
     protected abstract string BuildAssistantSystemPrompt(string question);
     protected abstract string? BuildSocialPostTopicSummary();
-    protected virtual void OnActivationStateChanged() { }
-    protected virtual void OnDesignThemeChanged() { }
+    protected abstract void OnActivationStateChanged();
+    protected abstract void OnDesignThemeChanged();
     /// <summary>復元でデータが入れ替わった後に、画面の一覧を読み直す。</summary>
-    protected virtual void OnBackupRestored() { }
+    protected abstract void OnBackupRestored();
 
     // ---------- Licence, trial and lock ----------
 
