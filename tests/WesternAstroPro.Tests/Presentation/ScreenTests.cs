@@ -39,6 +39,8 @@ public sealed partial class ScreenTests
     {
         using var app = new ShellComposition();
         var shell = Intake(app, activate: false);
+        Assert.Equal("鑑定入力・鑑定実行", shell.CurrentScreenTitle);
+        Assert.Same(shell.LastChart, shell.Presenter!.Chart);
 
         shell.SelectedPrefecture = "大阪府";
         Assert.Equal(["大阪市"], shell.CityOptions);
