@@ -1,6 +1,6 @@
 /*
  * The gender a customer or reading subject gives. Unknown is the default and stands for "not
- * given"; the callers that once said NotSet or Unspecified mean the same value.
+ * given".
  */
 namespace FortuneKit.Domain;
 
