@@ -1,9 +1,9 @@
 /*
  * Offline licence tokens. A token is "payload.signature": the payload is the base64url (no padding)
- * of a camelCase JSON object {licenseKey, machineHashes, reason, issuedAt}, and the signature is
- * ECDSA P-256 over SHA-256 of the payload text, IEEE P1363 form, also base64url. An empty
- * machineHashes list means the token is valid on any PC. Only the seller, who holds the private
- * key, issues tokens (LicenseCli); the app verifies them with the embedded public key.
+ * of a camelCase JSON object {licenseKey, machineHashes, reason}, and the signature is ECDSA P-256
+ * over SHA-256 of the payload text, IEEE P1363 form, also base64url. An empty machineHashes list
+ * means the token is valid on any PC. Only the seller, who holds the private key, issues tokens
+ * (LicenseCli); the app verifies them with the embedded public key.
  */
 using System.Buffers.Text;
 using System.Security.Cryptography;
@@ -14,7 +14,7 @@ using System.Text.Json.Serialization;
 namespace FortuneKit.Licensing;
 
 /// <summary>署名済みライセンストークン（Compact が顧客へ渡す認証キー）。</summary>
-public sealed record LicenseToken(string LicenseKey, IReadOnlyList<string> MachineHashes, string Reason, DateTimeOffset IssuedAt)
+public sealed record LicenseToken(string LicenseKey, IReadOnlyList<string> MachineHashes, string Reason)
 {
     [JsonIgnore]
     public string Compact { get; init; } = "";
@@ -35,7 +35,7 @@ public sealed class LicenseService : ILicenseService
 
     public LicenseToken IssueToken(string licenseKey, IEnumerable<string> machineHashes, ECDsa signingKey, string reason)
     {
-        var token = new LicenseToken(licenseKey, machineHashes.ToArray(), reason, DateTimeOffset.UtcNow);
+        var token = new LicenseToken(licenseKey, machineHashes.ToArray(), reason);
         var payload = Base64Url.EncodeToString(JsonSerializer.SerializeToUtf8Bytes(token, Json));
         var signature = signingKey.SignData(Encoding.ASCII.GetBytes(payload), HashAlgorithmName.SHA256);
         return token with { Compact = payload + "." + Base64Url.EncodeToString(signature) };
