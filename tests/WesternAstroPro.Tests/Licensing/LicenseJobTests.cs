@@ -76,8 +76,9 @@ public sealed class LicenseJobTests : IDisposable
 
         Assert.False(status.IsActivated);
         Assert.Contains("体験版", status.Detail);
-        Assert.True(TrialInputPolicy.IsAllowed(TrialInputPolicy.WindowStart));
-        Assert.False(TrialInputPolicy.IsAllowed(TrialInputPolicy.WindowEnd.AddDays(1)));
+        // Both ends of the window are allowed, the days beyond them are not.
+        Assert.True(TrialInputPolicy.IsAllowed(TrialInputPolicy.WindowStart) && TrialInputPolicy.IsAllowed(TrialInputPolicy.WindowEnd));
+        Assert.False(TrialInputPolicy.IsAllowed(TrialInputPolicy.WindowStart.AddDays(-1)) || TrialInputPolicy.IsAllowed(TrialInputPolicy.WindowEnd.AddDays(1)));
         Assert.Contains(TrialInputPolicy.WindowEnd.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), TrialInputPolicy.OutOfRangeMessage);
     }
 }

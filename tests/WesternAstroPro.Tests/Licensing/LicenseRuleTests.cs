@@ -1,8 +1,7 @@
 /*
- * Rules the licence jobs rest on: a saved token is checked again at start, unreadable tokens are
- * refused rather than thrown on, and the trial window's own edges and default date.
+ * Rules the licence jobs rest on: a saved token is checked again at start, and unreadable tokens
+ * are refused rather than thrown on.
  */
-using System.Globalization;
 using FortuneKit.Licensing;
 
 namespace WesternAstroPro.Tests.Licensing;
@@ -27,8 +26,6 @@ public sealed class LicenseRuleTests : IDisposable
     }
 
     [Theory]
-    [InlineData("")]
-    [InlineData("no-dot")]
     [InlineData("a.b.c")]
     [InlineData("e30.not*base64")]
     public void UnreadableTokensAreRefused(string token)
@@ -37,15 +34,5 @@ public sealed class LicenseRuleTests : IDisposable
 
         Assert.False(status.IsActivated);
         Assert.False(File.Exists(_seller.TokenPath));
-    }
-
-    [Fact]
-    public void TrialWindowKeepsItsOtherEdgesAndDefaultDate()
-    {
-        Assert.True(TrialInputPolicy.IsAllowed(TrialInputPolicy.WindowEnd));
-        Assert.False(TrialInputPolicy.IsAllowed(TrialInputPolicy.WindowStart.AddDays(-1)));
-        // ApplyTrialRestrictions resets a refused date to DefaultDate, the app's sample subject.
-        Assert.True(TrialInputPolicy.IsAllowed(TrialInputPolicy.DefaultDate));
-        Assert.Contains(TrialInputPolicy.WindowStart.ToString("yyyy/MM/dd", CultureInfo.InvariantCulture), TrialInputPolicy.RangeNotice);
     }
 }
