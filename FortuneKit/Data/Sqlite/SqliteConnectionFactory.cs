@@ -24,10 +24,7 @@ public sealed class SqliteConnectionFactory : ISqliteConnectionFactory
     public SqliteConnectionFactory(SqliteDataOptions options)
     {
         _databasePath = Path.GetFullPath(options.DatabasePath);
-        var builder = new SqliteConnectionStringBuilder { DataSource = _databasePath, ForeignKeys = true };
-        if (!string.IsNullOrEmpty(options.Key))
-            builder.Password = options.Key;
-        _connectionString = builder.ToString();
+        _connectionString = new SqliteConnectionStringBuilder { DataSource = _databasePath, ForeignKeys = true, Password = options.Key }.ToString();
     }
 
     public async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken = default)
