@@ -6,34 +6,9 @@
  * so that saving a note never overwrites notes it could not read. Each save rewrites the whole
  * file, creating its folder.
  */
-using System.Text.Json;
+using FortuneKit.Application;
 
 namespace WesternAstroPro.Application.Operations;
-
-internal static class JsonFile
-{
-    private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web) { WriteIndented = true };
-
-    public static T? Read<T>(string path) => File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path), Options) : default;
-
-    public static T ReadOr<T>(string path, T defaults)
-    {
-        try
-        {
-            return Read<T>(path) ?? defaults;
-        }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-        {
-            return defaults;
-        }
-    }
-
-    public static void Write<T>(string path, T value)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllText(path, JsonSerializer.Serialize(value, Options));
-    }
-}
 
 /// <summary>鑑定書レイアウト設定の保存先。</summary>
 public sealed class JsonReportLayoutStore(string path) : IReportLayoutStore

@@ -3,8 +3,6 @@
  * folder). A missing, unreadable or corrupt file reads as the product's default profile; saving
  * rewrites the whole file, creating its folder.
  */
-using System.Text.Json;
-
 namespace FortuneKit.Application.Operations;
 
 /// <summary>鑑定者プロフィールの保存先。</summary>
@@ -18,21 +16,7 @@ public interface IPractitionerProfileStore
 /// <summary>鑑定者プロフィールを JSON ファイルに保存する。</summary>
 public sealed class JsonPractitionerProfileStore(string path, PractitionerProfile defaults) : IPractitionerProfileStore
 {
-    public PractitionerProfile Load()
-    {
-        try
-        {
-            return File.Exists(path) ? JsonSerializer.Deserialize<PractitionerProfile>(File.ReadAllText(path)) ?? defaults : defaults;
-        }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-        {
-            return defaults;
-        }
-    }
+    public PractitionerProfile Load() => JsonFile.ReadOr(path, defaults);
 
-    public void Save(PractitionerProfile profile)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllText(path, JsonSerializer.Serialize(profile, new JsonSerializerOptions { WriteIndented = true }));
-    }
+    public void Save(PractitionerProfile profile) => JsonFile.Write(path, profile);
 }

@@ -3,8 +3,6 @@
  * unreadable or corrupt file reads as the defaults: no last PDF folder, no asking each time and
  * the first run not yet completed. Each change rewrites the whole file, creating its folder.
  */
-using System.Text.Json;
-
 namespace FortuneKit.Application.Startup;
 
 /// <summary>アプリ状態を JSON ファイルに保存する。</summary>
@@ -30,14 +28,7 @@ public sealed class JsonAppStateStore(string path) : IAppStateStore
     {
         lock (_gate)
         {
-            try
-            {
-                return File.Exists(path) ? JsonSerializer.Deserialize<AppState>(File.ReadAllText(path)) ?? new AppState() : new AppState();
-            }
-            catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-            {
-                return new AppState();
-            }
+            return JsonFile.ReadOr(path, new AppState());
         }
     }
 
@@ -45,14 +36,7 @@ public sealed class JsonAppStateStore(string path) : IAppStateStore
     {
         lock (_gate)
         {
-            var state = change(Load());
-            var folder = Path.GetDirectoryName(Path.GetFullPath(path));
-            if (!string.IsNullOrEmpty(folder))
-            {
-                Directory.CreateDirectory(folder);
-            }
-
-            File.WriteAllText(path, JsonSerializer.Serialize(state, new JsonSerializerOptions { WriteIndented = true }));
+            JsonFile.Write(path, change(Load()));
         }
     }
 }
