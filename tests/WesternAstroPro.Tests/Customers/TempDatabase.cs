@@ -18,13 +18,12 @@ internal sealed class TempDatabase : IDisposable
     public TempDatabase()
     {
         Options = new SqliteDataOptions(Path.Combine(_folder, "Data", "western-astro-pro.db"), Key);
-        Connections = new SqliteConnectionFactory(Options);
-        Customers = new SqliteCustomerRepository(Connections);
-        Practice = new SqlitePracticeRepository(Connections);
+        var connections = new SqliteConnectionFactory(Options);
+        Customers = new SqliteCustomerRepository(connections);
+        Practice = new SqlitePracticeRepository(connections);
     }
 
     public SqliteDataOptions Options { get; }
-    public SqliteConnectionFactory Connections { get; }
     public SqliteCustomerRepository Customers { get; }
     public SqlitePracticeRepository Practice { get; }
 
