@@ -12,7 +12,7 @@ namespace FortuneKit.Application.Customers;
 /// <summary>顧客検索条件。Text が空なら全件（新しい順）。氏名・かなの部分一致。</summary>
 public sealed record CustomerSearchQuery(string Text, int Limit, int Offset);
 
-/// <summary>顧客登録（更新）内容。</summary>
+/// <summary>顧客登録内容。</summary>
 public sealed record CreateCustomerRequest(string DisplayName, string Kana, DateOnly BirthDate, TimeOnly? BirthTime, Gender Gender, string Contact, string Memo);
 
 /// <summary>顧客。</summary>
@@ -30,7 +30,6 @@ public interface ICustomerRepository
     Task InitializeAsync(CancellationToken cancellationToken);
     Task<IReadOnlyList<CustomerDto>> SearchAsync(CustomerSearchQuery query, CancellationToken cancellationToken);
     Task<CustomerDto> CreateAsync(CreateCustomerRequest request, CancellationToken cancellationToken);
-    Task UpdateAsync(string customerId, CreateCustomerRequest request, CancellationToken cancellationToken);
     /// <summary>Deletes the customer together with the customer's reading sessions.</summary>
     Task DeleteAsync(string customerId, CancellationToken cancellationToken);
     Task<ReadingSessionDto> CreateSessionAsync(CreateReadingSessionRequest request, CancellationToken cancellationToken);

@@ -1,7 +1,8 @@
 /*
  * The customer book's use cases as the shell and the command-line modes call them: each hands
  * its request to ICustomerRepository. InitializeCustomerStore creates the tables and may run any
- * number of times; DeleteCustomer also deletes the customer's reading sessions.
+ * number of times; DeleteCustomer also deletes the customer's reading sessions. The app registers
+ * UpdateCustomer, but no screen or mode edits a stored customer, so it holds nothing.
  */
 namespace FortuneKit.Application.Customers;
 
@@ -32,13 +33,7 @@ public sealed class CreateCustomerUseCase
 }
 
 /// <summary>顧客情報の更新。</summary>
-public sealed class UpdateCustomerUseCase
-{
-    private readonly ICustomerRepository _repository;
-    public UpdateCustomerUseCase(ICustomerRepository repository) => _repository = repository;
-    public Task ExecuteAsync(string customerId, CreateCustomerRequest request, CancellationToken cancellationToken = default)
-        => _repository.UpdateAsync(customerId, request, cancellationToken);
-}
+public sealed class UpdateCustomerUseCase;
 
 /// <summary>顧客削除（鑑定履歴も削除）。</summary>
 public sealed class DeleteCustomerUseCase

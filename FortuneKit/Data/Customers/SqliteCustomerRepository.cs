@@ -75,19 +75,13 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
         await connection.Command("""
             INSERT INTO customers (customer_id, display_name, kana, birth_date, birth_time, gender, contact, memo, created_at)
             VALUES ($id, $name, $kana, $date, $time, $gender, $contact, $memo, $now)
-            """, [("$id", customerId), .. CustomerValues(request), ("$now", Now())]).ExecuteNonQueryAsync(cancellationToken);
+            """,
+            ("$id", customerId), ("$name", request.DisplayName), ("$kana", request.Kana),
+            ("$date", request.BirthDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
+            ("$time", request.BirthTime?.ToString("HH:mm:ss", CultureInfo.InvariantCulture)), ("$gender", (int)request.Gender),
+            ("$contact", request.Contact), ("$memo", request.Memo), ("$now", Format(DateTimeOffset.UtcNow))).ExecuteNonQueryAsync(cancellationToken);
         return new CustomerDto(customerId, request.DisplayName, request.Kana, request.BirthDate, request.BirthTime,
             request.Gender, request.Contact, request.Memo, "");
-    }
-
-    public async Task UpdateAsync(string customerId, CreateCustomerRequest request, CancellationToken cancellationToken)
-    {
-        await using var connection = await _connections.OpenAsync(cancellationToken);
-        await connection.Command("""
-            UPDATE customers SET display_name = $name, kana = $kana, birth_date = $date, birth_time = $time,
-                gender = $gender, contact = $contact, memo = $memo
-            WHERE customer_id = $id
-            """, [("$id", customerId), .. CustomerValues(request)]).ExecuteNonQueryAsync(cancellationToken);
     }
 
     public async Task DeleteAsync(string customerId, CancellationToken cancellationToken)
@@ -129,15 +123,6 @@ public sealed class SqliteCustomerRepository : ICustomerRepository
 
         return sessions;
     }
-
-    private static (string, object?)[] CustomerValues(CreateCustomerRequest r) =>
-    [
-        ("$name", r.DisplayName), ("$kana", r.Kana), ("$date", r.BirthDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)),
-        ("$time", r.BirthTime?.ToString("HH:mm:ss", CultureInfo.InvariantCulture)), ("$gender", (int)r.Gender),
-        ("$contact", r.Contact), ("$memo", r.Memo),
-    ];
-
-    private static string Now() => Format(DateTimeOffset.UtcNow);
 
     private static string Format(DateTimeOffset value) => value.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
 }
