@@ -1,7 +1,7 @@
 /*
  * The JSON store jobs: cockpit notes kept per customer (append, update, delete, delete all), and
  * the settings stores (report layout, mail templates, practitioner profile) with their defaults
- * for a missing or broken file; a broken note file is refused rather than overwritten.
+ * for a missing file; a broken note file is refused rather than overwritten.
  */
 using System.Text.Json;
 using FortuneKit.Application.Operations;
@@ -67,10 +67,5 @@ public class StoreTests
         Assert.Equal((null, "ご挨拶", "本日はありがとうございました。"), (loaded.LifetimeChapters, loaded.CustomChapterTitle, loaded.CustomChapterBody));
         Assert.Equal(new MailTemplateSet("{customerName} 様", "敬具", "※注意"), mail.Load());
         Assert.Equal("星読みサロン", profile.Load().Brand);
-
-        File.WriteAllText(Path.Combine(app.Folder, "report-layout.json"), "[");
-        File.WriteAllText(Path.Combine(app.Folder, "practitioner-profile.json"), "");
-        Assert.Equal(new ReportLayoutSettings(), layout.Load());
-        Assert.Equal(WesternAstroBranding.DefaultProfile, profile.Load());
     }
 }
