@@ -245,7 +245,7 @@ public sealed class WesternAstroPdfReportExporter : IReadingReportExporter, IRea
                 new[] { "アスペクト", "メジャーアスペクト", "オーブ" })),
             new("narrative", container => PdfReportComponents.AddReadingNarrativePages(container, ctx, request.ReadingText, "鑑定本文", "出生図が描く、性質・才能・人生のテーマのすべて", null)),
             new("transits", container => PdfReportComponents.AddGroupTablePage(container, ctx, "トランジット（運行）", "現在の天体運行が出生図に与える影響", lines,
-                new[] { "トランジット", "運行", "年運", "プログレス" })),
+                new[] { "トランジット", "運行", "年運", "プログレス", "運勢" })),
             new("day-calendar", container => AddDayCalendarPage(container, request, ctx)),
             new("transit-strength", container => AddTransitStrengthGraphPage(container, request, ctx)),
             new("transit-guide", container => AddTransitCompleteGuidePage(container, request, ctx)),
@@ -522,7 +522,7 @@ public sealed class WesternAstroPdfReportExporter : IReadingReportExporter, IRea
             AddCoverPage(container, request, ctx, "年運レポート");
             AddBasicInfoPage(container, request, ctx);
             PdfReportComponents.AddGroupTablePage(container, ctx, "トランジット（運行）", "今期の天体運行と出生図への影響", lines,
-                new[] { "トランジット", "運行", "年運" });
+                new[] { "トランジット", "運行", "年運", "運勢" });
             PdfReportComponents.AddGroupTablePage(container, ctx, "プログレス（進行図）", "一日一年法による進行天体の動き", lines,
                 new[] { "プログレス", "進行図", "ソーラーアーク" });
             var annualText = StripDeepDiveSections(request.ReadingText);

@@ -7,6 +7,7 @@ using FortuneKit.Application.Customers;
 using FortuneKit.Application.Startup;
 using FortuneKit.Pdf;
 using Microsoft.Extensions.DependencyInjection;
+using WesternAstroPro.Core.Domain;
 using WesternAstroPro.Presentation.Models;
 using WesternAstroPro.Presentation.ViewModels;
 using WesternAstroPro.Tests.Pdf;
@@ -120,6 +121,11 @@ public sealed partial class ScreenTests
             files.Select(f => Path.GetFileNameWithoutExtension(f).Split('_')[^1]).Order());
         var lifetime = string.Join("", PdfText.Pages(files.Single(f => f.EndsWith("一生鑑定書.pdf"))));
         Assert.Contains("10年ブロック年表", lifetime);
+        // The reading's forecast rows fill the annual report's transit table.
+        var annual = string.Join("", PdfText.Pages(files.Single(f => f.EndsWith("年運レポート.pdf"))));
+        var month = shell.LastChart!.Forecast!.Entries[0];
+        Assert.Contains($"{month.Date:yyyy/MM}", annual);
+        Assert.Contains(WesternAstroGlossary.PointJa(month.TransitPoint) + " " + WesternAstroGlossary.AspectJa(month.Aspect), annual);
 
         await shell.RefreshPreviewCommand.ExecuteAsync("summary");
         Assert.Equal(PdfPageCounter.Count(files.Single(f => f.EndsWith("要約版鑑定書.pdf"))), shell.PreviewPages.Count);
