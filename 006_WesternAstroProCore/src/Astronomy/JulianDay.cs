@@ -76,8 +76,10 @@ public static class JulianDay
         int year = (int)(month > 2 ? c - 4716.0 : c - 4715.0);
 
         // The date is built at midnight and the fraction added as days, so f = 0.25 gives 06:00
-        // UTC.
-        var date = new DateTime(year, month, dayOfMonth, 0, 0, 0, DateTimeKind.Utc);
+        // UTC. Below JD 2299161 it is a Julian-calendar date, which JulianCalendar turns into
+        // DateTime's own (proleptic Gregorian) day.
+        System.Globalization.Calendar calendar = z < 2299161.0 ? new System.Globalization.JulianCalendar() : new System.Globalization.GregorianCalendar();
+        var date = new DateTime(year, month, dayOfMonth, 0, 0, 0, 0, calendar, DateTimeKind.Utc);
         return new DateTimeOffset(date.AddDays(timeFraction));
     }
 }

@@ -91,11 +91,14 @@ public static class ChartShapeCalculator
         // maxGap of at least 240, so it must be tested before bowl and bucket. The example span of
         // 110 lands here.
         if (span <= 120) return ("バンドル（集中型）", "全天体が約120°以内に密集。関心が一点に集中しやすい配置（目安）。");
-        if (maxGap >= 180)
+        // A lone planet (the handle) opposite the group splits the empty half into two gaps under
+        // 180; together they still leave the other planets within one half.
+        bool handle = Enumerable.Range(0, gaps.Count).Any(i => gaps[i] >= 60 && gaps[(i + 1) % gaps.Count] >= 60 && gaps[i] + gaps[(i + 1) % gaps.Count] >= 180);
+        if (maxGap >= 180 || handle)
         {
             // Both of the two largest empty arcs are wide (at least 180 and 120), so at most 60
-            // degrees remain for the other gaps.
-            if (secondGap >= 120) return ("バケット（取手型）", "天体群が半球に集まり、対岸に1点（取手）が出る。取手の天体が突破口になりやすい（目安）。");
+            // degrees remain for the other gaps; or the handle splits the empty half.
+            if (secondGap >= 120 || maxGap < 180) return ("バケット（取手型）", "天体群が半球に集まり、対岸に1点（取手）が出る。取手の天体が突破口になりやすい（目安）。");
             return ("ボウル（半球集中型）", "全天体が約180°内の半球に。経験の偏りと充実感が出やすい（目安）。");
         }
         // From here on the largest gap is below 180; between 110 and 180 the chart counts as

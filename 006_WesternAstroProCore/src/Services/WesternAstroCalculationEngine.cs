@@ -55,6 +55,8 @@ public sealed class WesternAstroCalculationEngine : IWesternAstroCalculationEngi
             throw new ArgumentException("出生地のタイムゾーン（TimeZoneId）が必要です。");
         if (birth.Latitude is null || birth.Longitude is null)
             throw new ArgumentException("出生地の緯度・経度が必要です。");
+        if (request.PartnerBirth is { } pb && (string.IsNullOrWhiteSpace(pb.TimeZoneId) || pb.Latitude is null || pb.Longitude is null))
+            throw new ArgumentException("相性相手の出生地のタイムゾーン・緯度・経度が必要です。");
 
         // The chart is still computed when the time is unknown, at local noon as set in
         // ComputeChartParts, so the angles, houses and Moon are only approximate.

@@ -65,6 +65,9 @@ public class PointTests
         Assert.Equal(0, chart.Dignities.First(d => d.Point == "Sun").Score);
         Assert.Equal(10, chart.Dignities.Count);
         Assert.Equal(10, chart.Shape!.AbovePlanets + chart.Shape.BelowPlanets);
+        // Nine planets within 160° and the tenth opposite them make a bucket.
+        var bucket = new[] { 0, 20, 40, 60, 80, 100, 120, 140, 160, 260 }.Select((lon, i) => new AstroPoint(((Planet)i).ToString(), lon, (ZodiacSign)(lon / 30), lon % 30)).ToList();
+        Assert.Equal("バケット（取手型）", ChartShapeCalculator.Calculate(bucket).Pattern);
         Assert.Equal(10, chart.Balance.Elements.Values.Sum());
         // Sun and Mercury in Capricorn, Saturn in Taurus.
         Assert.Equal(3, chart.Balance.Elements[Element.Earth]);

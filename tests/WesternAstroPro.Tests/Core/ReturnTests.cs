@@ -33,6 +33,10 @@ public class ReturnTests
         Assert.Equal(chart.Moon!.Longitude, lunar.Points.First(p => p.Key == "Moon").Longitude, 3);
         Assert.Equal(("ロンドン", TimeSpan.Zero), (lunar.LocationName, lunar.ReturnLocal.Offset));
         Assert.NotEqual(solar.Houses[0].Longitude, lunar.Houses[0].Longitude);
+
+        // Before the 1582 reform the return still falls on the birthday as DateTime counts it.
+        var early = Charts.Calculate(Charts.Birth(1550, 6, 15, 12, 0), with: r => r with { SolarReturn = new SolarReturnRequest(1560) });
+        Assert.InRange(early.SolarReturn!.ReturnUtc, new DateTimeOffset(1560, 6, 14, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(1560, 6, 16, 0, 0, 0, TimeSpan.Zero));
     }
 
     [Fact]
