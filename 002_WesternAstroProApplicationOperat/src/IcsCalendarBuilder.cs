@@ -52,10 +52,10 @@ public static class IcsCalendarBuilder
             // DTSTAMP comes from the current UTC clock, so two builds of the same data differ on
             // this line.
             AppendLine(sb, $"DTSTAMP:{DateTime.UtcNow:yyyyMMdd'T'HHmmss'Z'}");
-            AppendLine(sb, $"DTSTART:{FormatLocal(a.ScheduledAt)}");
+            AppendLine(sb, $"DTSTART:{FormatUtc(a.ScheduledAt)}");
             // Every event lasts a fixed 60 minutes, because no end time is read from the
             // appointment.
-            AppendLine(sb, $"DTEND:{FormatLocal(a.ScheduledAt.AddMinutes(DefaultDurationMinutes))}");
+            AppendLine(sb, $"DTEND:{FormatUtc(a.ScheduledAt.AddMinutes(DefaultDurationMinutes))}");
             // Trim removes the joining space when the name or theme is empty, and a null name
             // concatenates as empty, leaving the theme alone.
             AppendLine(sb, $"SUMMARY:{EscapeIcsText((a.CustomerName + " " + a.Theme).Trim())}");
@@ -73,8 +73,8 @@ public static class IcsCalendarBuilder
         return new BuildResult(sb.ToString(), filtered.Count);
     }
 
-    private static string FormatLocal(DateTimeOffset dt)
-        => dt.ToString("yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture);
+    private static string FormatUtc(DateTimeOffset dt)
+        => dt.UtcDateTime.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Lines end in CRLF, as RFC 5545 requires.

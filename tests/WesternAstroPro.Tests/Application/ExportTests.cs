@@ -84,7 +84,7 @@ public class ExportTests
         Assert.StartsWith("BEGIN:VCALENDAR\r\nVERSION:2.0\r\n", ics);
         Assert.EndsWith("END:VCALENDAR\r\n", ics);
         Assert.Equal(["UID:A1@westernastropro", "UID:A2@westernastropro"], Regex.Matches(ics, "UID:[^\r]*").Select(m => m.Value));
-        Assert.Contains("DTSTART:20250310T180000\r\nDTEND:20250310T190000\r\nSUMMARY:山田 太郎 仕事\r\nEND:VEVENT", ics);
+        Assert.Contains("DTSTART:20250310T090000Z\r\nDTEND:20250310T100000Z\r\nSUMMARY:山田 太郎 仕事\r\nEND:VEVENT", ics);
         Assert.Contains("SUMMARY:佐藤 花子 恋愛\r\nDESCRIPTION:初回\\; 30分延長可\r\n", ics);
         Assert.Contains("2 件", result.Message);
     }
