@@ -46,7 +46,9 @@ public static class ChartSvgBuilder
         // the left edge instead.
         var asc = chart.Ascendant?.Longitude ?? 0d;
         var sb = new StringBuilder();
-        sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(440)} {F(440)}' font-family='serif'>");
+        // The ASC and MC labels sit at radius 220, on the canvas edge, so the view box reaches 20
+        // past it on every side.
+        sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='{F(-20)} {F(-20)} {F(480)} {F(480)}' font-family='serif'>");
 
         // 同心円グリッド
         sb.Append($"<circle cx='{F(cx)}' cy='{F(cy)}' r='{F(210)}' fill='#FFFFFF' stroke='{Ink}' stroke-width='1.5'/>");

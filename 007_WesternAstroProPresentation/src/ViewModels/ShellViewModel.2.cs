@@ -274,14 +274,15 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             var newKey = MakeReadingSubjectKey(request);
             // With key K1 stored, editing only the minutes produces K2 ≠ K1 and the editor is
             // replaced; recomputing an unchanged subject keeps K1 and the user's edits survive.
-            if (string.IsNullOrEmpty(ReadingEditorText) || newKey != _readingSubjectKey)
+            var subjectChanged = newKey != _readingSubjectKey;
+            if (string.IsNullOrEmpty(ReadingEditorText) || subjectChanged)
             {
                 ReadingEditorText = ApplyTrialTextCap(result.ReadingText);
             }
             _readingSubjectKey = newKey;
-            // Existing comparison rows are kept, so they change only on an explicit reading or
-            // when none have been built yet.
-            if (RuleSetComparisonRows.Count == 0)
+            // Existing comparison rows are kept for the same subject, so they change only on an
+            // explicit reading, a new subject, or when none have been built yet.
+            if (RuleSetComparisonRows.Count == 0 || subjectChanged)
             {
                 RebuildRuleSetComparison(request);
             }

@@ -511,6 +511,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         Customers.Insert(0, customer);
         GroupMembers.Insert(0, new SelectableMember(customer));
         SelectedCustomer = customer;
+        RefreshCustomerAlerts();
         if (persisted)
             StatusMessage = $"顧客「{request.DisplayName}」を登録しました。";
     }

@@ -165,6 +165,7 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         if (SelectedYear == 0)
         {
             SelectedYearNote = null;
+            OnPropertyChanged(nameof(HasSelectedYearNote));
             return;
         }
 

@@ -127,6 +127,12 @@ public sealed partial class ScreenTests
         Assert.Contains($"{month.Date:yyyy/MM}", annual);
         Assert.Contains(WesternAstroGlossary.PointJa(month.TransitPoint) + " " + WesternAstroGlossary.AspectJa(month.Aspect), annual);
 
+        // The wheel's ASC label, centred on the canvas edge, lies wholly inside the view box.
+        var wheel = ChartSvgBuilder.WheelSvg(shell.LastChart!);
+        var boxLeft = double.Parse(System.Text.RegularExpressions.Regex.Match(wheel, "viewBox='(-?[0-9.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
+        var ascX = double.Parse(System.Text.RegularExpressions.Regex.Match(wheel, "<text x='(-?[0-9.]+)'[^>]*>ASC<").Groups[1].Value, CultureInfo.InvariantCulture);
+        Assert.True(ascX - 15 >= boxLeft, $"ASC at {ascX}, view box from {boxLeft}");
+
         await shell.RefreshPreviewCommand.ExecuteAsync("summary");
         Assert.Equal(PdfPageCounter.Count(files.Single(f => f.EndsWith("要約版鑑定書.pdf"))), shell.PreviewPages.Count);
         Assert.StartsWith($"全{shell.PreviewPages.Count}ページ", shell.PreviewStatus);
