@@ -208,8 +208,9 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
             PdfReportComponents.ConfigurePage(page, ctx);
             page.Content().Column(column =>
             {
-                // Without a uniform step the subtitle is null, so the heading has no year range.
-                PdfReportComponents.AddHeading(column, ctx, "年別の一覧と、この方の型", suffix.Length == 0 ? null : $"{years[0]}〜{years[^1]}年{suffix}");
+                // Years whose gaps differ have no uniform step, so the subtitle is null and the
+                // heading has no year range; consecutive years have no suffix but keep the range.
+                PdfReportComponents.AddHeading(column, ctx, "年別の一覧と、この方の型", suffix.Length == 0 && years[^1] - years[0] != years.Count - 1 ? null : $"{years[0]}〜{years[^1]}年{suffix}");
                 // ShowEntire keeps the whole table on one page. If it cannot fit, GeneratePdf
                 // throws, and Export turns that into a failure result.
                 column.Item().PaddingTop(6).ShowEntire().Table(table =>
