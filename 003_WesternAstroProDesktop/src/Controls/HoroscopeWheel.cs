@@ -229,10 +229,12 @@ public sealed class HoroscopeWheel : FrameworkElement
         for (int i = 1; i < count; i++)
             if (sorted[i] - sorted[i - 1] < minSep) sorted[i] = sorted[i - 1] + minSep;
         // This checks the gap across the ascendant, from the last point back round to the first.
-        // When that gap is under minSep, the loop walks back from the end and moves an earlier
+        // When that gap is under minSep, the last point is pulled back to minSep before the first
+        // one's place a turn later, and the loop walks back from the end and moves an earlier
         // point to minSep before its successor wherever the gap between them is under minSep.
         if (count > 1 && sorted[0] + 360 - sorted[count - 1] < minSep)
         {
+            sorted[count - 1] = sorted[0] + 360 - minSep;
             for (int i = count - 1; i >= 1; i--)
                 if (sorted[i] - sorted[i - 1] < minSep) sorted[i - 1] = sorted[i] - minSep;
         }

@@ -239,7 +239,7 @@ public sealed class WesternAstroBoard : Control
     protected override Size MeasureOverride(Size constraint)
     {
         double width = double.IsInfinity(constraint.Width) ? 640 : constraint.Width;
-        var size = new Size(width, double.IsInfinity(constraint.Height) ? MinHeight : constraint.Height);
+        var size = new Size(width, constraint.Height);
         _root.Measure(size);
         // Reports the full width and grows past MinHeight when the stacked content is taller, so a
         // parent that offers infinite height gets the real content height.
