@@ -208,9 +208,8 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
             PdfReportComponents.ConfigurePage(page, ctx);
             page.Content().Column(column =>
             {
-                // Years whose gaps differ have no uniform step, so the subtitle is null and the
-                // heading has no year range; consecutive years have no suffix but keep the range.
-                PdfReportComponents.AddHeading(column, ctx, "年別の一覧と、この方の型", suffix.Length == 0 && years[^1] - years[0] != years.Count - 1 ? null : $"{years[0]}〜{years[^1]}年{suffix}");
+                // Without a uniform step the subtitle is null, so the heading has no year range.
+                PdfReportComponents.AddHeading(column, ctx, "年別の一覧と、この方の型", yearStep is null ? null : $"{years[0]}〜{years[^1]}年{suffix}");
                 // ShowEntire keeps the whole table on one page. If it cannot fit, GeneratePdf
                 // throws, and Export turns that into a failure result.
                 column.Item().PaddingTop(6).ShowEntire().Table(table =>
@@ -320,14 +319,14 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         {
             if (years[i] - years[i - 1] != step) return null;
         }
-        // A step of 1 returns null, so consecutive years get no heading note. For example, 2025,
-        // 2027, 2029 give 2, while 2025, 2026, 2028 give null because the gaps differ.
-        return step is > 1 ? step : null;
+        // For example, 2025, 2027, 2029 give 2, while 2025, 2026, 2028 give null because the gaps
+        // differ.
+        return step;
     }
 
     /// <summary>ヘッダーに出す「（N年刻み）」の補記。刻みがないときは空文字を返します。</summary>
     private static string HeadingSuffix(int? yearStep)
-        => yearStep is { } step ? $"（{step}年刻み）" : "";
+        => yearStep is > 1 ? $"（{yearStep}年刻み）" : "";
 
     /// <summary>
     /// These file names are looked up under resources/fonts in the application base directory when

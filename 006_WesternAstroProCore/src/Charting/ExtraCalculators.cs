@@ -93,7 +93,7 @@ public static class ChartShapeCalculator
         if (span <= 120) return ("バンドル（集中型）", "全天体が約120°以内に密集。関心が一点に集中しやすい配置（目安）。");
         // A lone planet (the handle) opposite the group splits the empty half into two gaps under
         // 180; together they still leave the other planets within one half.
-        bool handle = Enumerable.Range(0, gaps.Count).Any(i => gaps[i] >= 60 && gaps[(i + 1) % gaps.Count] >= 60 && gaps[i] + gaps[(i + 1) % gaps.Count] >= 180);
+        bool handle = gaps.Zip(gaps.Skip(1).Append(gaps[0])).Any(g => g.First >= 60 && g.Second >= 60 && g.First + g.Second >= 180);
         if (maxGap >= 180 || handle)
         {
             // Both of the two largest empty arcs are wide (at least 180 and 120), so at most 60

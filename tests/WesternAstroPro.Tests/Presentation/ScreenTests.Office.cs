@@ -3,6 +3,7 @@
  * trial cap, the reading text editor, the PDF report's preview and exports, and the practice book.
  */
 using System.Globalization;
+using System.Text.RegularExpressions;
 using FortuneKit.Application.Customers;
 using FortuneKit.Application.Startup;
 using FortuneKit.Pdf;
@@ -129,8 +130,8 @@ public sealed partial class ScreenTests
 
         // The wheel's ASC label, centred on the canvas edge, lies wholly inside the view box.
         var wheel = ChartSvgBuilder.WheelSvg(shell.LastChart!);
-        var boxLeft = double.Parse(System.Text.RegularExpressions.Regex.Match(wheel, "viewBox='(-?[0-9.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
-        var ascX = double.Parse(System.Text.RegularExpressions.Regex.Match(wheel, "<text x='(-?[0-9.]+)'[^>]*>ASC<").Groups[1].Value, CultureInfo.InvariantCulture);
+        var boxLeft = double.Parse(Regex.Match(wheel, "viewBox='(-?[0-9.]+)").Groups[1].Value, CultureInfo.InvariantCulture);
+        var ascX = double.Parse(Regex.Match(wheel, "<text x='(-?[0-9.]+)'[^>]*>ASC<").Groups[1].Value, CultureInfo.InvariantCulture);
         Assert.True(ascX - 15 >= boxLeft, $"ASC at {ascX}, view box from {boxLeft}");
 
         await shell.RefreshPreviewCommand.ExecuteAsync("summary");
