@@ -27,7 +27,7 @@ public class XamlBindingTests
     public void EveryBindingInTheDesktopMarkupResolvesOnItsDataType()
     {
         var root = Path.GetFullPath(Path.Combine(SourceDirectory(), "..", "..", ".."));
-        foreach (var part in new[] { "003_WesternAstroProDesktop", "FortuneKit.Wpf" })
+        foreach (var part in new[] { "WesternAstroPro.Desktop", "FortuneKit.Wpf" })
         {
             var shell = part == "FortuneKit.Wpf" ? typeof(FortuneShellViewModelBase) : typeof(ShellViewModel);
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root, part), "*.xaml", SearchOption.AllDirectories)
