@@ -95,14 +95,14 @@ public sealed class HoroscopeWheel : FrameworkElement
 
         var rZodiacOuter = outer;             // 星座帯の外縁（盤の外枠と一致）
         var rZodiacInner = outer * 0.85;      // 星座帯の内縁（目盛りの基点）
-        var rHouseRing = outer * 0.705;       // 惑星記号の中心
-        var rPlanetDash = outer * 0.785;      // 度数テキストの中心
-        var rPlanetSign = outer * 0.55;       // 室番号の中心
-        var rDegree = outer * 0.30;           // 内円（室の境界線の始点）
+        var rPlanetGlyph = outer * 0.705;     // 惑星記号の中心
+        var rDegreeText = outer * 0.785;      // 度数テキストの中心
+        var rHouseNumber = outer * 0.55;      // 室番号の中心
+        var rInnerCircle = outer * 0.30;      // 内円（室の境界線の始点）
         var rInnerBand = outer * 0.44;        // アスペクト線の端点
         dc.DrawEllipse(null, RingPen, new Point(cx, cy), rZodiacOuter, rZodiacOuter);
         dc.DrawEllipse(null, RingPen, new Point(cx, cy), rZodiacInner, rZodiacInner);
-        dc.DrawEllipse(null, ThinPen, new Point(cx, cy), rDegree, rDegree);
+        dc.DrawEllipse(null, ThinPen, new Point(cx, cy), rInnerCircle, rInnerCircle);
 
         // Without a chart, only the empty rings and a prompt are drawn.
         if (chart is null)
@@ -143,13 +143,13 @@ public sealed class HoroscopeWheel : FrameworkElement
             // Indices 0, 3, 6 and 9 are the cusps of houses 1, 4, 7 and 10, which get the heavier
             // pen.
             var isAngular = i is 0 or 3 or 6 or 9;
-            dc.DrawLine(isAngular ? AnglePen : ThinPen, Polar(cx, cy, rDegree, cusp, asc), Polar(cx, cy, rZodiacInner, cusp, asc));
+            dc.DrawLine(isAngular ? AnglePen : ThinPen, Polar(cx, cy, rInnerCircle, cusp, asc), Polar(cx, cy, rZodiacInner, cusp, asc));
             var next = chart.Houses[(i + 1) % 12].Longitude;
             // Span measures the arc forward through 0°, so the number lands mid-house even across
             // the wrap. Cusp 350 with next 20 gives a span of 30 and a mid of 365, which
             // trigonometry treats as 5°.
             var sectorMid = cusp + Span(cusp, next) / 2;
-            DrawText(dc, $"{i + 1}", Polar(cx, cy, rPlanetSign, sectorMid, asc), Muted, outer * 0.034, dpi, TextFont);
+            DrawText(dc, $"{i + 1}", Polar(cx, cy, rHouseNumber, sectorMid, asc), Muted, outer * 0.034, dpi, TextFont);
         }
 
         // ASC / MC / DSC / IC のラベル
@@ -188,17 +188,17 @@ public sealed class HoroscopeWheel : FrameworkElement
             // This short tick stays at the true longitude, and the leader line then runs from its
             // inner end to the shifted glyph position.
             dc.DrawLine(RingPen, Polar(cx, cy, rZodiacInner, p.Longitude, asc), Polar(cx, cy, rZodiacInner - outer * 0.022, p.Longitude, asc));
-            dc.DrawLine(LeaderPen, Polar(cx, cy, rZodiacInner - outer * 0.022, p.Longitude, asc), Polar(cx, cy, rHouseRing + outer * 0.03, spread[i], asc));
+            dc.DrawLine(LeaderPen, Polar(cx, cy, rZodiacInner - outer * 0.022, p.Longitude, asc), Polar(cx, cy, rPlanetGlyph + outer * 0.03, spread[i], asc));
 
             // A key with no known glyph is drawn as its own text.
             var glyph = PlanetGlyphs.GetValueOrDefault(p.Key, p.Key);
-            var planetPos = Polar(cx, cy, rHouseRing, spread[i], asc);
+            var planetPos = Polar(cx, cy, rPlanetGlyph, spread[i], asc);
             DrawText(dc, glyph, planetPos, p.Retrograde ? Retro : Ink, outer * 0.058, dpi, GlyphFont);
 
             // The degree is truncated, not rounded, so 12.9° shows as "12°". A retrograde point
             // also gets an "R" and the retrograde colour.
             var degreeText = $"{(int)p.DegreeInSign}°{(p.Retrograde ? "R" : "")}";
-            var degreePos = Polar(cx, cy, rPlanetDash, spread[i], asc);
+            var degreePos = Polar(cx, cy, rDegreeText, spread[i], asc);
             DrawText(dc, degreeText, degreePos, Muted, outer * 0.031, dpi, TextFont);
         }
 
