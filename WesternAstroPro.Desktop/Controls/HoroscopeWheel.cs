@@ -52,11 +52,11 @@ public sealed class HoroscopeWheel : FrameworkElement
     private static readonly Brush Muted = Frozen("#7A8294");
     private static readonly Brush Ring = Frozen("#3A4150");
     private static readonly Brush Retro = Frozen("#C0392B");
-    private static readonly Pen RingPen = Pen2(Ring, 1.2);
-    private static readonly Pen ThinPen = Pen2(Frozen("#D5D9E2"), 0.8);
-    private static readonly Pen TickPen = Pen2(Frozen("#C8CDD8"), 0.7);
-    private static readonly Pen LeaderPen = Pen2(Frozen("#B6BCC8"), 0.7);
-    private static readonly Pen AnglePen = Pen2(Ink, 1.8);
+    private static readonly Pen RingPen = FrozenPen(Ring, 1.2);
+    private static readonly Pen ThinPen = FrozenPen(Frozen("#D5D9E2"), 0.8);
+    private static readonly Pen TickPen = FrozenPen(Frozen("#C8CDD8"), 0.7);
+    private static readonly Pen LeaderPen = FrozenPen(Frozen("#B6BCC8"), 0.7);
+    private static readonly Pen AnglePen = FrozenPen(Ink, 1.8);
     private static readonly Dictionary<Element, Brush> ElementBrush = new()
     {
         [Element.Fire] = Frozen("#C0392B"), [Element.Earth] = Frozen("#7E5A1E"),
@@ -301,6 +301,6 @@ public sealed class HoroscopeWheel : FrameworkElement
     /// Both helpers freeze what they create, which makes the shared static pens and brushes
     /// read-only.
     /// </summary>
-    private static Pen Pen2(Brush b, double t) { var p = new Pen(b, t); p.Freeze(); return p; }
+    private static Pen FrozenPen(Brush b, double t) { var p = new Pen(b, t); p.Freeze(); return p; }
     private static Brush Frozen(string hex) { var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex)); b.Freeze(); return b; }
 }
