@@ -107,7 +107,7 @@ public sealed class HoroscopeWheel : FrameworkElement
         // Without a chart, only the empty rings and a prompt are drawn.
         if (chart is null)
         {
-            DrawText(dc, "鑑定を実行するとホロスコープが表示されます", new Point(cx, cy), Muted, 13, dpi, "Segoe UI");
+            DrawText(dc, "鑑定を実行するとホロスコープが表示されます", new Point(cx, cy), Muted, 13, dpi, TextFont);
             return;
         }
 
