@@ -515,9 +515,9 @@ public partial class App : System.Windows.Application
             shell.ThemeMoving.SelectedRangeOption = shell.ThemeMoving.RangeOptions.First(o => o.Mode == mode);
         }
 
-        var isPractice = screen.Equals("takujitsu", StringComparison.OrdinalIgnoreCase);
+        var isTakujitsu = screen.Equals("takujitsu", StringComparison.OrdinalIgnoreCase);
         var isGroup = screen.Equals("group", StringComparison.OrdinalIgnoreCase);
-        var isPractice2 = screen.Equals("tools", StringComparison.OrdinalIgnoreCase);
+        var isTools = screen.Equals("tools", StringComparison.OrdinalIgnoreCase);
         var isCompatibility = screen.Equals("compatibility", StringComparison.OrdinalIgnoreCase);
         var isDetailsTab = screen.Equals("details", StringComparison.OrdinalIgnoreCase);
         var isFortune = screen.Equals("fortune", StringComparison.OrdinalIgnoreCase);
@@ -559,7 +559,7 @@ public partial class App : System.Windows.Application
         {
             shell.ComputeOneToOneCompatibility();
         }
-        if (isPractice2)
+        if (isTools)
         {
             shell.GenerateMailDraftCommand.Execute(null);
             shell.RunBatchReadingCommand.Execute(null);
@@ -580,7 +580,7 @@ public partial class App : System.Windows.Application
             target?.ApplySelectedYear(specifiedYear);
         }
 
-        var shellScreen = isPractice ? "practice" : isGroup ? "compatibility" : isPractice2 ? "practice" : screen;
+        var shellScreen = isTakujitsu ? "practice" : isGroup ? "compatibility" : isTools ? "practice" : screen;
         if (shellScreen.ToLowerInvariant() is not ("activation" or "manual-activation"))
         {
             shell.IsActivated = true;
@@ -596,7 +596,7 @@ public partial class App : System.Windows.Application
 
         var window = provider.GetRequiredService<MainWindow>();
         window.RequestChartTab(tabOverride ?? (isDetailsTab ? 1 : 0));
-        window.RequestPracticeTab(isPractice ? 1 : isPractice2 ? 2 : 0);
+        window.RequestPracticeTab(isTakujitsu ? 1 : isTools ? 2 : 0);
         window.RequestCompatibilityTab(tabOverride ?? (isGroup ? 1 : 0));
         var height = double.TryParse(TryGetArgValue(Environment.GetCommandLineArgs(), "--render-height"), out var parsedHeight)
             ? parsedHeight : 920;
