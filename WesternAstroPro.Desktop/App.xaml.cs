@@ -626,8 +626,8 @@ public partial class App : System.Windows.Application
         var chart = shell.LastChart ?? throw new InvalidOperationException("Chart calculation failed for sample PDF.");
 
         var exporter = provider.GetRequiredService<IReadingReportExporter>();
-        var layoutStore = provider.GetRequiredService<IPractitionerProfileStore>();
-        var profile = layoutStore.Load();
+        var profileStore = provider.GetRequiredService<IPractitionerProfileStore>();
+        var profile = profileStore.Load();
         var svg = shell.Presenter is not null ? ChartSvgBuilder.Build(shell.Presenter) : null;
         var text = provider.GetRequiredService<IProfessionalReadingTextGenerator>().Generate(chart, "総合");
         var lines = ShellViewModel.BuildReportLines(chart);
