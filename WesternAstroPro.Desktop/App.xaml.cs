@@ -1098,8 +1098,8 @@ public partial class App : System.Windows.Application
 
         var count = int.TryParse(countText, out var parsed) ? Math.Clamp(parsed, FamilyMatrixLimits.MinMembers, FamilyMatrixLimits.MaxMembers) : FamilyMatrixLimits.MaxMembers;
 
-        var customerListUseCase = provider.GetRequiredService<FortuneKit.Application.Customers.InitializeCustomerStoreUseCase>();
-        customerListUseCase.ExecuteAsync().GetAwaiter().GetResult();
+        var initializeCustomerStore = provider.GetRequiredService<FortuneKit.Application.Customers.InitializeCustomerStoreUseCase>();
+        initializeCustomerStore.ExecuteAsync().GetAwaiter().GetResult();
         var customers = provider.GetRequiredService<FortuneKit.Application.Customers.SearchCustomersUseCase>()
             .ExecuteAsync(new FortuneKit.Application.Customers.CustomerSearchQuery(string.Empty, 100, 0)).GetAwaiter().GetResult()
             .Where(c => c.BirthDate != default).Take(count).ToList();
