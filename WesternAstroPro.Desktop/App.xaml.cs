@@ -843,11 +843,11 @@ public partial class App : System.Windows.Application
         var exporter = provider.GetRequiredService<ILifeMapPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
         var currentYear = DateTime.Now.Year;
-        var years2 = Enumerable.Range(currentYear, years).ToList();
+        var targetYears = Enumerable.Range(currentYear, years).ToList();
         var result = exporter.Export(new LifeMapPdfRequest(
             chart.Input.Name,
             chart,
-            years2,
+            targetYears,
             fullDir,
             profile,
             false,
@@ -918,12 +918,12 @@ public partial class App : System.Windows.Application
         var exporter = provider.GetRequiredService<IThemeDetailPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
         var currentYear = DateTime.Now.Year;
-        var years2 = Enumerable.Range(currentYear, years).ToList();
+        var targetYears = Enumerable.Range(currentYear, years).ToList();
         var result = exporter.Export(new ThemeDetailPdfRequest(
             chart.Input.Name,
             chart,
             kind.Value,
-            years2,
+            targetYears,
             fullDir,
             profile,
             false,
