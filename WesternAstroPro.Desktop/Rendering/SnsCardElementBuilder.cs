@@ -84,7 +84,7 @@ public static class SnsCardElementBuilder
         // The Viewbox lets its child take its natural height. Uniform with DownOnly then scales by
         // the smaller of the width and height ratios, but only when that ratio is below 1, so the
         // aspect ratio is kept and short content stays at full size.
-        var viewbox = new Viewbox
+        return new Viewbox
         {
             Child = content,
             Stretch = Stretch.Uniform,
@@ -92,7 +92,6 @@ public static class SnsCardElementBuilder
             HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch,
             VerticalAlignment = System.Windows.VerticalAlignment.Stretch,
         };
-        return viewbox;
     }
 
     /// <summary>
