@@ -588,10 +588,10 @@ public partial class App : System.Windows.Application
         ApplyScreen(shell, shellScreen);
 
         // プレゼンモードでは --tab の値を表示テーマとして選ぶ。
-        if (isPresentation && tabOverride is { } presenterIndex
-            && Enum.IsDefined(typeof(PresentationTheme), presenterIndex))
+        if (isPresentation && tabOverride is { } themeIndex
+            && Enum.IsDefined(typeof(PresentationTheme), themeIndex))
         {
-            shell.Presentation.SelectThemeCommand.Execute((PresentationTheme)presenterIndex);
+            shell.Presentation.SelectThemeCommand.Execute((PresentationTheme)themeIndex);
         }
 
         var window = provider.GetRequiredService<MainWindow>();
