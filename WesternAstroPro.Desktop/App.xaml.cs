@@ -515,9 +515,9 @@ public partial class App : System.Windows.Application
             shell.ThemeMoving.SelectedRangeOption = shell.ThemeMoving.RangeOptions.First(o => o.Mode == mode);
         }
 
-        var isPractice = screen.Equals("takujitsu", StringComparison.OrdinalIgnoreCase);
+        var isTakujitsu = screen.Equals("takujitsu", StringComparison.OrdinalIgnoreCase);
         var isGroup = screen.Equals("group", StringComparison.OrdinalIgnoreCase);
-        var isPractice2 = screen.Equals("tools", StringComparison.OrdinalIgnoreCase);
+        var isTools = screen.Equals("tools", StringComparison.OrdinalIgnoreCase);
         var isCompatibility = screen.Equals("compatibility", StringComparison.OrdinalIgnoreCase);
         var isDetailsTab = screen.Equals("details", StringComparison.OrdinalIgnoreCase);
         var isFortune = screen.Equals("fortune", StringComparison.OrdinalIgnoreCase);
@@ -559,7 +559,7 @@ public partial class App : System.Windows.Application
         {
             shell.ComputeOneToOneCompatibility();
         }
-        if (isPractice2)
+        if (isTools)
         {
             shell.GenerateMailDraftCommand.Execute(null);
             shell.RunBatchReadingCommand.Execute(null);
@@ -580,7 +580,7 @@ public partial class App : System.Windows.Application
             target?.ApplySelectedYear(specifiedYear);
         }
 
-        var shellScreen = isPractice ? "practice" : isGroup ? "compatibility" : isPractice2 ? "practice" : screen;
+        var shellScreen = isTakujitsu ? "practice" : isGroup ? "compatibility" : isTools ? "practice" : screen;
         if (shellScreen.ToLowerInvariant() is not ("activation" or "manual-activation"))
         {
             shell.IsActivated = true;
@@ -588,15 +588,15 @@ public partial class App : System.Windows.Application
         ApplyScreen(shell, shellScreen);
 
         // プレゼンモードでは --tab の値を表示テーマとして選ぶ。
-        if (isPresentation && tabOverride is { } presenterIndex
-            && Enum.IsDefined(typeof(PresentationTheme), presenterIndex))
+        if (isPresentation && tabOverride is { } themeIndex
+            && Enum.IsDefined(typeof(PresentationTheme), themeIndex))
         {
-            shell.Presentation.SelectThemeCommand.Execute((PresentationTheme)presenterIndex);
+            shell.Presentation.SelectThemeCommand.Execute((PresentationTheme)themeIndex);
         }
 
         var window = provider.GetRequiredService<MainWindow>();
         window.RequestChartTab(tabOverride ?? (isDetailsTab ? 1 : 0));
-        window.RequestPracticeTab(isPractice ? 1 : isPractice2 ? 2 : 0);
+        window.RequestPracticeTab(isTakujitsu ? 1 : isTools ? 2 : 0);
         window.RequestCompatibilityTab(tabOverride ?? (isGroup ? 1 : 0));
         var height = double.TryParse(TryGetArgValue(Environment.GetCommandLineArgs(), "--render-height"), out var parsedHeight)
             ? parsedHeight : 920;
@@ -626,8 +626,8 @@ public partial class App : System.Windows.Application
         var chart = shell.LastChart ?? throw new InvalidOperationException("Chart calculation failed for sample PDF.");
 
         var exporter = provider.GetRequiredService<IReadingReportExporter>();
-        var layoutStore = provider.GetRequiredService<IPractitionerProfileStore>();
-        var profile = layoutStore.Load();
+        var profileStore = provider.GetRequiredService<IPractitionerProfileStore>();
+        var profile = profileStore.Load();
         var svg = shell.Presenter is not null ? ChartSvgBuilder.Build(shell.Presenter) : null;
         var text = provider.GetRequiredService<IProfessionalReadingTextGenerator>().Generate(chart, "総合");
         var lines = ShellViewModel.BuildReportLines(chart);
@@ -843,11 +843,11 @@ public partial class App : System.Windows.Application
         var exporter = provider.GetRequiredService<ILifeMapPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
         var currentYear = DateTime.Now.Year;
-        var years2 = Enumerable.Range(currentYear, years).ToList();
+        var targetYears = Enumerable.Range(currentYear, years).ToList();
         var result = exporter.Export(new LifeMapPdfRequest(
             chart.Input.Name,
             chart,
-            years2,
+            targetYears,
             fullDir,
             profile,
             false,
@@ -918,12 +918,12 @@ public partial class App : System.Windows.Application
         var exporter = provider.GetRequiredService<IThemeDetailPdfExporter>();
         var profile = provider.GetRequiredService<IPractitionerProfileStore>().Load();
         var currentYear = DateTime.Now.Year;
-        var years2 = Enumerable.Range(currentYear, years).ToList();
+        var targetYears = Enumerable.Range(currentYear, years).ToList();
         var result = exporter.Export(new ThemeDetailPdfRequest(
             chart.Input.Name,
             chart,
             kind.Value,
-            years2,
+            targetYears,
             fullDir,
             profile,
             false,
@@ -1098,8 +1098,8 @@ public partial class App : System.Windows.Application
 
         var count = int.TryParse(countText, out var parsed) ? Math.Clamp(parsed, FamilyMatrixLimits.MinMembers, FamilyMatrixLimits.MaxMembers) : FamilyMatrixLimits.MaxMembers;
 
-        var customerListUseCase = provider.GetRequiredService<FortuneKit.Application.Customers.InitializeCustomerStoreUseCase>();
-        customerListUseCase.ExecuteAsync().GetAwaiter().GetResult();
+        var initializeCustomerStore = provider.GetRequiredService<FortuneKit.Application.Customers.InitializeCustomerStoreUseCase>();
+        initializeCustomerStore.ExecuteAsync().GetAwaiter().GetResult();
         var customers = provider.GetRequiredService<FortuneKit.Application.Customers.SearchCustomersUseCase>()
             .ExecuteAsync(new FortuneKit.Application.Customers.CustomerSearchQuery(string.Empty, 100, 0)).GetAwaiter().GetResult()
             .Where(c => c.BirthDate != default).Take(count).ToList();
