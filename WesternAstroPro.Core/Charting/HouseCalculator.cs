@@ -18,7 +18,7 @@ public static class HouseCalculator
     /// Fixed obliquity of the ecliptic in degrees, not varied with the chart date; 90 - Eps (about
     /// 66.56) is the polar-circle limit used by Koch, Regiomontanus and Campanus.
     /// </summary>
-    private const double Eps = 23.4392911;
+    private const double Eps = AngleMath.Obliquity;
 
     public static HouseResult Calculate(
         double jdUt,

@@ -78,7 +78,7 @@ public sealed class AstronomyEngineEphemeris
         var ramc = AngleMath.Normalize360(ramcDeg);
         var ramcRad = AngleMath.DegToRad(ramc);
         var latRad = AngleMath.DegToRad(latitude);
-        var epsilonRad = AngleMath.DegToRad(23.4392911);
+        var epsilonRad = AngleMath.DegToRad(AngleMath.Obliquity);
 
         // The result is one of two points where the ecliptic meets the horizon; its opposite point
         // is the other, and the checks below pick which one rises in the east.
@@ -128,7 +128,7 @@ public sealed class AstronomyEngineEphemeris
     public static double Midheaven(double ramcDeg)
     {
         var ramc = AngleMath.DegToRad(AngleMath.Normalize360(ramcDeg));
-        var eps = AngleMath.DegToRad(23.4392911);
+        var eps = AngleMath.DegToRad(AngleMath.Obliquity);
         // Applies tan λ = tan RAMC / cos ε, and atan2 keeps the quadrant, so RAMC 0 gives 0 and
         // RAMC 90 gives 90.
         return AngleMath.Normalize360(AngleMath.RadToDeg(Math.Atan2(Math.Sin(ramc) / Math.Cos(eps), Math.Cos(ramc))));
@@ -141,7 +141,7 @@ public sealed class AstronomyEngineEphemeris
     private static AstroTime TimeFromJd(double jdUt)
     {
         // AstroTime counts days from the J2000 epoch.
-        return new AstroTime(jdUt - 2451545.0);
+        return new AstroTime(jdUt - JulianDay.J2000Jd);
     }
 
     private static (double Longitude, double? Latitude) GeocentricEcliptic(Body body, AstroTime time)
