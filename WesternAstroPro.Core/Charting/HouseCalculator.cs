@@ -269,29 +269,28 @@ public static class HouseCalculator
             return null;
         }
 
-        // Despite its name, this is one third of the ascensional difference, the step added per
-        // house, not a cusp.
-        var house3 = AngleMath.RadToDeg(Math.Asin(tanProd)) / 3.0;
+        // One third of the ascensional difference, the step added per house, not a cusp.
+        var ascensionalStep = AngleMath.RadToDeg(Math.Asin(tanProd)) / 3.0;
         var cusps = new double[12];
         cusps[0] = asc;
         cusps[9] = mc;
         cusps[3] = AngleMath.Normalize360(mc + 180.0);
         cusps[6] = AngleMath.Normalize360(asc + 180.0);
 
-        var house11 = AstronomyEngineEphemeris.Ascendant(ramc - 60.0 - 2.0 * house3, latitude);
-        var house12 = AstronomyEngineEphemeris.Ascendant(ramc - 30.0 - house3, latitude);
-        var house2 = AstronomyEngineEphemeris.Ascendant(ramc + 30.0 + house3, latitude);
-        var house3Cusp = AstronomyEngineEphemeris.Ascendant(ramc + 60.0 + 2.0 * house3, latitude);
+        var house11 = AstronomyEngineEphemeris.Ascendant(ramc - 60.0 - 2.0 * ascensionalStep, latitude);
+        var house12 = AstronomyEngineEphemeris.Ascendant(ramc - 30.0 - ascensionalStep, latitude);
+        var house2 = AstronomyEngineEphemeris.Ascendant(ramc + 30.0 + ascensionalStep, latitude);
+        var house3 = AstronomyEngineEphemeris.Ascendant(ramc + 60.0 + 2.0 * ascensionalStep, latitude);
 
         cusps[10] = house11;
         cusps[11] = house12;
         cusps[1] = house2;
-        cusps[2] = house3Cusp;
+        cusps[2] = house3;
 
         cusps[4] = AngleMath.Normalize360(house11 + 180.0);
         cusps[5] = AngleMath.Normalize360(house12 + 180.0);
         cusps[7] = AngleMath.Normalize360(house2 + 180.0);
-        cusps[8] = AngleMath.Normalize360(house3Cusp + 180.0);
+        cusps[8] = AngleMath.Normalize360(house3 + 180.0);
         return cusps.Select(AngleMath.Normalize360).ToArray();
     }
 
