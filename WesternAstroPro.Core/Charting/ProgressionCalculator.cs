@@ -38,15 +38,15 @@ public static class ProgressionCalculator
             .ToList();
 
         var progressedAspects = new List<Aspect>();
-        var anglesOnly = natalPoints
+        var natalTargets = natalPoints
             .Where(p => DignityCalculator.IsClassical(p.Key) || p.Key is "Asc" or "MC")
             .ToList();
 
         foreach (var progressed in progressedPoints)
         {
-            foreach (var angle in anglesOnly)
+            foreach (var natal in natalTargets)
             {
-                var diff = AngleMath.AngularDistance(progressed.Longitude, angle.Longitude);
+                var diff = AngleMath.AngularDistance(progressed.Longitude, natal.Longitude);
                 foreach (var (type, exactAngle) in AspectDetector.ExactAngles)
                 {
                     if (!AspectDetector.MajorAspects.Contains(type)) continue;
@@ -55,7 +55,7 @@ public static class ProgressionCalculator
                     // Strength falls linearly from 100 when exact to 0 at the 1.5° limit, e.g. an
                     // orb of 0.75 gives 50.
                     var strength = Math.Clamp(100.0 * (1.0 - orb / 1.5), 0, 100);
-                    progressedAspects.Add(new Aspect($"p.{progressed.Key}", angle.Key, type, exactAngle, diff, orb, 1.5, strength, true));
+                    progressedAspects.Add(new Aspect($"p.{progressed.Key}", natal.Key, type, exactAngle, diff, orb, 1.5, strength, true));
                 }
             }
         }
