@@ -46,24 +46,24 @@ public static class LifeCycleReturnCalculator
         {
             double off = AngleMath.Normalize360(offsetDeg);
             // 0°（リターン）は k=1 から数え、出生時刻そのものを除く
-            bool meridianReturnStyle = off < 1e-6;
+            bool isReturn = off < 1e-6;
             double target = AngleMath.Normalize360(natalLongitude + off);
 
             // A return starts at k=1 so the birth moment itself is not counted, while an offset
             // cycle starts at k=0, e.g. the Uranus opposition is first guessed at 84.011 × 180 /
             // 360 ≈ 42.0 years.
-            int firstK = meridianReturnStyle ? 1 : 0;
+            int firstK = isReturn ? 1 : 0;
             for (int k = firstK; ; k++)
             {
-                double deltaDeg = meridianReturnStyle ? 360.0 * k : off + 360.0 * k;
-                double fraction = periodYears * deltaDeg / 360.0;
+                double deltaDeg = isReturn ? 360.0 * k : off + 360.0 * k;
+                double guessAgeYears = periodYears * deltaDeg / 360.0;
                 // Guesses may run one period past the age limit because an exact hit can fall
                 // earlier than its mean estimate; the age check below is the real cut-off.
-                if (fraction > maxAgeYears + periodYears) break;
+                if (guessAgeYears > maxAgeYears + periodYears) break;
 
                 // Converts years to days, e.g. the first Jupiter return is guessed 11.862 ×
                 // 365.2425 ≈ 4332.5 days after birth.
-                double guess = birthJdUt + fraction * 365.2425;
+                double guess = birthJdUt + guessAgeYears * 365.2425;
                 double exactJd = SolarReturnSolver.FindReturnJd(longitudeAt, target, guess);
                 double ageYears = (exactJd - birthJdUt) / 365.2425;
                 if (ageYears < 0.5) continue;                 // 出生時刻に近い偽陽性
