@@ -12,7 +12,7 @@ using WesternAstroPro.Core.Domain;
 /// <summary>シナストリー（2人のチャート重ね）の計算です。</summary>
 public static class SynastryCalculator
 {
-    private static readonly string[] Pairs =
+    private static readonly string[] PointKeys =
         ["Sun", "Moon", "Mercury", "Venus", "Mars", "Jupiter", "Saturn", "Uranus", "Neptune", "Pluto", "Asc", "MC"];
 
     /// <summary>シナストリーを計算します。</summary>
@@ -21,10 +21,10 @@ public static class SynastryCalculator
         var orbs = AspectDetector.ResolveOrbs(settings);
         // Minor aspects are tested only when the settings ask for them; otherwise only the major
         // set is used.
-        var aspected = settings.IncludeMinorAspects ? AspectDetector.ExactAngles.Keys.ToArray() : AspectDetector.MajorAspects.ToArray();
+        var candidates = settings.IncludeMinorAspects ? AspectDetector.ExactAngles.Keys.ToArray() : AspectDetector.MajorAspects.ToArray();
         var aspects = new List<SynastryAspect>();
 
-        foreach (var keyA in Pairs)
+        foreach (var keyA in PointKeys)
         {
             var a = pointsA.FirstOrDefault(p => p.Key == keyA);
             if (a is null)
@@ -33,7 +33,7 @@ public static class SynastryCalculator
             }
 
             // Both directions are kept, so A Sun–B Moon and A Moon–B Sun are separate entries.
-            foreach (var keyB in Pairs)
+            foreach (var keyB in PointKeys)
             {
                 var b = pointsB.FirstOrDefault(p => p.Key == keyB);
                 if (b is null)
@@ -42,7 +42,7 @@ public static class SynastryCalculator
                 }
 
                 var sep = AngleMath.AngularDistance(a.Longitude, b.Longitude);
-                var match = AspectDetector.MatchAspect(sep, aspected, orbs);
+                var match = AspectDetector.MatchAspect(sep, candidates, orbs);
                 if (match is null)
                 {
                     continue;
@@ -69,11 +69,11 @@ public static class SynastryCalculator
         var cuspsA = housesA.Select(h => h.Longitude).ToList();
         var cuspsB = housesB.Select(h => h.Longitude).ToList();
         // B's points are placed in A's houses, and A's points in B's houses.
-        var pointsA2 = OverlayHouses(pointsB, cuspsA);
-        var pointsB2 = OverlayHouses(pointsA, cuspsB);
+        var pointsBInHousesOfA = OverlayHouses(pointsB, cuspsA);
+        var pointsAInHousesOfB = OverlayHouses(pointsA, cuspsB);
         var summary = Summarize(orderedAspects);
 
-        return new SynastryResult(personA, personB, pointsB, orderedAspects, summary, pointsA2, pointsB2);
+        return new SynastryResult(personA, personB, pointsB, orderedAspects, summary, pointsBInHousesOfA, pointsAInHousesOfB);
     }
 
     private static List<AstroPoint> OverlayHouses(IReadOnlyList<AstroPoint> points, IReadOnlyList<double> cusps)
