@@ -348,7 +348,7 @@ public sealed class WesternAstroCalculationEngine : IWesternAstroCalculationEngi
 
         // Each body from the ephemeris is shifted by the ayanamsa before placement, so this list
         // holds shifted longitudes.
-        var tropBodies = DefaultPlanets.Select(p => _ephemeris.CalculateBody(jdUt, p))
+        var shiftedBodies = DefaultPlanets.Select(p => _ephemeris.CalculateBody(jdUt, p))
             .Select(p => AyanamsaCalculator.Shift(p, ayanamsaDeg)).ToList();
 
         // RAMC depends only on geographic longitude; the Ascendant also needs latitude.
@@ -387,7 +387,7 @@ public sealed class WesternAstroCalculationEngine : IWesternAstroCalculationEngi
         var cuspEntries = cusps.Select((lon, i) => new HouseCusp(
             i + 1, lon, AngleMath.SignOf(lon), AngleMath.DegreeInSign(lon), houseResult.SystemUsed)).ToList();
 
-        var list = tropBodies.Select(p => p with
+        var list = shiftedBodies.Select(p => p with
         {
             House = HouseCalculator.HouseOf(p.Longitude, cusps),
         }).ToList();
