@@ -37,7 +37,7 @@ public static class AstroCalendarBuilder
             int day = Math.Min(15, DateTime.DaysInMonth(year, month)); // 月の中旬
             // A fixed noon UTC instant makes each month's sample independent of the caller's time
             // zone.
-            double jd = Core.Astronomy.JulianDay.FromUtc(new DateTimeOffset(year, month, day, 12, 0, 0, TimeSpan.Zero));
+            double jd = JulianDay.FromUtc(new DateTimeOffset(year, month, day, 12, 0, 0, TimeSpan.Zero));
             var planets = AllPlanets.Select(planet =>
             {
                 var p = ephemeris.CalculateBody(jd, planet);

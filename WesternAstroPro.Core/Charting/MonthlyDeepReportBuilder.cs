@@ -5,6 +5,7 @@
  */
 using WesternAstroPro.Core.Domain;
 using WesternAstroPro.Core.Ephemeris;
+using WesternAstroPro.Core.Services;
 
 namespace WesternAstroPro.Core.Charting;
 
@@ -40,7 +41,7 @@ public static class MonthlyDeepReportBuilder
             // 月の15日（存在する日に丸め）
             int day = Math.Min(15, DateTime.DaysInMonth(year, month));
             var target = new DateOnly(year, month, day);
-            var prog = ProgressionCalculator.Calculate(ephemeris, chart.JulianDayUt, birthDate, chart.Points, new WesternAstroPro.Core.Services.ProgressionRequest(target), chart.Settings);
+            var prog = ProgressionCalculator.Calculate(ephemeris, chart.JulianDayUt, birthDate, chart.Points, new ProgressionRequest(target), chart.Settings);
             // Sun and Moon are always among ProgressionCalculator's progressed planets, so these
             // lookups find a match.
             var prSun = prog.ProgressedPoints.First(p => p.Key == "Sun");
