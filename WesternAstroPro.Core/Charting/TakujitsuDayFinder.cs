@@ -10,7 +10,7 @@ using WesternAstroPro.Core.Ephemeris;
 
 namespace WesternAstroPro.Core.Charting;
 
-/// <summary>託日：各目的に対応する月相と、その日（正午UTC）の月相が一致した日を抽出します。</summary>
+/// <summary>択日：各目的に対応する月相と、その日（正午UTC）の月相が一致した日を抽出します。</summary>
 public sealed record TakujitsuDayEntry(
     DateOnly Date,
     string Purpose,

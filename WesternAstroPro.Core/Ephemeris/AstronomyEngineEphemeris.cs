@@ -94,7 +94,7 @@ public sealed class AstronomyEngineEphemeris
         // near the poles.
         if (solutionError is null && antisolutionError is null)
         {
-            // At the geographic poles or degenerate cases, prefer east eastern horizon in the semicircle above MC.
+            // At the geographic poles or degenerate cases, prefer the eastern horizon in the semicircle above MC.
             var mc = Midheaven(ramc);
             var offset = AngleMath.Normalize360(lambdaDeg - mc);
             // Keeps lambda when it lies 0–180° ahead of the MC in zodiacal order.
