@@ -1,7 +1,7 @@
 /*
  * Moon phases (MoonPhaseCalculator), sensitive points with Arabic parts and midpoints
- * (SensitivePointsCalculator), the additional points, and the small calculators for dignities,
- * chart shape and the astro calendar (DignityCalculator, ChartShapeCalculator, AstroCalendarBuilder).
+ * (SensitivePointsCalculator), the additional points, and the small calculators in
+ * ExtraCalculators (dignities, chart shape, astro calendar).
  */
 using WesternAstroPro.Core.Astronomy;
 using WesternAstroPro.Core.Charting;
