@@ -17,7 +17,7 @@ using WesternAstroPro.Core.Services;
 namespace WesternAstroPro.Pdf;
 
 /// <summary>
-/// テーマ別ライフマップのPDFエクスポーター(AA0043)。
+/// テーマ別ライフマップのPDFエクスポーター。
 ///
 /// 表紙と、テーマ×年の一覧表の2ページを出力する。
 /// - 年の刻みを検出し、一定で2年以上のときだけ見出しで明示する。
@@ -103,7 +103,7 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
         // every pair.
         var scores = ThemeScoreCalculator.Compute(request.PersonChart, snapshots);
 
-        // 相性行(任意): 本命と相手のA/B両方が渡されたときだけ描く(ADR-012)。
+        // 相性行(任意): 本命と相手のA/B両方が渡されたときだけ描く。
         IReadOnlyList<ThemeYearScore>? compatibilityRow = null;
         string? compatibilityRowLabel = null;
         // Names fall back to 本人 and 相手 when blank, and the row label shows only partner B's name.
@@ -111,12 +111,12 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
         {
             var snapPartnerA = engine.BuildThemeYearSnapshots(request.CompatibilityChartA, yearList);
             var snapPartnerB = engine.BuildThemeYearSnapshots(request.CompatibilityChartB, yearList);
-            var pA = string.IsNullOrWhiteSpace(request.CompatibilityNameA) ? "本人" : request.CompatibilityNameA!;
-            var pB = string.IsNullOrWhiteSpace(request.CompatibilityNameB) ? "相手" : request.CompatibilityNameB!;
+            var nameA = string.IsNullOrWhiteSpace(request.CompatibilityNameA) ? "本人" : request.CompatibilityNameA;
+            var nameB = string.IsNullOrWhiteSpace(request.CompatibilityNameB) ? "相手" : request.CompatibilityNameB;
             compatibilityRow = ThemeScoreCalculator.ComputeCompatibilityOverlap(
-                request.CompatibilityChartA, snapPartnerA, pA,
-                request.CompatibilityChartB, snapPartnerB, pB);
-            compatibilityRowLabel = $"相性（{pB}様）";
+                request.CompatibilityChartA, snapPartnerA, nameA,
+                request.CompatibilityChartB, snapPartnerB, nameB);
+            compatibilityRowLabel = $"相性（{nameB}様）";
         }
 
         byte[] bytes;
