@@ -67,8 +67,8 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
         // The theme resolved from DesignThemeId supplies the palette that every page reads through
         // ctx.Palette.
         var designTheme = WesternAstroProPremiumDesignThemes.Resolve(request.DesignThemeId);
-        const string typeLabel = "体験版　SAMPLE";
-        const string watermarkText = "【体験版・SAMPLE】 ";
+        const string trialWatermark = "体験版　SAMPLE";
+        const string trialFooter = "【体験版・SAMPLE】 ";
 
         // A null Profile falls back to the default branding profile; this one context is then
         // shared by every page builder below.
@@ -77,8 +77,8 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
             request.IsTrial,
             FontName,
             designTheme,
-            typeLabel,
-            watermarkText);
+            trialWatermark,
+            trialFooter);
 
         // A fresh ephemeris is made for each export; BuildYear combines it with the natal chart to
         // give one row per month, each holding that month's major transits and progressed-moon
@@ -112,8 +112,8 @@ public sealed class KaiunTechoPdfExporter : IKaiunTechoPdfExporter
         // so they reflect what was actually written.
         var pageCount = PdfPageCounter.Count(filePath);
         var size = new FileInfo(filePath).Length;
-        var warning = $"{request.Year}年の年間トランジット手帳を作成しました。";
-        return new KaiunTechoPdfResult(filePath, size, pageCount, DateTimeOffset.Now, warning);
+        var message = $"{request.Year}年の年間トランジット手帳を作成しました。";
+        return new KaiunTechoPdfResult(filePath, size, pageCount, DateTimeOffset.Now, message);
     }
 
     // ---------- 表紙 ----------
