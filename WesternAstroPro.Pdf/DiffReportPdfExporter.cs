@@ -286,9 +286,9 @@ public sealed class DiffReportPdfExporter : IDiffReportPdfExporter
                             // QuestPDF fills table cells left to right in the order they are
                             // added. This header order must therefore match the four cells each
                             // row adds below.
-                            string[] columnsNames = ["日付", "区分", "内容", "補足"];
+                            string[] columnNames = ["日付", "区分", "内容", "補足"];
 
-                            foreach (string name in columnsNames)
+                            foreach (string name in columnNames)
                             {
                                 header
                                     .Cell()
