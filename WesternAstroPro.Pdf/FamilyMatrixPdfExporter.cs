@@ -27,7 +27,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
     /// <summary>
     /// Set by the constructor; BuildPairs calls it once per pair.
     /// </summary>
-    private readonly ExecuteReadingUseCase? _executeReading;
+    private readonly ExecuteReadingUseCase _executeReading;
 
     /// <summary>埋め込む日本語フォントのファミリ名。</summary>
     private const string FontName = "WesternAstroMincho";
@@ -143,7 +143,7 @@ public sealed class FamilyMatrixPdfExporter : IFamilyMatrixPdfExporter
                 var b = members[j];
                 // Member a's full request is the primary chart, and b supplies only birth data as
                 // the partner. Synastry may come back null.
-                var chart = _executeReading!.ComputeFullChart(a.Request, b.Request.ToBirthData());
+                var chart = _executeReading.ComputeFullChart(a.Request, b.Request.ToBirthData());
                 var syn = chart.Synastry;
                 // A missing synastry scores 50, which GradeSymbol turns into △, so the matrix
                 // never has a blank cell.

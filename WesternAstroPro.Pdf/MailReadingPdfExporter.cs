@@ -60,9 +60,8 @@ public sealed class MailReadingPdfExporter : IMailReadingPdfExporter
                     // given.
                     PdfReportComponents.AddHeading(column, ctx, "メール鑑定", $"{request.CustomerName} 様　テーマ：{request.CategoryLabel}　（目標 {request.TargetChars}字）");
                     column.Item().PaddingTop(10).Text(request.Greeting).FontSize(9.8f).LineHeight(1.5f);
-                    foreach (var section in sections)
+                    foreach (var (heading, body) in sections)
                     {
-                        var (heading, body) = section;
                         column.Item().PaddingTop(9).Text($"【{heading}】").FontSize(10.5f).Bold().FontColor(ctx.Palette.Enji);
                         column.Item().PaddingTop(2).Text(body).FontSize(9.8f).LineHeight(1.52f).FontColor(ctx.Palette.Ink);
                     }

@@ -174,16 +174,15 @@ public sealed class TakujitsuReportPdfExporter : ITakujitsuReportPdfExporter
                             columns.ConstantColumn(96);
                             columns.RelativeColumn();
                         });
-                        Action<TableCellDescriptor> header = h =>
+                        // The navy header row is declared as the table header, so QuestPDF repeats
+                        // it when a long group runs onto the next page.
+                        table.Header(h =>
                         {
                             foreach (string t in new[] { "日付", "曜日", "月相", "月のサイン" })
                             {
                                 h.Cell().Background(p.Navy).Padding(3.5f).Text(t).FontSize(8.6f).SemiBold().FontColor(Colors.White);
                             }
-                        };
-                        // The navy header row is declared as the table header, so QuestPDF repeats
-                        // it when a long group runs onto the next page.
-                        table.Header(header);
+                        });
                         for (int i = 0; i < group.Count; i++)
                         {
                             TakujitsuDayEntry e = group[i];

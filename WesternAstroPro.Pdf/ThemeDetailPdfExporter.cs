@@ -85,8 +85,7 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         // The profile depends only on the chart and the theme, not on the years, so it is built
         // once for the detail page.
         var profile = ThemeScoreCalculator.BuildProfile(chart, theme);
-        var now = DateTime.Now;
-        int thisYear = now.Year;
+        int thisYear = DateTime.Now.Year;
         // 表紙向けの現在年スコア（表はユーザーが指定した年だけを扱います）。
         var currentInfos = _engine.BuildThemeYearSnapshots(chart, new[] { thisYear });
         // One year and one theme are passed, so First() takes the current-year score. It is
