@@ -314,7 +314,7 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
                             var score = scores.First(s => s.Theme == theme && s.Year == y);
                             table.Cell().Background(shade).BorderBottom(0.6f).BorderColor(p.Line).Padding(3).AlignCenter()
                                 .Text(SymbolFor(score.Level))
-                                .Bold().FontSize(10).FontColor(score.Level == 3 ? p.Enji : p.Navy);
+                                .Bold().FontSize(10).FontColor(score.Level == ThemeScoreCalculator.LevelAdjust ? p.Enji : p.Navy);
                         }
                     }
 
@@ -333,7 +333,7 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
                             byYear.TryGetValue(y, out var s);
                             table.Cell().Background(compatShade).BorderTop(1.2f).BorderBottom(0.6f).BorderColor(p.Line).Padding(3).AlignCenter()
                                 .Text(s is null ? "" : SymbolFor(s.Level))
-                                .Bold().FontSize(10).FontColor(s is { Level: 3 } ? p.Enji : p.Navy);
+                                .Bold().FontSize(10).FontColor(s is { Level: ThemeScoreCalculator.LevelAdjust } ? p.Enji : p.Navy);
                         }
                     }
                 });
@@ -360,9 +360,9 @@ public sealed class LifeMapPdfExporter : ILifeMapPdfExporter
     /// </summary>
     private static string SymbolFor(int level) => level switch
     {
-        1 => "○",
-        2 => "◎",
-        3 => "△",
+        ThemeScoreCalculator.LevelRising => "○",
+        ThemeScoreCalculator.LevelStrong => "◎",
+        ThemeScoreCalculator.LevelAdjust => "△",
         _ => "・",
     };
 

@@ -139,11 +139,11 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         string themeLabel = ThemeScoreCalculator.DisplayName(request.Theme);
 
         // 要点①「今年」②「次に強まる年」③「整えたい年」を求めます。
-        int? nextRising = years.Where(y => y >= thisYear && scores[y].Level is 1 or 2).OrderBy(y => y).Select(y => (int?)y).FirstOrDefault();
+        int? nextRising = years.Where(y => y >= thisYear && scores[y].Level is ThemeScoreCalculator.LevelRising or ThemeScoreCalculator.LevelStrong).OrderBy(y => y).Select(y => (int?)y).FirstOrDefault();
         // Only years from the current year onward count. With the current year 2025, levels 2 in
         // 2024, 3 in 2026 and 1 in 2027 give 2027 as the next rising year and 2026 as the year to
         // adjust. Both stay null when no year matches.
-        int? nextAdjust = years.Where(y => y >= thisYear && scores[y].Level == 3).OrderBy(y => y).Select(y => (int?)y).FirstOrDefault();
+        int? nextAdjust = years.Where(y => y >= thisYear && scores[y].Level == ThemeScoreCalculator.LevelAdjust).OrderBy(y => y).Select(y => (int?)y).FirstOrDefault();
 
         container.Page(page =>
         {
@@ -198,8 +198,8 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
         // The clock is read again here and is used only to highlight the current year's row.
         int thisYear = DateTime.Now.Year;
         // Unlike the cover, these lists include past requested years as well.
-        var rising = years.Where(y => scores[y].Level is 1 or 2).ToList();
-        var adjust = years.Where(y => scores[y].Level == 3).ToList();
+        var rising = years.Where(y => scores[y].Level is ThemeScoreCalculator.LevelRising or ThemeScoreCalculator.LevelStrong).ToList();
+        var adjust = years.Where(y => scores[y].Level == ThemeScoreCalculator.LevelAdjust).ToList();
         string suffix = HeadingSuffix(yearStep);
 
         container.Page(page =>
@@ -238,7 +238,7 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
                         table.Cell().Background(isThisYear ? "#F2EEDE" : zebra).BorderBottom(0.6f).BorderColor(p.Line).PaddingVertical(0.6f).PaddingHorizontal(2)
                             .Text($"{y}年（{y - birthYear}歳）").FontSize(7.6f);
                         table.Cell().Background(isThisYear ? "#F2EEDE" : zebra).BorderBottom(0.6f).BorderColor(p.Line).PaddingVertical(0.6f).PaddingHorizontal(2)
-                            .Text(LabelFor(info.Level)).FontSize(7.6f).SemiBold().FontColor(info.Level == 3 ? p.Enji : p.Navy);
+                            .Text(LabelFor(info.Level)).FontSize(7.6f).SemiBold().FontColor(info.Level == ThemeScoreCalculator.LevelAdjust ? p.Enji : p.Navy);
                         table.Cell().Background(isThisYear ? "#F2EEDE" : zebra).BorderBottom(0.6f).BorderColor(p.Line).PaddingVertical(0.6f).PaddingHorizontal(2)
                             .Text(info.ReasonText).FontSize(7f).LineHeight(1.0f);
                     }
@@ -284,9 +284,9 @@ public sealed class ThemeDetailPdfExporter : IThemeDetailPdfExporter
     /// </summary>
     private static string LabelFor(int level) => level switch
     {
-        1 => "やや強まる",
-        2 => "強まる",
-        3 => "整えたい時期",
+        ThemeScoreCalculator.LevelRising => "やや強まる",
+        ThemeScoreCalculator.LevelStrong => "強まる",
+        ThemeScoreCalculator.LevelAdjust => "整えたい時期",
         _ => "平常"
     };
 
