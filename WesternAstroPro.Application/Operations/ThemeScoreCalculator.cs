@@ -127,18 +127,18 @@ public static class ThemeScoreCalculator
         }
 
         // 硬いアスペクトが 1 件でも当たれば「整えたい時期」(adjust) にする。
-        var yiHits = candidates.Where(h => HardAspects.Contains(h.Aspect)).ToList();
+        var hardHits = candidates.Where(h => HardAspects.Contains(h.Aspect)).ToList();
         // A hard aspect overrides the count: a square on the cusp gives LevelAdjust even if the
         // planet hit is a trine, and the evidence and reason then list only the hard hits. Only
         // the tightest hit per target group survives, so a wider square is not counted when a
         // tighter soft aspect hits the same group.
-        if (yiHits.Count > 0)
+        if (hardHits.Count > 0)
         {
             // Evidence entries use raw keys and aspect names as TransitKey:Aspect:TargetKey joined
             // by semicolons, while the reason uses the glossary's Japanese names and the orb to
             // one decimal.
-            var evidence = string.Join(";", yiHits.Select(h => $"{h.TransitKey}:{h.Aspect}:{h.TargetKey}"));
-            var reason = string.Join("、", yiHits.Select(h => $"運行{WesternAstroGlossary.PointJa(h.TransitKey)}が{h.TargetLabel}へ{WesternAstroGlossary.AspectJa(h.Aspect)}（オーブ{h.Orb:F1}度）")) + "。整えたい時期です。";
+            var evidence = string.Join(";", hardHits.Select(h => $"{h.TransitKey}:{h.Aspect}:{h.TargetKey}"));
+            var reason = string.Join("、", hardHits.Select(h => $"運行{WesternAstroGlossary.PointJa(h.TransitKey)}が{h.TargetLabel}へ{WesternAstroGlossary.AspectJa(h.Aspect)}（オーブ{h.Orb:F1}度）")) + "。整えたい時期です。";
             return new ThemeYearScore(theme, snapshot.Year, LevelAdjust, evidence, reason);
         }
 
