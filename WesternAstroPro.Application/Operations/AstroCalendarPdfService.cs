@@ -2,7 +2,7 @@ namespace WesternAstroPro.Application.Operations;
 
 using FortuneKit.Application.Operations;
 
-/// <summary>年間トランジット手帳 PDF 生成リクエスト</summary>
+/// <summary>天文暦 PDF 生成リクエスト</summary>
 public sealed record AstroCalendarPdfRequest(
     int Year,
     string OutputDirectory,
@@ -10,7 +10,7 @@ public sealed record AstroCalendarPdfRequest(
     bool IsTrial = false,
     string? DesignThemeId = null);
 
-/// <summary>年間トランジット手帳PDF生成結果</summary>
+/// <summary>天文暦PDF生成結果</summary>
 public sealed record AstroCalendarPdfResult(
     string OutputPath,
     long BytesWritten,

@@ -3,7 +3,7 @@ using WesternAstroPro.Core.Domain;
 
 namespace WesternAstroPro.Application.Operations;
 
-/// <summary>受注ミニPDF（占術=Western）の生成リクエスト。</summary>
+/// <summary>目的別択日レポートPDFの生成リクエスト。</summary>
 public sealed record TakujitsuReportPdfRequest(
     DateOnly FromDate,
     int Days,
@@ -13,7 +13,7 @@ public sealed record TakujitsuReportPdfRequest(
     bool IsTrial = false,
     string? DesignThemeId = null);
 
-/// <summary>受注ミニPDF（占術=Western）の生成結果。</summary>
+/// <summary>目的別択日レポートPDFの生成結果。</summary>
 public sealed record TakujitsuReportPdfResult(
     string OutputPath,
     long BytesWritten,
@@ -22,7 +22,7 @@ public sealed record TakujitsuReportPdfResult(
     DateTimeOffset CreatedAt,
     string? Message);
 
-/// <summary>大運・年運PDFの生成リクエスト。</summary>
+/// <summary>年間トランジット手帳PDFの生成リクエスト。</summary>
 public sealed record KaiunTechoPdfRequest(
     string CustomerName,
     int Year,
@@ -32,7 +32,7 @@ public sealed record KaiunTechoPdfRequest(
     bool IsTrial = false,
     string? DesignThemeId = null);
 
-/// <summary>大運・年運PDFの生成結果。</summary>
+/// <summary>年間トランジット手帳PDFの生成結果。</summary>
 public sealed record KaiunTechoPdfResult(
     string OutputPath,
     long BytesWritten,
