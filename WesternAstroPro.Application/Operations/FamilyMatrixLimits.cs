@@ -2,9 +2,6 @@
  * Two constants bound the number of members a family matrix takes: 3 as the minimum and 6 as the
  * maximum.
  */
-using WesternAstroPro.Core.Domain;
-using WesternAstroPro.Rulesets;
-
 namespace WesternAstroPro.Application.Operations;
 
 public static class FamilyMatrixLimits

@@ -3,7 +3,6 @@
  * entry id, and DeleteAll works on the customer id alone.
  */
 using System.Collections.Generic;
-using System.Text.Json;
 
 namespace WesternAstroPro.Application.Operations;
 

@@ -1,8 +1,6 @@
 /*
  * Contract for one Export call that turns an ICS export request into its result.
  */
-using WesternAstroPro.Application.Operations;
-
 namespace WesternAstroPro.Application.Operations;
 
 public interface IIcsExporter

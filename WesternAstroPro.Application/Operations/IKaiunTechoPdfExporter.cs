@@ -1,11 +1,6 @@
 /*
- * Contract for one Export call that turns a KaiunTecho request into a PDF result, with domain and
- * rule-set types in scope.
+ * Contract for one Export call that turns a KaiunTecho request into a PDF result.
  */
-using FortuneKit.Application.Operations;
-using WesternAstroPro.Core.Domain;
-using WesternAstroPro.Rulesets;
-
 namespace WesternAstroPro.Application.Operations;
 
 public interface IKaiunTechoPdfExporter

@@ -1,8 +1,6 @@
 /*
  * Gives two lecturer-kit levels and one Export call that turns a kit request into a PDF result.
  */
-using FortuneKit.Application.Operations;
-
 namespace WesternAstroPro.Application.Operations;
 
 public enum LecturerKitLevel

@@ -5,7 +5,6 @@
  */
 using FortuneKit.Application.Operations;
 using WesternAstroPro.Core.Domain;
-using WesternAstroPro.Rulesets;
 
 namespace WesternAstroPro.Application.Operations;
 

@@ -1,9 +1,6 @@
 /*
  * Contract for reading and writing the report layout settings as one whole object.
  */
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace WesternAstroPro.Application.Operations;
 
 public interface IReportLayoutStore

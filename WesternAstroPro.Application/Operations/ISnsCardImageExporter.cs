@@ -3,8 +3,6 @@
  * Export gives a single card result, while ExportWeek gives a read-only list of results.
  */
 using System.Collections.Generic;
-using WesternAstroPro.Core.Domain;
-using WesternAstroPro.Rulesets;
 
 namespace WesternAstroPro.Application.Operations;
 

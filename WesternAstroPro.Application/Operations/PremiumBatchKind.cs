@@ -1,8 +1,6 @@
 /*
  * Lists the premium batch kinds, with Techo first so that it is the default value 0.
  */
-using WesternAstroPro.Rulesets;
-
 namespace WesternAstroPro.Application.Operations;
 
 public enum PremiumBatchKind

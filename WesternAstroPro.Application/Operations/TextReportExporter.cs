@@ -5,7 +5,6 @@
  * ends, or as RTF with the Japanese text in \u escapes and the headings in bold.
  */
 using System.Text;
-using FortuneKit.Application.Operations;
 using FortuneKit.Pdf;
 
 namespace WesternAstroPro.Application.Operations;
