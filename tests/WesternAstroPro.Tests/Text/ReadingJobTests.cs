@@ -59,7 +59,7 @@ public sealed class ReadingJobTests
         Assert.All(chart.Aspects.Where(a => a.IsMajor), a => Assert.Contains(AspectLibrary.Find(a.PointA, a.PointB, a.Type)!.Body, on));
         Assert.All(chart.AdditionalPoints!, p => Assert.Contains(SensitivePointLibrary.FindByHouse(p.Key, p.House!.Value)!.Body, on));
 
-        // The lifetime report (007 ShellViewModel.5) looks each cycle Core finds up by its label.
+        // The lifetime report (ShellViewModel.BuildLifetimeReportLines) looks each cycle Core finds up by its label.
         var cycles = LifeCycleReturnCalculator.Compute(chart.JulianDayUt, chart.Points.Concat(chart.AdditionalPoints!).ToList());
         Assert.Equal(5, cycles.Select(c => c.TechniqueLabel).Distinct().Count());
         Assert.All(cycles, c => Assert.StartsWith(c.TechniqueLabel,
