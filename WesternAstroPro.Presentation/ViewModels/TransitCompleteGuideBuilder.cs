@@ -41,10 +41,10 @@ public static class TransitCompleteGuideBuilder
 
     private static readonly string[] NatalMainPoints =
     {
-        SwetherTransits.Sun,
-        SwetherTransits.Moon,
-        SwetherTransits.MarsEroticaValue,
-        SwetherTransits.Ascendant,
+        NatalPointKeys.Sun,
+        NatalPointKeys.Moon,
+        NatalPointKeys.Mars,
+        NatalPointKeys.Ascendant,
     };
 
     /// <summary>Native transit vocabulary intentionally excludes Quincunx (inconjunct style data).</summary>

@@ -16,10 +16,10 @@ public static class TransitCatalog
 }
 
 /// <summary>トランジット完全ガイドのネイタル側の主要ポイントキー。</summary>
-public static class SwetherTransits
+public static class NatalPointKeys
 {
     public const string Sun = "Sun";
     public const string Moon = "Moon";
-    public const string MarsEroticaValue = "Mars";
+    public const string Mars = "Mars";
     public const string Ascendant = "Asc";
 }
