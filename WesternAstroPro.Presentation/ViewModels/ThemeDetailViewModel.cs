@@ -243,10 +243,10 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
         }
 
         // ○（やや強まる）と◎（強まる）の両方を「強い」欄へ並べる（級は丸の記号で見分ける）。
-        foreach (var bar in Bars.Where(b => b.Level is 1 or 2))
+        foreach (var bar in Bars.Where(b => b.Level is ThemeScoreCalculator.LevelRising or ThemeScoreCalculator.LevelStrong))
             RisingYears.Add(bar);
         // Only level 3 counts as a year to take care; levels outside 1 to 3 appear in Bars alone.
-        foreach (var bar in Bars.Where(b => b.Level == 3))
+        foreach (var bar in Bars.Where(b => b.Level == ThemeScoreCalculator.LevelAdjust))
             AdjustYears.Add(bar);
 
         BuildHighlightCards(chart);
@@ -276,10 +276,10 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
             $"{thisYear}年（{thisYear - birthYear}歳）　{LabelFor(nowScore.Level)}",
             nowScore.ReasonText);
 
-        // Years before this year are skipped even when the range includes them; `is 1 or 2`
+        // Years before this year are skipped even when the range includes them; the `or` pattern
         // applies to Level only, so the year filter still holds.
         var nextRising = Bars
-            .Where(b => b.Year >= thisYear && b.Level is 1 or 2)
+            .Where(b => b.Year >= thisYear && b.Level is ThemeScoreCalculator.LevelRising or ThemeScoreCalculator.LevelStrong)
             .OrderBy(b => b.Year)
             .FirstOrDefault();
         NextRisingCard = nextRising is null
@@ -288,7 +288,7 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
 
         // Same search as above, but for level 3; if no year from now on qualifies, the card shows
         // the "not in this period" text.
-        var nextAdjust = Bars.Where(b => b.Year >= thisYear && b.Level == 3)
+        var nextAdjust = Bars.Where(b => b.Year >= thisYear && b.Level == ThemeScoreCalculator.LevelAdjust)
             .OrderBy(b => b.Year)
             .FirstOrDefault();
         NextAdjustCard = nextAdjust is null
@@ -374,17 +374,17 @@ public sealed partial class ThemeDetailViewModel : ObservableObject
     /// </summary>
     private static string SymbolFor(int level) => level switch
     {
-        1 => "○",
-        2 => "◎",
-        3 => "△",
+        ThemeScoreCalculator.LevelRising => "○",
+        ThemeScoreCalculator.LevelStrong => "◎",
+        ThemeScoreCalculator.LevelAdjust => "△",
         _ => "・",
     };
 
     private static string LabelFor(int level) => level switch
     {
-        1 => "やや強まる",
-        2 => "強まる",
-        3 => "整えたい時期",
+        ThemeScoreCalculator.LevelRising => "やや強まる",
+        ThemeScoreCalculator.LevelStrong => "強まる",
+        ThemeScoreCalculator.LevelAdjust => "整えたい時期",
         _ => "平常",
     };
 

@@ -426,9 +426,9 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
     /// </summary>
     private static string SymbolFor(int level) => level switch
     {
-        1 => "○",
-        2 => "◎",
-        3 => "△",
+        ThemeScoreCalculator.LevelRising => "○",
+        ThemeScoreCalculator.LevelStrong => "◎",
+        ThemeScoreCalculator.LevelAdjust => "△",
         _ => "・",
     };
 }
