@@ -85,10 +85,10 @@ public static class ChartSvgBuilder
             sb.Append($"<line x1='{F(hx1)}' y1='{F(hy1)}' x2='{F(hx2)}' y2='{F(hy2)}' stroke='{(angular ? Ink : Line)}' stroke-width='{(angular ? "1.4" : "0.8")}'/>");
 
             // The number sits at half the forward arc to the next cusp, wrapping from the twelfth
-            // back to the first: for cusp 350° and next 20°, Mid gives 30, so the number goes at
+            // back to the first: for cusp 350° and next 20°, ForwardArc gives 30, so the number goes at
             // 365°, which Polar draws where 5° would be.
             var next = chart.Houses[(h + 1) % 12].Longitude;
-            var mid = cusp + Mid(cusp, next) / 2d;
+            var mid = cusp + ForwardArc(cusp, next) / 2d;
             var (nx, ny) = Polar(cx, cy, 106, mid, asc);
             sb.Append($"<text x='{F(nx)}' y='{F(ny + 4)}' text-anchor='middle' font-size='10' fill='#8893A6'>{h + 1}</text>");
         }
@@ -305,7 +305,7 @@ public static class ChartSvgBuilder
         return (cx + (r * Math.Cos(theta)), cy - (r * Math.Sin(theta)));
     }
 
-    private static double Mid(double from, double to)
+    private static double ForwardArc(double from, double to)
     {
         // Gives the forward arc from 'from' to 'to' in the range 0 up to 360; C# % keeps the
         // dividend's sign, so a negative remainder is lifted by 360.

@@ -97,13 +97,13 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var phaseSeenKeys = new HashSet<string>(StringComparer.Ordinal);
         // The anniversary comes from AddYears, so a 29 February birth falls on 28 February in
         // years that are not leap years.
-        var date0 = new DateOnly(request.Year, request.Month, request.Day);
+        var birthDate = new DateOnly(request.Year, request.Month, request.Day);
         for (var age = 1; age <= 100; age++)
         {
-            var ageDate = date0.AddYears(age);
+            var ageDate = birthDate.AddYears(age);
             // The same request is passed every year, so the natal data stays fixed while the
             // progression and solar arc target the current anniversary.
-            var exec = executeReading.ComputeFullChart(
+            var ageChart = executeReading.ComputeFullChart(
                 request,
                 progression: new ProgressionRequest(ageDate),
                 solarArc: new SolarArcRequest(ageDate));
@@ -111,7 +111,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // The dash stays when there is no progression, or when the Moon or Sun is missing from
             // the progressed points.
             var moonLine = "—";
-            if (exec.Progression is { } prog)
+            if (ageChart.Progression is { } prog)
             {
                 var pm = prog.ProgressedPoints.FirstOrDefault(p => p.Key == "Moon");
                 var ps = prog.ProgressedPoints.FirstOrDefault(p => p.Key == "Sun");
@@ -119,12 +119,12 @@ public partial class ShellViewModel : FortuneShellViewModelBase
                 {
                     // The phase is computed from the progressed Sun and Moon longitudes, with the
                     // Sun passed first.
-                    var mi = MoonPhaseCalculator.Phase(ps.Longitude, pm.Longitude);
-                    moonLine = $"進行の月：{WesternAstroGlossary.SignJa(pm.Sign)}（{mi.Phase}）";
+                    var moonPhase = MoonPhaseCalculator.Phase(ps.Longitude, pm.Longitude);
+                    moonLine = $"進行の月：{WesternAstroGlossary.SignJa(pm.Sign)}（{moonPhase.Phase}）";
 
                     if (PremiumReadingLibrary.Enabled)
                     {
-                        var phaseKey = MoonPhaseReturnLibrary.PhaseKeyFor(mi.Phase);
+                        var phaseKey = MoonPhaseReturnLibrary.PhaseKeyFor(moonPhase.Phase);
                         if (phaseKey is not null && phaseSeenKeys.Add(phaseKey))
                         {
                             var phaseEntry = MoonPhaseReturnLibrary.Find(phaseKey, "inner");
@@ -143,7 +143,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
 
             // This text is shown when SolarArc is null or holds no directed-to-natal aspects.
             var solarArcLine = "本年は1度以内で成立するソーラーアークのアスペクトなし";
-            if (exec.SolarArc is { } arc
+            if (ageChart.SolarArc is { } arc
                 && arc.DirectedToNatalAspects is { Count: > 0 } asps)
             {
                 // The "d." prefix on directed point keys is removed before the glossary lookup.

@@ -42,11 +42,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private void ComputeRelocation()
     {
         // When the intake is incomplete the builder returns null and puts the reason into
-        // modeText, which is shown unchanged.
-        var baseRequest = BuildReadingRequestFromIntake(out var modeText);
+        // error, which is shown unchanged.
+        var baseRequest = BuildReadingRequestFromIntake(out var error);
         if (baseRequest is null)
         {
-            StatusMessage = modeText;
+            StatusMessage = error;
             return;
         }
 
@@ -358,10 +358,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // never asked for a folder for a report that cannot be built.
         if (deliverable == ReportExportKind.Lifetime)
         {
-            lifetimeRequest = BuildReadingRequestFromIntake(out var lifetimeModeText);
+            lifetimeRequest = BuildReadingRequestFromIntake(out var lifetimeError);
             if (lifetimeRequest is null)
             {
-                PdfStatusMessage = $"一生鑑定書の作成には、鑑定実行タブの入力内容が必要です。{lifetimeModeText}";
+                PdfStatusMessage = $"一生鑑定書の作成には、鑑定実行タブの入力内容が必要です。{lifetimeError}";
                 return;
             }
         }
@@ -447,10 +447,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         // The customer comes from the intake form, so the form must be valid before anyone can be
         // registered.
-        var request = BuildReadingRequestFromIntake(out var modeText);
+        var request = BuildReadingRequestFromIntake(out var error);
         if (request is null)
         {
-            StatusMessage = modeText;
+            StatusMessage = error;
             return;
         }
 

@@ -22,12 +22,12 @@ public static class SnsContentBuilder
 {
     public static SnsMoonTodayCard BuildMoonToday(DateOnly date)
     {
-        var e = new AstronomyEngineEphemeris();
+        var ephemeris = new AstronomyEngineEphemeris();
         // The position is taken at noon UTC, so the Moon's sign for the date is the sign it
         // occupies at midday.
         double jd = JulianDay.FromUtc(new DateTimeOffset(date.Year, date.Month, date.Day, 12, 0, 0, TimeSpan.Zero));
-        var moon = e.CalculateBody(jd, Planet.Moon);
-        var sun = e.CalculateBody(jd, Planet.Sun);
+        var moon = ephemeris.CalculateBody(jd, Planet.Moon);
+        var sun = ephemeris.CalculateBody(jd, Planet.Sun);
         var phase = MoonPhaseCalculator.Phase(sun.Longitude, moon.Longitude);
         string hint = SignHintOf(moon.Sign);
         return new SnsMoonTodayCard(
@@ -41,8 +41,8 @@ public static class SnsContentBuilder
 
     public static SnsMonthlyTransitsCard BuildMonthlyTransits(NatalChart referenceChart, DateOnly date)
     {
-        var t = new AstronomyEngineEphemeris();
-        var year = KaiunTechoBuilder.BuildYear(t, referenceChart, date.Year);
+        var ephemeris = new AstronomyEngineEphemeris();
+        var year = KaiunTechoBuilder.BuildYear(ephemeris, referenceChart, date.Year);
         // An empty list replaces both a missing month and a null MajorTransits, so the card always
         // has a non-null row list.
         var rows = (year.FirstOrDefault(m => m.Month == date.Month)?.MajorTransits ?? Array.Empty<TransitEvent>())

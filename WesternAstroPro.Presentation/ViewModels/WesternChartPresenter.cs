@@ -89,7 +89,7 @@ public sealed class WesternChartPresenter
         // keywords in the note, and positive scores get an explicit plus sign while zero prints as
         // "0".
         DignityRows = chart.Dignities
-            .Where(d => DignityCalculatorIsClassical(d.Point))
+            .Where(d => IsClassicalBody(d.Point))
             .Select(d => new DignityRow(
                 WesternAstroGlossary.PointJa(d.Point),
                 WesternAstroGlossary.SignJa(d.Sign),
@@ -373,7 +373,7 @@ public sealed class WesternChartPresenter
     /// Everything outside these seven keys, including the outer planets and the angles, is left out
     /// of DignityRows.
     /// </summary>
-    private static bool DignityCalculatorIsClassical(string key) =>
+    private static bool IsClassicalBody(string key) =>
         key is "Sun" or "Moon" or "Mars" or "Mercury" or "Jupiter" or "Venus" or "Saturn";
 
     /// <summary>
