@@ -372,7 +372,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             // Collects up to three distinct non-blank names: the chart subject, the intake display
             // name and the selected customer. Duplicates are detected by exact string match, and
             // null is returned instead of an empty list when there are none.
-            var terms = new List<string> { };
+            var terms = new List<string>();
             string? chartName = LastChart?.Input.Name;
             if (!string.IsNullOrWhiteSpace(chartName)) terms.Add(chartName);
             if (!string.IsNullOrWhiteSpace(IntakeDisplayName) && !terms.Contains(IntakeDisplayName))

@@ -307,10 +307,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var lines = mapped == ReportExportKind.Lifetime && BuildReadingRequestFromIntake(out _) is { } lifetimeRequest
             ? BuildReportLines(LastChart).Concat(BuildLifetimeReportLines(LastChart, lifetimeRequest, _executeReading)).ToList()
             : BuildReportLines(LastChart);
-        string body;
-        var effective = mapped;
         // 鑑定実行後は編集済みの手元メモ（ReadingEditorText）をプレビューの本文に使う（ロスレス）。
-        body = ReadingEditorText ?? PreviewText ?? "";
+        var body = ReadingEditorText ?? PreviewText ?? "";
         // The output goes to the temp path, and a chart SVG is included only when a Presenter
         // exists.
         return new ReportExportRequest(
@@ -320,7 +318,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             body,
             lines,
             Path.GetTempPath(),
-            effective,
+            mapped,
             CurrentProfile(),
             Presenter is null ? null : ChartSvgBuilder.Build(Presenter),
             IsTrial,

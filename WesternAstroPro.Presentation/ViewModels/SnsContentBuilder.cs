@@ -29,14 +29,13 @@ public static class SnsContentBuilder
         var moon = ephemeris.CalculateBody(jd, Planet.Moon);
         var sun = ephemeris.CalculateBody(jd, Planet.Sun);
         var phase = MoonPhaseCalculator.Phase(sun.Longitude, moon.Longitude);
-        string hint = SignHintOf(moon.Sign);
         return new SnsMoonTodayCard(
             date,
             WesternAstroGlossary.SignJa(moon.Sign),
             phase.Phase,
             WesternAstroGlossary.ElementJa(WesternAstroGlossary.ElementOf(moon.Sign)),
             WesternAstroGlossary.ModalityJa(WesternAstroGlossary.ModalityOf(moon.Sign)),
-            hint);
+            SignHintOf(moon.Sign));
     }
 
     public static SnsMonthlyTransitsCard BuildMonthlyTransits(NatalChart referenceChart, DateOnly date)
