@@ -24,7 +24,7 @@ using WesternAstroPro.Presentation.Navigation;
 namespace WesternAstroPro.Presentation.ViewModels;
 
 /// <summary>
-/// 鑑定中サイドバー（フェーズ8.9 / KOUSA-001）。
+/// 鑑定中サイドバー。
 /// 鑑定読解をテーマで絞り込み、鑑定メモ・経過タイマーを履歴付きで扱う。
 /// 顧客単位の鑑定メモ履歴は <see cref="ICockpitNoteStore"/> へ保存し、
 /// 顧客切替時は未保存の鑑定メモと経過タイマーを自動リセットする。
@@ -97,7 +97,7 @@ public sealed partial class LiveCockpitViewModel : ObservableObject
     [ObservableProperty]
     private bool _hasChart;
 
-    // 顧客共通の要約表示ブロック（フェーズ8.9 / KOUSA-002）
+    // 顧客共通の要約表示ブロック
 
     [ObservableProperty]
     private string _customerName = "";

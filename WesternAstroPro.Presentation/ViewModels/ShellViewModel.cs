@@ -250,7 +250,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     [ObservableProperty] public partial string BatchCsvPath { get; set; } = "";
     [ObservableProperty] public partial string BatchStatus { get; set; } = "一括鑑定はまだ実行していません。";
 
-    // MVP workflow extensions (birthday alerts, JSON round-trip, history,
+    // Workflow extensions (birthday alerts, JSON round-trip, history,
     // batch, follow-up draft).
     [ObservableProperty] public partial string AlertSummary { get; set; } = "誕生日アラートはまだ作成していません。";
     [ObservableProperty] public partial string MailDraftText { get; set; } = "";

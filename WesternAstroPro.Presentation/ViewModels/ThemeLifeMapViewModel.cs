@@ -20,10 +20,10 @@ using WesternAstroPro.Presentation.Navigation;
 namespace WesternAstroPro.Presentation.ViewModels;
 
 /// <summary>
-/// v4.0 確定仕様：「テーマ別ライフマップ」メインタブのビューモデル。
+/// 「テーマ別ライフマップ」メインタブのビューモデル。
 /// 縦＝テーマ（豊かさ／仕事・社会／人間関係／恋愛／創造／学び・発信／自分軸）、横＝ユーザーが選んだ年範囲
 /// （10年／20年／一生＝5年刻み）、セル＝その年のそのテーマの“動き”レベルと記号。
-/// 「相性」らしき行は**メイン表に埋める源泉に入らない**（上部への別行切り出しは後続v4.0増分でのみ行う）。
+/// 「相性」らしき行は**メイン表に埋める源泉に入らない**。
 /// 「何もない年」「概ね平穏な年」の文言は作らない。空のセルは「・」とする。
 /// プレミアム限定（既存 PRO 限定ボタン方式に準拠）。
 /// </summary>
@@ -99,19 +99,18 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
 
     [ObservableProperty] private string _pdfStatusMessage = "";
 
-    /// <summary>v4.1：PDFの上部欄へ置く「相性（パートナー様）」行（ComputeCompatibilityOverlap による重ね合わせ）。null/空なら行を出さない。メイン表のテーマ行には埋めない。</summary>
+    /// <summary>PDFの上部欄へ置く「相性（パートナー様）」行（ComputeCompatibilityOverlap による重ね合わせ）。null/空なら行を出さない。メイン表のテーマ行には埋めない。</summary>
     [ObservableProperty] private ThemeLifeMapRow? _compatibilityRow;
 
-    /// <summary>v4.1：<see cref="CompatibilityRow"/> が表示可能（両方のネイタルがあり、重なった年が1つ以上ある）かどうか。</summary>
+    /// <summary><see cref="CompatibilityRow"/> が表示可能（両方のネイタルがあり、重なった年が1つ以上ある）かどうか。</summary>
     [ObservableProperty] private bool _hasCompatibilityRow;
 
-    /// <summary>v4.2：表示中の年範囲（例：今後10年）のいずれの年にも大きな動きが検出されたテーマ行がない（<see cref="ThemeLifeMapRow.IsAllNormalInRange"/> === true の行が1つもない）ことを示す。v4.2b：相性行は <see cref="Rows"/> に住まないためここでは判定しない（旧・メイン表側の相性行は v4.2 末尾の訂正対象）。</summary>
+    /// <summary>表示中の年範囲（例：今後10年）のいずれの年にも大きな動きが検出されたテーマ行がない（<see cref="ThemeLifeMapRow.IsAllNormalInRange"/> === true の行が1つもない）ことを示す。相性行は <see cref="Rows"/> に住まないためここでは判定しない。</summary>
     [ObservableProperty] private bool _hasAnyAllNormalRow;
 
     /// <summary>
     /// メイン表（main-window.xaml）からテーマ鑑定タブへの遷移を要求するイベント。
-    /// セルのクリック時は最初のセルの (テーマ, 年)、行の「＞」（現時点の行ボタン。
-    /// 行見出しボタンに差し替える案は保留）は行=(テーマ, 今年) を渡す。遷移先でその年にスクロールする
+    /// セルのクリック時は最初のセルの (テーマ, 年)、行の「＞」は行=(テーマ, 今年) を渡す。遷移先でその年にスクロールする
     /// （途中の年で止まった状態と方向が同じになる）ため、テーマ鑑定タブ側で対象年を変えられる。
     /// 対象テーマに対応するタブがないとき（相性行など）は Theme=Relationship が渡ってくるが、その場合はメインウィンドウ側で何もしない。
     /// </summary>
@@ -160,7 +159,7 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
         OpenSelectedThemeDetailCommand.NotifyCanExecuteChanged();
     }
 
-    /// <summary>既存 FourRolesTimeline／LuckAreaOverview 等の鑑定監査ViewModelと**合流**させられる“入力”：外から読み取り専用で受け取る。</summary>
+    /// <summary>鑑定実行のチャートを外から読み取り専用で受け取る。</summary>
     public void SetChart(NatalChart? chart)
     {
         _chart = chart;
@@ -174,10 +173,10 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
     }
 
     /// <summary>
-    /// v4.1：PDFの上部へ置く「相性（パートナー様）」行の元データ（この □ 自身のネイタル＝A と、パートナーのネイタル＝B）を受け取る。
+    /// PDFの上部へ置く「相性（パートナー様）」行の元データ（この □ 自身のネイタル＝A と、パートナーのネイタル＝B）を受け取る。
     /// nameA/nameB は氏名（null/空なら名前なし表示／B名なしは「パートナー様」）。<paramref name="chartA"/>／<paramref name="chartB"/> が null なら
-    /// <see cref="CompatibilityRow"/> は出ない。これはPDFの入力だけであり、メイン表のテーマ行には埋めない（v4.0 ThemeLifeMapViewModel の不変条件）。
-    /// 呼び出し元：main-window.xaml.cs のタブ状態配線層（grep：SetCompatibility）。
+    /// <see cref="CompatibilityRow"/> は出ない。これはPDFの入力だけであり、メイン表のテーマ行には埋めない。
+    /// 呼び出し元：ShellViewModel.ComputeOneToOneCompatibility。
     /// </summary>
     public void SetCompatibility(NatalChart? chartA, string? nameA, NatalChart? chartB, string? nameB)
     {
@@ -190,11 +189,9 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
     }
 
     /// <summary>
-    /// v4.0 確定仕様：PDFは、いまワーム上で見ているのと同じ年範囲・同じ各セル判定・同じ根拠文・同じ記号
+    /// PDFは、いまワーム上で見ているのと同じ年範囲・同じ各セル判定・同じ根拠文・同じ記号
     /// （既存の <see cref="ThemeScoreCalculator"/>／<see cref="IWesternAstroCalculationEngine.BuildThemeYearSnapshots"/>
     /// から決定的に構成されるため、構成し直しても食い違わない）。初期鑑定時の自動判定には使わない。
-    /// 「年次判定技法PDF」に記載するテーマ鑑定の判断技法（文言）が記載済みであることを前提とする（＝既存の
-    /// <see cref="WesternAstroPro.Application.Operations.IMethodPdfExporter"/> 実行と同じ操作タイミング）。
     /// 「保存先を毎回確認する」設定＝ON対応：シェル側でフォルダーダイアログを出す <see cref="ISaveLocationPicker"/> を渡す。
     /// </summary>
     [RelayCommand]
@@ -298,7 +295,7 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
         var scores = ThemeScoreCalculator.Compute(chart, snapshots);
         foreach (var theme in ThemeScoreCalculator.AllThemes)
         {
-            // v4.2b訂正：「相性（パートナー様）」テーマ（旧・合同行）は v4.1 の経緯（上部への別行移設＝「メイン表側に相性行を別行として底上げするのではなく、上部に1行復活させる」）に沿ってメイン表には埋めない。テーマ鑑定タブにも対応する行がないため、ここでは生成しない。
+            // 「相性（パートナー様）」テーマはメイン表には埋めず、上部の別行に置く。テーマ鑑定タブにも対応する行がないため、ここでは生成しない。
             var themeLabel = ThemeScoreCalculator.DisplayName(theme);
             var cells = years.Select(y =>
             {
@@ -319,9 +316,9 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
     }
 
     /// <summary>
-    /// v4.1：受け取ったパートナー様ネイタルからテーマ年源泉（<see cref="IWesternAstroCalculationEngine.BuildThemeYearSnapshots"/>）を作り直し、
+    /// 受け取ったパートナー様ネイタルからテーマ年源泉（<see cref="IWesternAstroCalculationEngine.BuildThemeYearSnapshots"/>）を作り直し、
     /// <see cref="ThemeScoreCalculator.ComputeCompatibilityOverlap"/> の返した重ね合わせ年だけを「相性」行（单一行）に載せる。
-    /// 作り直すだけで、入力のネイタルは一切変えない。色はUI契約に従い（PDF側は <see cref="ThemeScoreCalculator.CellColorHex"/>）この層では色を指定しない。
+    /// 作り直すだけで、入力のネイタルは一切変えない。この層では色を指定しない。
     /// </summary>
     private void RefreshCompatibilityRow()
     {
@@ -383,10 +380,9 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
     }
 
     /// <summary>
-    /// v4.1：範囲選択（10年／20年／一生＝5年刻み）に応じた対象年のリスト。「今後N年」は今年（システム時刻の西暦年）起点の連続N年（年齢差は
-    /// <see cref="ThemeLifeMapCell.AgeThatYear"/> 相当で、生年基準に追従する）。最後の数値直後に「年」が付く見出しは従来どおり（例「2027年（30歳）」）。
-    /// 「一生」は生年基準の5年刻みであり暦年ではないため、<see cref="ThemeLifeMapCell.YearDisplay"/> が「数値年」表示に切り替わるのはこのモードのみ（上記の右列見出しは
-    /// 暫定版アラートの5案から ② 案（既存形を維持）を採用）。
+    /// 範囲選択（10年／20年／一生＝5年刻み）に応じた対象年のリスト。「今後N年」は今年（システム時刻の西暦年）起点の連続N年（年齢は
+    /// <see cref="ThemeLifeMapCell.Age"/> で、生年基準に追従する）。最後の数値直後に「年」が付く見出しは従来どおり（例「2027年（30歳）」）。
+    /// 「一生」は生年基準の5年刻み。
     /// </summary>
     internal static IReadOnlyList<int> BuildYearList(NatalChart chart, ThemeLifeMapRangeMode mode)
     {
@@ -403,9 +399,7 @@ public sealed partial class ThemeLifeMapViewModel : ObservableObject
     }
 
     /// <summary>
-    /// v4.1：「一生」＝生年基準で5歳刻み（ネイタル計算を増やさないため5年刻み。アラート見直し当初案は「1年刻み約70年」から転向）。
-    /// こちらは生年起点（＝年齢そのもの）であり暦年ではない（<see cref="ThemeLifeMapCell.YearDisplay"/> が「数値年」表示に切り替わる根拠。
-    /// 西暦日付表示は誤り）。
+    /// 「一生」＝生年基準で5歳刻み（ネイタル計算を増やさないため5年刻み）。
     /// </summary>
     private static IReadOnlyList<int> BuildLifetimeYears(NatalChart chart)
     {

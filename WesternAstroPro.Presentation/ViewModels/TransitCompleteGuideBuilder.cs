@@ -13,11 +13,11 @@ using WesternAstroPro.Text;
 namespace WesternAstroPro.Presentation.ViewModels;
 
 /// <summary>
-/// 「トランジット完全ガイド」（v6.2 9-⑨ 解釈ボタン拡充）の解釈文行を生成する。
+/// 「トランジット完全ガイド」の解釈文行を生成する。
 /// タブ名（運行星＋ネイタル天体）／神話・儀礼軸（トランジットの**10の基本テーマ**＝主要アスペクト定義の天体テーマ）／詳細（天体が象徴する領分・アスペクトの語義＝
 /// <c>WesternAstroGlossary</c> と <c>ReadingMaster</c> の共用語彙＝テーマ／周期深読み本文 <c>specialized-readings.json</c>
 /// ＝<c>transit_and_progression</c>と同出典・参照リンク）の三段構成を明示する。
-/// トランジットは転機を数えない（2026-08確定）。「転機」「転機の大きさ（3点指標）」等の文言は本生成器に置かない（禁止語＝`ReadingMaster.ProhibitedScaleWords`）。
+/// トランジットは転機を数えない。「転機」「転機の大きさ（3点指標）」等の文言は本生成器に置かない（禁止語＝`ReadingMaster.ProhibitedScaleWords`）。
 /// </summary>
 public static class TransitCompleteGuideBuilder
 {
@@ -59,7 +59,7 @@ public static class TransitCompleteGuideBuilder
 
     /// <summary>西洋占星の周期技法「周期深読み」（specialized-readings.json の transit_and_progression 本文）で、
     /// 当該運行星ごとに巡ってくる主要トランジット周期。建前上の区分として「トランジット完全ガイド」側には残しているが、
-    /// 周期は本来トランジットの区分に属さない（詳細は WesternAstroPro 設計原則 §5.1）。詳細は「周期深読み」解説文を参照させるための参照用ヒント。</summary>
+    /// 周期は本来トランジットの区分に属さない。詳細は「周期深読み」解説文を参照させるための参照用ヒント。</summary>
     private static readonly IReadOnlyDictionary<string, string[]> CycleTechniqueLabelsByPlanet =
         new Dictionary<string, string[]>
         {
@@ -76,7 +76,7 @@ public static class TransitCompleteGuideBuilder
         foreach (var planet in OuterPlanets)
         {
             var planetJa = WesternAstroGlossary.PointJa(planet);
-            var planetDomain = ReadingMaster.PointDomain(planet); // v2026-08: 領分は解釈文庫を唯一正とする
+            var planetDomain = ReadingMaster.PointDomain(planet); // 領分は解釈文庫を唯一正とする
 
             foreach (var natalPoint in NatalMainPoints)
             {

@@ -103,7 +103,7 @@ public sealed class WesternChartPresenter
         // Built from the whole chart and always assigned, unlike the optional sections below.
         TransitStrengthGraph = TransitStrengthGraphBuilder.Build(chart);
 
-        // 将来観（①）
+        // 将来観
         var forecast = chart.Forecast;
         if (forecast is not null)
         {
@@ -153,7 +153,7 @@ public sealed class WesternChartPresenter
         if (chart.MoonPhase is { } nm)
             NatalMoonPhaseLabel = $"出生の月相　{nm.Phase}（太陽から{nm.Elongation:F0}°・照度約{nm.Illumination:F0}%）";
 
-        // 全体形・アスペクト群（③）
+        // 全体形・アスペクト群
         if (chart.Shape is { } shape)
         {
             ShapeLabel = $"全体形：{shape.Pattern}";
@@ -161,7 +161,7 @@ public sealed class WesternChartPresenter
             HemisphereLabel = $"半球：地平上 {shape.AbovePlanets}／下 {shape.BelowPlanets}・東 {shape.EastPlanets}／西 {shape.WestPlanets}（{shape.HemisphereNote}）";
         }
 
-        // 進行（⑤）
+        // 進行
         if (chart.Progression is { } prog)
         {
             ProgressionAgeLabel = $"進行年齢 約{prog.AgeYears:F1}歳（{prog.TargetDate:yyyy/MM/dd} 時点）";
@@ -181,7 +181,7 @@ public sealed class WesternChartPresenter
                 WesternAstroGlossary.PointJa(a.PointB), $"{a.Orb:F2}°")).ToArray();
         }
 
-        // シナストリー（④）
+        // シナストリー
         if (chart.Synastry is { } syn)
         {
             // Synastry point names, category and note are shown exactly as supplied; only the
@@ -219,7 +219,7 @@ public sealed class WesternChartPresenter
                 AdditionalPointNote(p.Key))).ToArray();
         }
 
-        // アラビアンパーツ・主要ミッドポイント（②）
+        // アラビアンパーツ・主要ミッドポイント
         if (chart.Sensitive is { } sens)
         {
             // Arabic parts keep their name and formula text from the calculation; only the sign
