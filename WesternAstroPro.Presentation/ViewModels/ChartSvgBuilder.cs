@@ -158,7 +158,7 @@ public static class ChartSvgBuilder
         var height = 34 + (rows.Count * 30) + 18;
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(440)} {F(height)}' font-family='serif'>");
-        sb.Append("<text x='14' y='22' font-size='14' font-weight='bold' fill='#1A1410'>エレメント・バランス／クオリティ</text>");
+        sb.Append($"<text x='14' y='22' font-size='14' font-weight='bold' fill='{Ink}'>エレメント・バランス／クオリティ</text>");
         double y = 34;
         foreach (var bar in rows)
         {
@@ -185,7 +185,7 @@ public static class ChartSvgBuilder
         var height = 34 + (Math.Max(1, majors.Count) * 22) + 16;
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(440)} {F(height)}' font-family='serif'>");
-        sb.Append("<text x='14' y='22' font-size='14' font-weight='bold' fill='#1A1410'>主要アスペクト</text>");
+        sb.Append($"<text x='14' y='22' font-size='14' font-weight='bold' fill='{Ink}'>主要アスペクト</text>");
         if (majors.Count == 0)
         {
             sb.Append($"<text x='14' y='{F(50)}' font-size='12' fill='#6B7280'>主要アスペクトは検出されませんでした。</text>");
@@ -230,7 +230,7 @@ public static class ChartSvgBuilder
 
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(width)} {F(height)}' font-family='serif'>");
-        sb.Append("<text x='4' y='18' font-size='13' font-weight='bold' fill='#1A1410'>トランジット強度グラフ（外惑星×月次）</text>");
+        sb.Append($"<text x='4' y='18' font-size='13' font-weight='bold' fill='{Ink}'>トランジット強度グラフ（外惑星×月次）</text>");
 
         // 月ラベル見出し
         for (var m = 0; m < data.MonthLabels.Count; m++)

@@ -193,7 +193,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private void LoadUserRuleSet()
     {
         var profile = _userRuleSetStore.Load() ?? _ruleSetCatalog.GetAll().FirstOrDefault()?.Profile
-                      ?? new WesternCalculationProfile("WESTERN_STANDARD", "標準", ZodiacType.Tropical);
+                      ?? new WesternCalculationProfile(ExecuteReadingUseCase.StandardRuleSetId, "標準", ZodiacType.Tropical);
         // LabelOf turns each profile axis into the display label the selectors bind to.
         // SaveUserRuleSet parses those same labels back, so both sides rely on the same
         // RuleSetAxisLabels tables.
@@ -210,7 +210,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // null otherwise.
         var zodiac = RuleSetAxisLabels.Parse(RuleSetAxisLabels.Zodiac, UserZodiac);
         var profile = new WesternCalculationProfile(
-            "WESTERN_ASTRO_USER_DEFINED",
+            JsonUserRuleSetStore.RuleSetId,
             "ユーザー定義",
             zodiac,
             zodiac == ZodiacType.Sidereal ? "lahiri" : null,
@@ -223,7 +223,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         UserRuleSetStatus = $"ユーザー定義流派を保存しました（{System.DateTime.Now:HH:mm}）。鑑定で『ユーザー定義』を選ぶと反映されます。";
         StatusMessage = "ユーザー定義流派を保存しました。";
         // Re-run so a currently-selected user rule set takes effect immediately.
-        if (SelectedRuleSetId == "WESTERN_ASTRO_USER_DEFINED") RecomputeChart();
+        if (SelectedRuleSetId == JsonUserRuleSetStore.RuleSetId) RecomputeChart();
     }
 
     // ----- AI assistant (WesternAstroPro-specific 【ガイド】選別 / 用語辞典 / 今の鑑定 summary) -----
