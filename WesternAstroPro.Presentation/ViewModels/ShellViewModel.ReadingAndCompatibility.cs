@@ -500,7 +500,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var summary = BuildCompatibilitySummary(nameA, nameB, chart);
         // One relation row is created for each synastry aspect, in the order the result lists
         // them.
-        var deeper = r.Aspects.Select(a => new CompatRelationRow(
+        var relations = r.Aspects.Select(a => new CompatRelationRow(
             a.Category,
             WesternAstroGlossary.AspectJa(a.Aspect),
             $"{nameA} {PointJaShort(a.PointA)} ― {nameB} {PointJaShort(a.PointB)}",
@@ -546,7 +546,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var housesOfA = BuildHouseOverlayRows(r.PointsBInHousesOfA);
         var housesOfB = BuildHouseOverlayRows(r.PointsAInHousesOfB);
 
-        return new CompatibilityReport(summary, deeper, themes, supportText, strainText,
+        return new CompatibilityReport(summary, relations, themes, supportText, strainText,
             compositeTitle, compositeRows, compositeAspects, housesOfA, housesOfB);
     }
 }
