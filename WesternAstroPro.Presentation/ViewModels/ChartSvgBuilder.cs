@@ -85,10 +85,10 @@ public static class ChartSvgBuilder
             sb.Append($"<line x1='{F(hx1)}' y1='{F(hy1)}' x2='{F(hx2)}' y2='{F(hy2)}' stroke='{(angular ? Ink : Line)}' stroke-width='{(angular ? "1.4" : "0.8")}'/>");
 
             // The number sits at half the forward arc to the next cusp, wrapping from the twelfth
-            // back to the first: for cusp 350° and next 20°, Mid gives 30, so the number goes at
+            // back to the first: for cusp 350° and next 20°, ForwardArc gives 30, so the number goes at
             // 365°, which Polar draws where 5° would be.
             var next = chart.Houses[(h + 1) % 12].Longitude;
-            var mid = cusp + Mid(cusp, next) / 2d;
+            var mid = cusp + ForwardArc(cusp, next) / 2d;
             var (nx, ny) = Polar(cx, cy, 106, mid, asc);
             sb.Append($"<text x='{F(nx)}' y='{F(ny + 4)}' text-anchor='middle' font-size='10' fill='#8893A6'>{h + 1}</text>");
         }
@@ -158,7 +158,7 @@ public static class ChartSvgBuilder
         var height = 34 + (rows.Count * 30) + 18;
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(440)} {F(height)}' font-family='serif'>");
-        sb.Append("<text x='14' y='22' font-size='14' font-weight='bold' fill='#1A1410'>エレメント・バランス／クオリティ</text>");
+        sb.Append($"<text x='14' y='22' font-size='14' font-weight='bold' fill='{Ink}'>エレメント・バランス／クオリティ</text>");
         double y = 34;
         foreach (var bar in rows)
         {
@@ -185,7 +185,7 @@ public static class ChartSvgBuilder
         var height = 34 + (Math.Max(1, majors.Count) * 22) + 16;
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(440)} {F(height)}' font-family='serif'>");
-        sb.Append("<text x='14' y='22' font-size='14' font-weight='bold' fill='#1A1410'>主要アスペクト</text>");
+        sb.Append($"<text x='14' y='22' font-size='14' font-weight='bold' fill='{Ink}'>主要アスペクト</text>");
         if (majors.Count == 0)
         {
             sb.Append($"<text x='14' y='{F(50)}' font-size='12' fill='#6B7280'>主要アスペクトは検出されませんでした。</text>");
@@ -230,7 +230,7 @@ public static class ChartSvgBuilder
 
         var sb = new StringBuilder();
         sb.Append($"<svg xmlns='http://www.w3.org/2000/svg' viewBox='0 0 {F(width)} {F(height)}' font-family='serif'>");
-        sb.Append("<text x='4' y='18' font-size='13' font-weight='bold' fill='#1A1410'>トランジット強度グラフ（外惑星×月次）</text>");
+        sb.Append($"<text x='4' y='18' font-size='13' font-weight='bold' fill='{Ink}'>トランジット強度グラフ（外惑星×月次）</text>");
 
         // 月ラベル見出し
         for (var m = 0; m < data.MonthLabels.Count; m++)
@@ -305,7 +305,7 @@ public static class ChartSvgBuilder
         return (cx + (r * Math.Cos(theta)), cy - (r * Math.Sin(theta)));
     }
 
-    private static double Mid(double from, double to)
+    private static double ForwardArc(double from, double to)
     {
         // Gives the forward arc from 'from' to 'to' in the range 0 up to 360; C# % keeps the
         // dividend's sign, so a negative remainder is lifted by 360.

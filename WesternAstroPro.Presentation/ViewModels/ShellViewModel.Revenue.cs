@@ -42,11 +42,11 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     private void ComputeRelocation()
     {
         // When the intake is incomplete the builder returns null and puts the reason into
-        // modeText, which is shown unchanged.
-        var baseRequest = BuildReadingRequestFromIntake(out var modeText);
+        // error, which is shown unchanged.
+        var baseRequest = BuildReadingRequestFromIntake(out var error);
         if (baseRequest is null)
         {
-            StatusMessage = modeText;
+            StatusMessage = error;
             return;
         }
 
@@ -307,10 +307,8 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         var lines = mapped == ReportExportKind.Lifetime && BuildReadingRequestFromIntake(out _) is { } lifetimeRequest
             ? BuildReportLines(LastChart).Concat(BuildLifetimeReportLines(LastChart, lifetimeRequest, _executeReading)).ToList()
             : BuildReportLines(LastChart);
-        string body;
-        var effective = mapped;
         // 鑑定実行後は編集済みの手元メモ（ReadingEditorText）をプレビューの本文に使う（ロスレス）。
-        body = ReadingEditorText ?? PreviewText ?? "";
+        var body = ReadingEditorText ?? PreviewText ?? "";
         // The output goes to the temp path, and a chart SVG is included only when a Presenter
         // exists.
         return new ReportExportRequest(
@@ -320,7 +318,7 @@ public partial class ShellViewModel : FortuneShellViewModelBase
             body,
             lines,
             Path.GetTempPath(),
-            effective,
+            mapped,
             CurrentProfile(),
             Presenter is null ? null : ChartSvgBuilder.Build(Presenter),
             IsTrial,
@@ -358,10 +356,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
         // never asked for a folder for a report that cannot be built.
         if (deliverable == ReportExportKind.Lifetime)
         {
-            lifetimeRequest = BuildReadingRequestFromIntake(out var lifetimeModeText);
+            lifetimeRequest = BuildReadingRequestFromIntake(out var lifetimeError);
             if (lifetimeRequest is null)
             {
-                PdfStatusMessage = $"一生鑑定書の作成には、鑑定実行タブの入力内容が必要です。{lifetimeModeText}";
+                PdfStatusMessage = $"一生鑑定書の作成には、鑑定実行タブの入力内容が必要です。{lifetimeError}";
                 return;
             }
         }
@@ -447,10 +445,10 @@ public partial class ShellViewModel : FortuneShellViewModelBase
     {
         // The customer comes from the intake form, so the form must be valid before anyone can be
         // registered.
-        var request = BuildReadingRequestFromIntake(out var modeText);
+        var request = BuildReadingRequestFromIntake(out var error);
         if (request is null)
         {
-            StatusMessage = modeText;
+            StatusMessage = error;
             return;
         }
 
