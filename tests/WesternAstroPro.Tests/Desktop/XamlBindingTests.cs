@@ -1,7 +1,7 @@
 /*
  * WPF can't run here, so the desktop program's markup is read as XML: every {Binding} path in the
- * .xaml files of 003 and FortuneKit.Wpf must name public properties, found by reflection, of the
- * type it binds to. That type is the shell view model (the base shell for FortuneKit.Wpf's views),
+ * .xaml files of WesternAstroPro.Desktop and FortuneKit.Wpf must name public properties, found by
+ * reflection, of the type it binds to. That type is the shell view model (the base shell for FortuneKit.Wpf's views),
  * changed by a DataContext binding; inside an item template or DataGrid columns it is the item
  * type of the ItemsSource, inside a content template the Content's type, on a template with a
  * DataType that type, and through RelativeSource the ancestor's DataContext. A two-way binding

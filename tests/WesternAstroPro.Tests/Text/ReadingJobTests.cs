@@ -28,7 +28,7 @@ public sealed class ReadingJobTests
             var text = Readings.Generate(chart, theme, premium: true);
             var headings = Readings.Sections(text).Select(s => s.Heading).ToList();
 
-            // LiveCockpitViewModel filters on these heading words; 001 drops the 深読み sections.
+            // LiveCockpitViewModel filters on these heading words; the PDF drops the 深読み sections.
             foreach (var keyword in new[] { "総論", "太陽サイン", "月サイン", "ASC", "天体の配置", "ハウスの強調", "テーマ別の深掘り", "鑑定にあたって" })
                 Assert.Single(headings, h => h.Contains(keyword));
             Assert.Equal(DeepDives, headings.Where(h => h.Contains("深読み")));
